@@ -1,0 +1,13 @@
+namespace MagatheriumTwo.BookmarkBar
+{
+    internal class BookmarkItem
+    {
+        #region Onere
+
+        public string DisplayName { get; set; }
+        public string FullName { get; set; }
+        public int Order { get; set; }
+
+        #endregion Onere
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using System.Linq;
+using System.IO;
+
+namespace MagatheriumTwo
+{
+    static class StringExtentions
+    {
+        static readonly string[] _arc = { ".zip", ".rar", ".cab", ".lzh" };
+        public static bool IsArchive(this String filename)
+        {
+            var ext = Path.GetExtension(filename).ToLower();
+            return _arc.Any(x => x == ext);
+        }
+    }
+}
