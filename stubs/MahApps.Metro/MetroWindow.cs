@@ -1,0 +1,13 @@
+// Stand-in for MahApps.Metro 1.x's MetroWindow (a UI toolkit, not served by any registry): a plain
+// WPF window usable as a XAML root, with only the members this program calls.
+using System.Windows;
+using System.Windows.Markup;
+
+[assembly: XmlnsDefinition("http://metro.mahapps.com/winfx/xaml/controls", "MahApps.Metro.Controls")]
+
+namespace MahApps.Metro.Controls
+{
+    public class MetroWindow : Window
+    {
+    }
+}

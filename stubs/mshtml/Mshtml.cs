@@ -1,0 +1,1 @@
+// Stand-in for the mshtml interop interfaces (see README).
