@@ -1,7 +1,96 @@
+// The program's persisted settings: CommonSetting reads and writes them as SettingData, an XML
+// file in the user's application data folder (SettingFile), loaded at start and saved on exit.
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
+
+using MagatheriumTwo.Constant;
+using NLog;
 
 namespace MagatheriumTwo
 {
+    /// <summary>
+    /// 設定。値はSettingDataに持ち、Load()で読み込み、Save()で書き込む。
+    /// </summary>
+    public static class CommonSetting
+    {
+        static Logger _logger = LogManager.GetCurrentClassLogger();
+
+        static SettingData _data = new SettingData();
+
+        /// <summary>
+        /// 設定ファイルのパス。既定は %APPDATA%\MagatheriumTwo\setting.xml
+        /// </summary>
+        public static string SettingFile { get; set; } = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MagatheriumTwo", "setting.xml");
+
+        /// <summary>
+        /// SettingFileから読み込む。ファイルが無いか読めないときは既定値になる。
+        /// </summary>
+        public static void Load()
+        {
+            SettingData data = null;
+            try
+            {
+                if (File.Exists(SettingFile))
+                {
+                    using (var stream = File.OpenRead(SettingFile))
+                    {
+                        data = (SettingData)new XmlSerializer(typeof(SettingData)).Deserialize(stream);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Warn(ex, "設定ファイルを読めないので既定値を使います: " + SettingFile);
+            }
+            _data = data ?? new SettingData();
+        }
+
+        /// <summary>
+        /// SettingFileに書き込む。
+        /// </summary>
+        public static void Save()
+        {
+            var folder = Path.GetDirectoryName(SettingFile);
+            if (!string.IsNullOrEmpty(folder))
+                Directory.CreateDirectory(folder);
+            using (var stream = File.Create(SettingFile))
+            {
+                new XmlSerializer(typeof(SettingData)).Serialize(stream, _data);
+            }
+        }
+
+        public static string AudioRenderer { get => _data.AudioRenderer; set => _data.AudioRenderer = value; }
+        public static bool Crawler { get => _data.Crawler; set => _data.Crawler = value; }
+        public static bool DB最適化 { get => _data.DB最適化; set => _data.DB最適化 = value; }
+        public static string FFMpeg { get => _data.ffmpeg; set => _data.ffmpeg = value; }
+        public static bool FilenameEditable { get => _data.FilenameEditable; set => _data.FilenameEditable = value; }
+        public static bool Flagビデオウインドウをセカンダリに表示 { get => _data.Flagビデオウインドウをセカンダリに表示; set => _data.Flagビデオウインドウをセカンダリに表示 = value; }
+        public static bool FlvDelete { get => _data.FlvDelete; set => _data.FlvDelete = value; }
+        public static string HomeFolder { get => _data.HomeFolder; set => _data.HomeFolder = value; }
+        public static bool IsTagWrite { get => _data.IsTagWrite; set => _data.IsTagWrite = value; }
+        public static bool ShowMyComputer { get => _data.ShowMyComputer; set => _data.ShowMyComputer = value; }
+        public static int SubtitleDecoration { get => _data.SubtitleDecoration; set => _data.SubtitleDecoration = value; }
+        public static string ThrowWords { get => _data.ThrowWords; set => _data.ThrowWords = value; }
+        public static VIDEO_MODULE VideoModule { get => (VIDEO_MODULE)_data.VideoModule; set => _data.VideoModule = (int)value; }
+
+        /// <summary>
+        /// 音量(0～100)。整数で保存する。
+        /// </summary>
+        public static double Volume { get => _data.Volume; set => _data.Volume = (int)Math.Round(value); }
+        public static bool ドライブが異なってもムーブする { get => _data.ドライブが異なってもムーブする; set => _data.ドライブが異なってもムーブする = value; }
+        public static string ビデオを表示するディスプレイ { get => _data.ビデオを表示するディスプレイ; set => _data.ビデオを表示するディスプレイ = value; }
+
+        /// <summary>
+        /// 実行可能ファイルの拡張子(空白区切り)。nullにはならない。
+        /// </summary>
+        public static string 実行可能ファイル { get => _data.実行可能ファイル ?? ""; set => _data.実行可能ファイル = value ?? ""; }
+        public static bool 道連れ転送 { get => _data.道連れ転送; set => _data.道連れ転送 = value; }
+        public static bool 二重起動禁止 { get => _data.二重起動禁止; set => _data.二重起動禁止 = value; }
+    }
+
     public class SettingData
     {
         public bool DB最適化;

@@ -12,5 +12,14 @@ namespace MagatheriumTwo
             var ext = Path.GetExtension(filename).ToLower();
             return _arc.Any(x => x == ext);
         }
+
+        /// <summary>
+        /// 各要素にactionを実行する。
+        /// </summary>
+        public static void ForEach<T>(this System.Collections.Generic.IEnumerable<T> source, Action<T> action)
+        {
+            foreach (var item in source)
+                action(item);
+        }
     }
 }

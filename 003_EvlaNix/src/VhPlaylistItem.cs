@@ -11,6 +11,7 @@ namespace EvlaNix
 
         public string FullName { set; get; }
 
+        [System.Runtime.Serialization.IgnoreDataMember]
         public BitmapSource Image { set; get; }
 
         public bool IsSelected { set; get; }

@@ -2,6 +2,7 @@
 // WPF window usable as a XAML root, with only the members this program calls.
 using System.Windows;
 using System.Windows.Markup;
+using MahApps.Metro.Controls.Dialogs;
 
 [assembly: XmlnsDefinition("http://metro.mahapps.com/winfx/xaml/controls", "MahApps.Metro.Controls")]
 
@@ -9,5 +10,7 @@ namespace MahApps.Metro.Controls
 {
     public class MetroWindow : Window
     {
+        /// <summary>The settings the window's dialogs take when none are given.</summary>
+        public MetroDialogSettings MetroDialogOptions { get; set; } = new MetroDialogSettings();
     }
 }

@@ -142,6 +142,11 @@ namespace MagatheriumTwo.BookmarkBar
         {
             lock (lcBookmark)
             {
+                var ordered = Items.OrderBy(x => x.Order).ToList();
+                for (int i = 0; i < ordered.Count; i++)
+                {
+                    Items.Move(Items.IndexOf(ordered[i]), i);
+                }
             }
         }
 

@@ -544,7 +544,7 @@ namespace MagatheriumTwo.Models
 				string path = FolderProperty.ResumeFile;
 				if (File.Exists(path))
 				{
-					ResumeInformation = string.Format("{0} {1}", Path.GetFileName(path), TimeSpanConverter.Get(FolderProperty.ResumeSpan));
+					ResumeInformation = string.Format("{0} {1}", Path.GetFileName(path), Converters.TimeSpanConverter.Get(FolderProperty.ResumeSpan));
 				}
 				//単一ファイルの場合、呼んでいない
 				FileItemBase fileitem = await FileManager.GetItem(FolderProperty.ResumeFile);
@@ -587,7 +587,7 @@ namespace MagatheriumTwo.Models
 				{
 					name = resItem.FilenameWithoutExtension;
 				}
-				ResumeInformation = string.Format("{0} {1}", name, TimeSpanConverter.Get(FolderProperty.ResumeSpan));
+				ResumeInformation = string.Format("{0} {1}", name, Converters.TimeSpanConverter.Get(FolderProperty.ResumeSpan));
 				ResumeItem = resItem;
 			}
 			else

@@ -151,7 +151,7 @@ namespace MagatheriumTwo.Models
                     {
                         try
                         {
-                            if (File.Exists(m.Filename))
+                            if (File.Exists(m.FullName))
                             {
                                 FileInfo info = new FileInfo(m.FullName);
 

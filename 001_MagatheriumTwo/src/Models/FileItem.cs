@@ -57,7 +57,7 @@ namespace MagatheriumTwo.Models
                 }
                 if (string.IsNullOrWhiteSpace(NewName))
                     return false;
-                if (Mode != MainModel.MODE.NORMAL)
+                if (Mode != MODE.通常)
                     return false;
                 return Filename != NewName;
             }

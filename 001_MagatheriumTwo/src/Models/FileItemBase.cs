@@ -1,4 +1,3 @@
-using Magatherium.Setting;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Practices.Prism.Mvvm;
 using Microsoft.WindowsAPICodePack.Shell;

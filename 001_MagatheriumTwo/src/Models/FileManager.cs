@@ -706,7 +706,7 @@ PRIMARY KEY(FullName));";
 
         private static async Task<FileItemBase> ReadFromFullname( string fullname )
         {
-            var res = await Task.Run(( ) =>
+            var res = await Task.Run<FileItemBase>(( ) =>
             {
                 var sql =
 @"select [FullName],[Kind],

@@ -1,5 +1,4 @@
 using Microsoft.WindowsAPICodePack.Shell;
-using MyToolkit;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -110,7 +109,7 @@ namespace MagatheriumTwo.Models
 
         public void CheckMatch()
         {
-            if (Kind == FILE_KIND.ディレクトリ)
+            if (Kind == KIND.FOLDER)
             {
                 return;
             }
@@ -168,12 +167,12 @@ namespace MagatheriumTwo.Models
             var b = y as FileItemBase;
             if (a.Kind != b.Kind)
             {
-                if (a.Kind == FILE_KIND.ディレクトリ || b.Kind == FILE_KIND.ディレクトリ)
+                if (a.Kind == KIND.FOLDER || b.Kind == KIND.FOLDER)
                 {
                     return (int)a.Kind - (int)b.Kind;
                 }
             }
-            if (a.Kind == FILE_KIND.ディレクトリ)
+            if (a.Kind == KIND.FOLDER)
             {
                 return a.Filename.CompareTo(b.Filename);
             }

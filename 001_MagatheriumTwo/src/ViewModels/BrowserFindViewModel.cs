@@ -202,7 +202,7 @@ namespace MagatheriumTwo.ViewModels
                                     this.LibRoots.Any(x => x.ToLower() == this._find_CurrentFolder.ToLower()))
                                 {
 
-                                    await this.LoadFolderToFolders(KnownFolders.VideosLibrary);
+                                    await this.LoadFolderToFolders((ShellContainer)KnownFolders.VideosLibrary);
                                     this.LibRoots = (from x in this.Folders
                                                      select x.Fullname).ToArray();
                                 }
@@ -210,7 +210,7 @@ namespace MagatheriumTwo.ViewModels
                                 else
                                 {
                                     var parent = Directory.GetParent(this._find_CurrentFolder).FullName;
-                                    await this.LoadFolderToFolders(ShellObject.FromParsingName(parent));
+                                    await this.LoadFolderToFolders((ShellContainer)ShellObject.FromParsingName(parent));
 
                                 }
                             }
@@ -223,7 +223,7 @@ namespace MagatheriumTwo.ViewModels
                             {
                                 // カレントフォルダがホーム以外なら
                                 var parent = Directory.GetParent(this._find_CurrentFolder).FullName;
-                                await this.LoadFolderToFolders(ShellObject.FromParsingName(parent));
+                                await this.LoadFolderToFolders((ShellContainer)ShellObject.FromParsingName(parent));
                             }
                         }
                         break;
@@ -243,7 +243,7 @@ namespace MagatheriumTwo.ViewModels
                 // ComboboxをBrpwserツリーに巻き戻し
                 this._SelectedItem = this.FindComboBoxItems.First(x => x.Kind == FIND_COMBOBOX_KIND.HOME);
                 this.OnPropertyChanged(() => this.SelectedItem);
-                await this.LoadFolderToFolders(ShellObject.FromParsingName(fullname));
+                await this.LoadFolderToFolders((ShellContainer)ShellObject.FromParsingName(fullname));
             }
             else
             {
@@ -251,7 +251,7 @@ namespace MagatheriumTwo.ViewModels
                 // ComboboxをBrpwserツリーに巻き戻し
                 this._SelectedItem = this.FindComboBoxItems.First(x => x.Kind == FIND_COMBOBOX_KIND.LIB);
                 this.OnPropertyChanged(() => this.SelectedItem);
-                await this.LoadFolderToFolders(ShellObject.FromParsingName(fullname));
+                await this.LoadFolderToFolders((ShellContainer)ShellObject.FromParsingName(fullname));
             }
         }
 
@@ -336,11 +336,11 @@ namespace MagatheriumTwo.ViewModels
                 this.FIndCurrentName = item.Title;
                 if (this.findmode == FIND_MODE.LIB || this.findmode == FIND_MODE.HOME)
                 {
-                    await this.LoadFolderToFolders(ShellObject.FromParsingName(item.Fullname));
+                    await this.LoadFolderToFolders((ShellContainer)ShellObject.FromParsingName(item.Fullname));
                 }
                 else
                 {
-                    _model.CurrentShell = ShellObject.FromParsingName(item.Fullname);
+                    _model.CurrentShell = (ShellContainer)ShellObject.FromParsingName(item.Fullname);
                 }
             }
         }
@@ -366,14 +366,14 @@ namespace MagatheriumTwo.ViewModels
                     break;
                 case FIND_COMBOBOX_KIND.LIB:
                     this.findmode = FIND_MODE.LIB;
-                    await this.LoadFolderToFolders(KnownFolders.VideosLibrary);
+                    await this.LoadFolderToFolders((ShellContainer)KnownFolders.VideosLibrary);
                     break;
                 case FIND_COMBOBOX_KIND.HOME:
                     this.findmode = FIND_MODE.HOME;
                     this.homefolder = CommonSetting.HomeFolder;
                     if (homefolder.Length > 0)
                     {
-                        await this.LoadFolderToFolders(ShellObject.FromParsingName(this.homefolder));
+                        await this.LoadFolderToFolders((ShellContainer)ShellObject.FromParsingName(this.homefolder));
                     }
                     break;
                 case FIND_COMBOBOX_KIND.FIND:

@@ -68,7 +68,7 @@ namespace MagatheriumTwo.ViewModels
                            {
                                var fileitem = listboxitem.Content as FileItem;
                                if(fileitem!=null){
-                                   if (fileitem.ReplaceStatus == REPLACESTATUS.NONE)
+                                   if (fileitem.ReplaceStatus == FileReplaceItem.REPLACE_STATUS.CAN_REPLACE)
                                    {
                                        fileitem.ReplaceUpdate();
                                        this.UpdateReplace();
@@ -250,12 +250,12 @@ namespace MagatheriumTwo.ViewModels
                 var fy = y as FileItemBase;
                 if (fx.Kind != fy.Kind)
                 {
-                    if (fx.Kind == FILEITEM_KIND.ZIP_HEADER || fy.Kind == FILEITEM_KIND.ZIP_HEADER)
+                    if (fx.Kind == KIND.FOLDER || fy.Kind == KIND.FOLDER)
                     {
                         return (int)fx.Kind - (int)fy.Kind;
                     }
                 }
-                if (fx.Kind == FILEITEM_KIND.ZIP_HEADER)
+                if (fx.Kind == KIND.FOLDER)
                 {
                     return fx.Filename.CompareTo(fy.Filename);
                 }

@@ -1,5 +1,3 @@
-using BreadcrumbLib.BreadcrumbItem.ViewModel;
-using BreadcrumbLib.Models;
 using Microsoft.Practices.Prism.Commands;
 using MagatheriumTwo.Models;
 using MagatheriumTwo.Views;
@@ -432,7 +430,7 @@ namespace MagatheriumTwo.ViewModels
                         return;
                     }
                 }
-                else if (item.GroupMode == GROUPING_FILE_MODE.マッチ)
+                else if (item.GroupMode == GROUPING_FILE_MODE.単独マッチ)
                 {
                     destination = item.MatchList[0].FullName;
                 }

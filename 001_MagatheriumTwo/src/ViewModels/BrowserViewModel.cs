@@ -1,13 +1,13 @@
 using IoLib;
 using MagatheriumTwo.Constant;
 using MagatheriumTwo.Models;
-using MagatheriumVideoInterface;
+using EvlaNix;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Practices.Prism.Commands;
 using Microsoft.Practices.Prism.Interactivity.InteractionRequest;
 using Microsoft.WindowsAPICodePack.Shell;
-using SharpCompress.Archive;
+using SharpCompress.Archives;
 using SharpCompress.Common;
 using System;
 using System.Collections.Generic;
@@ -683,7 +683,7 @@ namespace MagatheriumTwo.ViewModels
                 {
                     using (Stream stream = System.IO.File.OpenRead(file.FullName))
                     {
-                        using (IArchive archive = ArchiveFactory.Open(stream, Options.KeepStreamsOpen))
+                        using (IArchive archive = ArchiveFactory.Open(stream, new SharpCompress.Readers.ReaderOptions { LeaveStreamOpen = true }))
                         {
                             IEnumerable<IArchiveEntry> self = from entry in archive.Entries
                                                               where !entry.IsDirectory
@@ -692,7 +692,7 @@ namespace MagatheriumTwo.ViewModels
                             IEnumerable<IArchiveEntry> enumerable = self;
                             foreach (IArchiveEntry item in enumerable)
                             {
-                                item.WriteToDirectory(folder, ExtractOptions.Overwrite);
+                                item.WriteToDirectory(folder, new ExtractionOptions { Overwrite = true });
                             }
                         }
                     }

@@ -364,6 +364,9 @@ namespace MagatheriumTwo.ViewModels
                     {
                         // 指定フォルダに移動
                         this.MetroFilerViewModel.LoadFromFullName(x);
+
+                        // フォルダ表示
+                        this.MetroFolderVisibility = true;
                     };
 
                 // メインブラウザーモデルのPropertyChanged通知イベントを登録
@@ -377,6 +380,9 @@ namespace MagatheriumTwo.ViewModels
                 {
                     this.MainBrowserViewModel.ThemeChangedRecieve();
                 };
+
+                // ビデオ表示画面変更の通知受取設定
+                this.SettingViewModel.VideoScreenChanged += (sender, e) => _model.MediaControlModel.SetScreen();
 
                 // 起動時の初期画面はサムネイル表示
                 this.MainViewIsVisibility = false;
@@ -1306,10 +1312,10 @@ namespace MagatheriumTwo.ViewModels
                         // ファイル情報更新
                         this.MetroFilerViewModel.InformationUpdate();
                     };
-
-                // タイマー起動
-                this._InformationUpdateTimer.Start();
             }
+
+            // タイマー起動
+            this._InformationUpdateTimer.Start();
         }
 
         /// <summary>

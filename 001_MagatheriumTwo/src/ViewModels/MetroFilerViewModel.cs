@@ -20,7 +20,6 @@ using MahApps.Metro.Controls.Dialogs;
 using MagatheriumTwo.Constant;
 using MagatheriumTwo.Models;
 using MagatheriumTwo.Views;
-using ntoWpfLib;
 
 #endregion
 
@@ -160,7 +159,7 @@ namespace MagatheriumTwo.ViewModels
                         CommonSetting.FFMpeg = "";
                     }
                 }
-                    , () => { return _model.GetFiles().Where(x => x.Kind != FILE_KIND.Folder).Select(x => x.Extension.ToLower()).Any(x => (x == ".flv" || x == ".mkv" || x == ".avi")) && CommonSetting.FFMpeg.Length > 0; }));
+                    , () => { return _model.GetFiles().Where(x => x.Kind != KIND.FOLDER).Select(x => x.Extension.ToLower()).Any(x => (x == ".flv" || x == ".mkv" || x == ".avi")) && CommonSetting.FFMpeg.Length > 0; }));
             }
         }
 
@@ -751,7 +750,7 @@ namespace MagatheriumTwo.ViewModels
                     destination = dialog.SelectedItem.FullName;
                 else return;
             }
-            else if (item.GroupMode == GROUPING_FILE_MODE.高精度マッチ)
+            else if (item.GroupMode == GROUPING_FILE_MODE.単独マッチ)
             {
                 destination = item.MatchList[0].FullName;
             }

@@ -228,7 +228,7 @@ namespace MagatheriumTwo.ViewModels
 				if (_selectedIndex != -1)
 					CommonSetting.ビデオを表示するディスプレイ = _items[_selectedIndex].DeviceName;
 
-				OnPropertyChanged("SelectedIndex");
+				OnPropertyChanged("ScreenSelectedIndex");
 			}
 		}
 
@@ -472,7 +472,7 @@ namespace MagatheriumTwo.ViewModels
 
 		public void InitScreenSelect()
 		{
-			foreach (var wScreen in Screen.AllScreens)
+			foreach (var wScreen in System.Windows.Forms.Screen.AllScreens)
 			{
 				_items.Add(new ScreenItem()
 				{

@@ -1,0 +1,65 @@
+// サムネイル表示のコードビハインド: ScroolToTopRequest を受けてファイル一覧を先頭までスクロールする
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using MagatheriumTwo.ViewModels;
+using Microsoft.Practices.Prism.Interactivity.InteractionRequest;
+
+namespace MagatheriumTwo.Views
+{
+    /// <summary>
+    /// ThumbnailView.xaml の相互作用ロジック
+    /// </summary>
+    public partial class ThumbnailView : UserControl
+    {
+        public ThumbnailView()
+        {
+            InitializeComponent();
+
+            this.DataContextChanged += ThumbnailView_DataContextChanged;
+        }
+
+        private void ThumbnailView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            var oldModel = e.OldValue as MetroFilerViewModel;
+            if (oldModel != null)
+            {
+                oldModel.ScroolToTopRequest.Raised -= ScroolToTopRequest_Raised;
+            }
+
+            var newModel = e.NewValue as MetroFilerViewModel;
+            if (newModel != null)
+            {
+                newModel.ScroolToTopRequest.Raised += ScroolToTopRequest_Raised;
+            }
+        }
+
+        private void ScroolToTopRequest_Raised(object sender, InteractionRequestedEventArgs e)
+        {
+            var scrollViewer = FindScrollViewer(FileListBox);
+            if (scrollViewer != null)
+            {
+                scrollViewer.ScrollToTop();
+            }
+        }
+
+        private static ScrollViewer FindScrollViewer(DependencyObject element)
+        {
+            if (element is ScrollViewer)
+            {
+                return (ScrollViewer)element;
+            }
+
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            {
+                var result = FindScrollViewer(VisualTreeHelper.GetChild(element, i));
+                if (result != null)
+                {
+                    return result;
+                }
+            }
+            return null;
+        }
+    }
+}
