@@ -10,21 +10,17 @@ namespace Magatherium.Tests
 {
     public class NewFileNameModelTests
     {
-        static readonly string Root = Path.Combine(Path.GetTempPath(), "Magatherium.Tests");
-
-        static NewFileNameModelTests()
-        {
-            // FolderProperty reads its table from SQLite: point it at a temp file
-            Directory.CreateDirectory(Root);
-            FolderProperty.connection_string = "Data Source='" + Path.Combine(Root, "folderproperty.sqlite") + "'";
-        }
+        readonly string Root;
 
         public NewFileNameModelTests()
         {
+            // FolderProperty reads its table from SQLite: the test database
+            TestFolder.UseTestDatabase();
+            Root = TestFolder.Create();
             CommonSetting.SubtitleDecoration = 2;
         }
 
-        static FolderProperty CreateFolder()
+        FolderProperty CreateFolder()
         {
             var fp = new FolderProperty(Path.Combine(Root, "テストアニメ"), () => { });
             fp.SetSubtitle(1, "始まりの朝");
