@@ -67,34 +67,11 @@ namespace MagatheriumTwo.Views
         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                var scrollViewer = FindScrollViewer(FileListView);
-                if (scrollViewer != null)
+                if (FileListView.Items.Count > 0)
                 {
-                    scrollViewer.ScrollToTop();
+                    FileListView.ScrollIntoView(FileListView.Items[0]);
                 }
             }));
-        }
-
-        /// <summary>
-        /// 要素の中のScrollViewerを探す
-        /// </summary>
-        private static ScrollViewer FindScrollViewer(DependencyObject element)
-        {
-            if (element is ScrollViewer)
-            {
-                return (ScrollViewer)element;
-            }
-
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
-            {
-                var result = FindScrollViewer(VisualTreeHelper.GetChild(element, i));
-                if (result != null)
-                {
-                    return result;
-                }
-            }
-
-            return null;
         }
     }
 }

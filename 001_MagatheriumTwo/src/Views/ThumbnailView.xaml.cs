@@ -37,29 +37,10 @@ namespace MagatheriumTwo.Views
 
         private void ScroolToTopRequest_Raised(object sender, InteractionRequestedEventArgs e)
         {
-            var scrollViewer = FindScrollViewer(FileListBox);
-            if (scrollViewer != null)
+            if (FileListBox.Items.Count > 0)
             {
-                scrollViewer.ScrollToTop();
+                FileListBox.ScrollIntoView(FileListBox.Items[0]);
             }
-        }
-
-        private static ScrollViewer FindScrollViewer(DependencyObject element)
-        {
-            if (element is ScrollViewer)
-            {
-                return (ScrollViewer)element;
-            }
-
-            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
-            {
-                var result = FindScrollViewer(VisualTreeHelper.GetChild(element, i));
-                if (result != null)
-                {
-                    return result;
-                }
-            }
-            return null;
         }
     }
 }
