@@ -445,11 +445,6 @@ namespace MagatheriumTwo.Models
             return value;
         }
 
-        private static string ToTimeString(TimeSpan span)
-        {
-            return span >= TimeSpan.FromHours(1) ? span.ToString("hh\\:mm\\:ss") : span.ToString("mm\\:ss");
-        }
-
         private void MarkNowPlaying()
         {
             foreach (var item in _myPlaylist.Files)
@@ -640,7 +635,7 @@ namespace MagatheriumTwo.Models
                 No = x.Number,
                 Part = x.Part ?? 0,
                 Subtitle = x.Subtitle,
-                Duration = ToTimeString(x.Duration),
+                Duration = Converters.TimeSpanConverter.Get(x.Duration),
                 AspectRate = ParseAspectRate(x.AspectRate),
             }).ToList();
             Post(x => x.SetPlaylist(items), false);
@@ -959,16 +954,9 @@ namespace MagatheriumTwo.Models
         #endregion
 
         #region パス
-        /// <summary>
-        /// ファイルのフォルダ(\ と / のどちらの区切りでも)
-        /// </summary>
         private static string GetFolder(string file)
         {
-            var folder = Path.GetDirectoryName(file);
-            if (!string.IsNullOrEmpty(folder))
-                return folder;
-            var i = file.LastIndexOfAny(new[] { '\\', '/' });
-            return i < 0 ? "" : file.Substring(0, i);
+            return Path.GetDirectoryName(file) ?? "";
         }
 
         private static string Normalize(string path)

@@ -4,6 +4,7 @@
 using EvlaNix;
 using System;
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -70,7 +71,7 @@ namespace MagatheriumTwo.Models
                 name = Blank(name, fp.Title);
                 name = Blank(name, fp.FolderName);
             }
-            name = Blank(name, GetFolderName(folder));
+            name = Blank(name, Path.GetFileName((folder ?? "").TrimEnd('\\', '/')));
 
             string narrow = Narrow(name);
             Match m = null;
@@ -176,15 +177,6 @@ namespace MagatheriumTwo.Models
         private static string FormatNumber(double number, bool hundred)
         {
             return number.ToString(hundred ? "000.##" : "00.##", CultureInfo.InvariantCulture);
-        }
-
-        private static string GetFolderName(string folder)
-        {
-            if (string.IsNullOrEmpty(folder))
-                return "";
-            folder = folder.TrimEnd('\\', '/');
-            int i = folder.LastIndexOfAny(new char[] { '\\', '/' });
-            return i < 0 ? folder : folder.Substring(i + 1);
         }
 
         // 全角英数記号を半角に(1文字は1文字のまま)

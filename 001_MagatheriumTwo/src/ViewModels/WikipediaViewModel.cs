@@ -267,7 +267,8 @@ namespace MagatheriumTwo.ViewModels
 
 			set
 			{
-				this.SetProperty(ref _IsSubtitle2Checked, value);
+				if (this.SetProperty(ref _IsSubtitle2Checked, value) && !value)
+					this.Subtitle_2_Index = -1;
 			}
 		}
 
@@ -280,7 +281,8 @@ namespace MagatheriumTwo.ViewModels
 
 			set
 			{
-				this.SetProperty(ref _IsSubtitle3Checked, value);
+				if (this.SetProperty(ref _IsSubtitle3Checked, value) && !value)
+					this.Subtitle_3_Index = -1;
 			}
 		}
 

@@ -45,17 +45,9 @@ namespace MagatheriumTwo.Views
 
         private void Model_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            switch (e.PropertyName)
+            if (e.PropertyName == "UriString")
             {
-                case "UriString":
-                    NavigateTo(_model.UriString);
-                    break;
-                case "IsSubtitle2Checked":
-                    if (!_model.IsSubtitle2Checked) _model.Subtitle_2_Index = -1;
-                    break;
-                case "IsSubtitle3Checked":
-                    if (!_model.IsSubtitle3Checked) _model.Subtitle_3_Index = -1;
-                    break;
+                NavigateTo(_model.UriString);
             }
         }
 
