@@ -40,6 +40,7 @@ namespace MagatheriumTwo.Models
         private const string PipeAddress = "net.pipe://localhost/EvdetecVideo";
         // ステータス取得の間隔
         private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(1);
+        private static readonly TimeSpan VolumeDelay = TimeSpan.FromMilliseconds(600);
         // レジュームを書く間隔(ステータス取得の回数)
         private const int ResumeSaveCount = 10;
         // StopIfPlayingがクローズを待つ上限
@@ -684,12 +685,16 @@ namespace MagatheriumTwo.Models
             Next();
         }
 
-        private void OnMediaOpend()
+        private async void OnMediaOpend()
         {
             _opening = false;
             IsPlaying = true;
             if (_requestedFile.Length > 0)
                 NowPlaying = _requestedFile;
+            // 開いたビデオウインドウを設定の画面に最大化する
+            SetScreen();
+            // ビデオウインドウは開いて300ms後に音量を一段下げるので、その後に送る
+            await Task.Delay(VolumeDelay);
             var volume = Volume;
             Post(x => x.SetVolume(volume), false);
         }
