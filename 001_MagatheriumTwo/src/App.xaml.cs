@@ -1,9 +1,8 @@
-// アプリケーションの起動: 設定を読み、二重起動を防ぎ、DBを最適化し、メインウィンドウを出してMainViewModelを結び付ける
+// アプリケーションの起動: 設定を読み、二重起動を防ぎ、メインウィンドウを出してMainViewModelを結び付ける
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 
-using MagatheriumTwo.BookmarkBar;
 using MagatheriumTwo.Models;
 using MagatheriumTwo.ViewModels;
 using MagatheriumTwo.Views;
@@ -42,15 +41,6 @@ namespace MagatheriumTwo
 
             // FolderPropertyManagerのタイマーはUIスレッドで作る
             RuntimeHelpers.RunClassConstructor(typeof(FolderPropertyManager).TypeHandle);
-
-            // DB最適化
-            if (CommonSetting.DB最適化)
-            {
-                FolderPropertyManager.Vacuum();
-                FileManager.Vacuum();
-                GroupingItemCollection.Vacuum();
-                BookmarkBarModel.Vacuum();
-            }
 
             // メインウィンドウ(ビューモデルはMainWindowを参照して作られるので表示の後に結び付ける)
             var window = new MainWindow();

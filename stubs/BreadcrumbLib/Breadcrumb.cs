@@ -1,7 +1,10 @@
 // Stand-in for BreadcrumbLib (not served by any registry): a plain breadcrumb bar, a horizontal strip
-// of items, with only the members this program calls.
+// of items, with only the members this program calls. Clicking a crumb selects it.
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace BreadcrumbLib
@@ -9,6 +12,7 @@ namespace BreadcrumbLib
     /// <summary>
     /// Shows its items side by side, each in a <see cref="BreadcrumbItem"/> (ItemTemplate or
     /// DisplayMemberPath tell how an item looks). BreadcrumbItem elements put in directly stay in front.
+    /// Each item's container is selected together with the item's own "IsSelected" property, and one at a time.
     /// </summary>
     public class Breadcrumb : ItemsControl
     {
@@ -38,11 +42,35 @@ namespace BreadcrumbLib
         protected override bool IsItemItsOwnContainerOverride(object item) => item is BreadcrumbItem;
 
         protected override DependencyObject GetContainerForItemOverride() => new BreadcrumbItem();
+
+        protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+        {
+            base.PrepareContainerForItemOverride(element, item);
+            if (element != item)
+                BindingOperations.SetBinding(element, BreadcrumbItem.IsSelectedProperty, new Binding("IsSelected") { Source = item, Mode = BindingMode.TwoWay });
+        }
+
+        /// <summary>Unselects the other crumbs, then selects <paramref name="item"/> (again, if it was already).</summary>
+        internal void Select(BreadcrumbItem item)
+        {
+            foreach (var container in Items.Cast<object>().Select(x => ItemContainerGenerator.ContainerFromItem(x)).OfType<BreadcrumbItem>())
+                container.IsSelected = false;
+            item.IsSelected = true;
+        }
     }
 
-    /// <summary>One step of the trail: its content followed by a "›".</summary>
+    /// <summary>One step of the trail: its content followed by a "›". A click selects it.</summary>
     public class BreadcrumbItem : ContentControl
     {
+        public static readonly DependencyProperty IsSelectedProperty =
+            DependencyProperty.Register("IsSelected", typeof(bool), typeof(BreadcrumbItem), new PropertyMetadata(false));
+
+        public bool IsSelected
+        {
+            get { return (bool)GetValue(IsSelectedProperty); }
+            set { SetValue(IsSelectedProperty, value); }
+        }
+
         public BreadcrumbItem()
         {
             var panel = new FrameworkElementFactory(typeof(StackPanel));
@@ -56,6 +84,12 @@ namespace BreadcrumbLib
             separator.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             panel.AppendChild(separator);
             Template = new ControlTemplate(typeof(BreadcrumbItem)) { VisualTree = panel };
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            (ItemsControl.ItemsControlFromItemContainer(this) as Breadcrumb)?.Select(this);
         }
     }
 }

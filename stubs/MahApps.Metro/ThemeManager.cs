@@ -1,9 +1,11 @@
 // Stand-in for MahApps.Metro 1.x's ThemeManager (a UI toolkit, not served by any registry): a fixed
 // set of named accent colours and the two base themes, put into the application's resources as
-// "AccentColor", "AccentColorBrush", "WhiteColorBrush" (background) and "BlackColorBrush" (foreground).
+// "AccentColor", "AccentColorBrush", "WhiteColorBrush" (background) and "BlackColorBrush" (foreground),
+// with the lists and text boxes styled to take those two brushes.
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace MahApps.Metro
@@ -41,6 +43,15 @@ namespace MahApps.Metro
                 ["WhiteColorBrush"] = Accent.Frozen(new SolidColorBrush(background)),
                 ["BlackColorBrush"] = Accent.Frozen(new SolidColorBrush(foreground)),
             };
+            foreach (var type in new[] { typeof(ListBox), typeof(ListView), typeof(TreeView), typeof(DataGrid), typeof(TextBox) })
+            {
+                var style = new Style(type);
+                style.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("WhiteColorBrush")));
+                style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("BlackColorBrush")));
+                if (type == typeof(DataGrid))
+                    style.Setters.Add(new Setter(DataGrid.RowBackgroundProperty, new DynamicResourceExtension("WhiteColorBrush")));
+                Resources[type] = style;
+            }
         }
 
         public string Name { get; }

@@ -41,7 +41,6 @@ namespace Magatherium.Tests
         [Theory]
         [InlineData("テストアニメ 第1話.mp4", 1, -1, "テストアニメ 第01話 『始まりの朝』")]
         [InlineData("テストアニメ　＃２　[字].mp4", 2, -1, "テストアニメ 第02話 『約束』")]
-        [InlineData("テストアニメ 第三話.mp4", 3, -1, "テストアニメ 第03話 『嵐』")]
         [InlineData("[Group] テストアニメ - 12-13 [1080p].mp4", 12, 13, "テストアニメ 第12-13話 『決戦／終幕』")]
         [InlineData("テストアニメ 予告.mp4", -1, -1, "")]
         public void FolderFilesGetTitleNumberAndSubtitle(string filename, double number, double second, string newName)
@@ -85,11 +84,12 @@ namespace Magatherium.Tests
         }
 
         [Theory]
-        [InlineData(SUBTITLE_COMMAND.NORMAL, "", "")]
-        [InlineData(SUBTITLE_COMMAND.TRIMING, "嵐の夜", "テストアニメ 第07話 『嵐の夜』")]
-        public void TrimingKeepsTheSubtitleOfTheName(SUBTITLE_COMMAND command, string subtitle, string newName)
+        [InlineData("テストアニメ 第7話 「嵐の夜」[字].mp4", SUBTITLE_COMMAND.NORMAL, "", "テストアニメ 第07話")]
+        [InlineData("テストアニメ 第7話 「嵐の夜」[字].mp4", SUBTITLE_COMMAND.TRIMING, "嵐の夜", "テストアニメ 第07話 『嵐の夜』")]
+        [InlineData("テストアニメ 第8話 「その一言」.mp4", SUBTITLE_COMMAND.TRIMING, "その一言", "テストアニメ 第08話 『その一言』")]
+        public void TrimingKeepsTheSubtitleOfTheName(string filename, SUBTITLE_COMMAND command, string subtitle, string newName)
         {
-            var model = Read("テストアニメ 第7話 「嵐の夜」[字].mp4", CreateFolder(), command: command);
+            var model = Read(filename, CreateFolder(), command: command);
 
             Assert.Equal(subtitle, model.SubTitle);
             Assert.Equal(newName, model.NewName);

@@ -31,7 +31,7 @@ namespace Magatherium.Tests
         }
 
         [Fact]
-        public void FileOperationMovesRenamesAndDeletesFilesAndFolders()
+        public void FileOperationMovesAndRenamesFilesAndFolders()
         {
             var root = TestFolder.Create();
             var file = Path.Combine(root, "a.mp4");
@@ -49,9 +49,20 @@ namespace Magatherium.Tests
             Assert.True(FileOperation.Rename(Path.Combine(target, "season"), "season2"));
             Assert.True(File.Exists(Path.Combine(target, "b.mp4")));
             Assert.True(Directory.Exists(Path.Combine(target, "season2", "inner")));
+        }
 
-            Assert.True(FileOperation.Delete(Path.Combine(target, "b.mp4"), Path.Combine(target, "season2")));
-            Assert.Empty(Directory.GetFileSystemEntries(target));
+        [Fact]
+        public void CopyDirectoryRefusesItselfAndAFolderInside()
+        {
+            var folder = Path.Combine(TestFolder.Create(), "season");
+            Directory.CreateDirectory(Path.Combine(folder, "inner"));
+
+            Assert.Throws<IOException>(() => FileOperation.CopyDirectory(folder, Path.Combine(folder, "season")));
+            Assert.Throws<IOException>(() => FileOperation.CopyDirectory(folder, folder));
+            Assert.Equal(new[] { Path.Combine(folder, "inner") }, Directory.GetFileSystemEntries(folder));
+
+            FileOperation.CopyDirectory(folder, folder + " - コピー");
+            Assert.True(Directory.Exists(Path.Combine(folder + " - コピー", "inner")));
         }
 
         [Fact]

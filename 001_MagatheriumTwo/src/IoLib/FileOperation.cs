@@ -1,5 +1,5 @@
-// File operations of the file manager: move into a folder, delete (to the recycle bin on
-// Windows) and rename, for files and folders alike. A failed item is logged and skipped, so the
+// File operations of the file manager: move into a folder, delete (to the recycle bin) and
+// rename, for files and folders alike. A failed item is logged and skipped, so the
 // others still go; each method returns false when any item failed.
 using System;
 using System.Collections.Generic;
@@ -47,7 +47,7 @@ namespace IoLib
         }
 
         /// <summary>
-        /// ファイル・フォルダを削除する。Windowsではごみ箱へ送る。
+        /// ファイル・フォルダを削除する(ごみ箱へ送る)。
         /// </summary>
         public static bool Delete(params string[] paths)
         {
@@ -57,19 +57,9 @@ namespace IoLib
                 try
                 {
                     if (Directory.Exists(path))
-                    {
-                        if (IsWindows)
-                            RecycleDirectory(path);
-                        else
-                            Directory.Delete(path, true);
-                    }
+                        RecycleDirectory(path);
                     else if (File.Exists(path))
-                    {
-                        if (IsWindows)
-                            RecycleFile(path);
-                        else
-                            File.Delete(path);
-                    }
+                        RecycleFile(path);
                 }
                 catch (Exception ex)
                 {
@@ -120,10 +110,8 @@ namespace IoLib
             }
         }
 
-        static bool IsWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
-
         // Windowsのパスは大文字小文字を区別しない
-        static StringComparison PathComparison => IsWindows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        const StringComparison PathComparison = StringComparison.OrdinalIgnoreCase;
 
         /// <summary>
         /// フォルダを移動する。ドライブが異なるときはコピーしてから元を削除する。
@@ -141,6 +129,9 @@ namespace IoLib
 
         internal static void CopyDirectory(string source, string destination)
         {
+            // フォルダをそれ自身やその中へはコピーしない
+            if ((Path.GetFullPath(destination) + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, PathComparison))
+                throw new IOException("フォルダをその中へはコピーできません: " + destination);
             Directory.CreateDirectory(destination);
             foreach (var file in Directory.GetFiles(source))
                 File.Copy(file, Path.Combine(destination, Path.GetFileName(file)));
@@ -148,7 +139,7 @@ namespace IoLib
                 CopyDirectory(folder, Path.Combine(destination, Path.GetFileName(folder)));
         }
 
-        // Microsoft.VisualBasicを参照するのはこの2つだけ(Windowsでだけ呼ぶ)
+        // Microsoft.VisualBasicを参照するのはこの2つだけ
         static void RecycleFile(string path)
         {
             Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(path,

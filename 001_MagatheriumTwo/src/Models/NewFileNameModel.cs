@@ -101,7 +101,7 @@ namespace MagatheriumTwo.Models
             string rest = name.Substring(end);
             double? part = null;
             var pm = PartReg.Match(Narrow(rest));
-            if (pm.Success)
+            if (is分割 && pm.Success)
             {
                 if (pm.Groups["z"].Success)
                     part = pm.Groups["z"].Value[0] == '前' ? 1 : 2;
@@ -124,10 +124,6 @@ namespace MagatheriumTwo.Models
 
             if (fp == null || fp.Exclusion)
                 return;
-            // 名前に付いているサブタイトルは、頼まれない限り捨てない
-            if (!fromFolder && command != SUBTITLE_COMMAND.TRIMING && own.Length > 0)
-                return;
-
             bool hundred = fp.百話 == true;
             string text = fp.Title + " 第" + FormatNumber(first, hundred);
             if (second > first)

@@ -208,6 +208,7 @@ namespace MagatheriumTwo.ViewModels
                         this.GotoAnotherFolderRequest(value.FullName, EventArgs.Empty);
                     }
                 }
+                this.DeleteGroupingItemCommand.RaiseCanExecuteChanged();
             }
         }
 

@@ -1,8 +1,9 @@
-// メインウィンドウのコードビハインド: 閉じるときにWindowClosingCommand、設定の保存、フォルダプロパティの書き込みを済ませてから閉じる
+// メインウィンドウのコードビハインド: 閉じるときにWindowClosingCommand、設定の保存、フォルダプロパティの書き込み、DB最適化を済ませてから閉じる
 using System;
 using System.ComponentModel;
 using System.Windows;
 
+using MagatheriumTwo.BookmarkBar;
 using MagatheriumTwo.Models;
 using MagatheriumTwo.ViewModels;
 
@@ -60,6 +61,15 @@ namespace MagatheriumTwo.Views
             // 未書き込みのフォルダプロパティをDBへ
             await FolderPropertyManager.Flush();
             FolderPropertyManager.Close();
+
+            // DB最適化
+            if (CommonSetting.DB最適化)
+            {
+                FolderPropertyManager.Vacuum();
+                FileManager.Vacuum();
+                GroupingItemCollection.Vacuum();
+                BookmarkBarModel.Vacuum();
+            }
 
             _closed = true;
 
