@@ -1,4 +1,7 @@
-// アプリケーションの起動: 設定を読み、二重起動を防ぎ、メインウィンドウを出してMainViewModelを結び付ける
+/*
+ * Starts the application: reads the settings, keeps a second copy from running, shows the main
+ * window and binds it to MainViewModel.
+ */
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;

@@ -1,5 +1,3 @@
-// The program's persisted settings: CommonSetting reads and writes them as SettingData, an XML
-// file in the user's application data folder (SettingFile), loaded at start and saved on exit.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,8 @@
-// The program's enums outside Models: the browser's folder kinds, states, sort orders and modes,
-// the video window choice (namespace MagatheriumTwo.Constant), and the size and date groups of
-// the file list (namespace MagatheriumTwo).
+/*
+ * The program's enums outside Models: the browser's folder kinds, states, sort orders and modes,
+ * the video window choice (namespace MagatheriumTwo.Constant), and the size and date groups of the
+ * file list (namespace MagatheriumTwo).
+ */
 namespace MagatheriumTwo.Constant
 {
     /// <summary>

@@ -1,6 +1,8 @@
-// The MediaInfo library's session as the program uses it (the 32-bit and 64-bit wrappers in
-// MagatheriumTwo implement it), with the library's stream and info kinds. The enum values are
-// the native library's own, since they are passed to it as they are.
+/*
+ * The MediaInfo library's session as the program uses it (the 32-bit and 64-bit wrappers in
+ * MagatheriumTwo implement it), with the library's stream and info kinds. The enum values are the
+ * native library's own, since they are passed to it as they are.
+ */
 using System;
 
 namespace EvlaNix

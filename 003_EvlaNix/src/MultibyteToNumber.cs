@@ -1,6 +1,8 @@
-// Reads numbers written in ASCII digits, full-width digits (０-９, with ． as decimal point) or
-// kanji numerals (〇/零 一二三四五六七八九 十百千, positional 二〇一五 and combined 二十三, 百五).
-// GetNumbers finds them in a text, ToDouble turns one of them into its value.
+/*
+ * Reads numbers written in ASCII digits, full-width digits (０-９, with ． as decimal point) or kanji
+ * numerals (〇/零 一二三四五六七八九 十百千, positional 二〇一五 and combined 二十三, 百五). GetNumbers finds them in a
+ * text, ToDouble turns one of them into its value.
+ */
 using System.Text;
 using System.Text.RegularExpressions;
 

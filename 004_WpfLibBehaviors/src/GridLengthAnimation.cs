@@ -1,5 +1,7 @@
-// An animation of a GridLength (a row's or column's size) from From, or the current value when
-// From is unset, to To, in To's unit. WPF has no built-in animation for GridLength.
+/*
+ * An animation of a GridLength (a row's or column's size) from From, or the current value when
+ * From is unset, to To, in To's unit. WPF has no built-in animation for GridLength.
+ */
 using System;
 using System.Windows;
 using System.Windows.Media.Animation;

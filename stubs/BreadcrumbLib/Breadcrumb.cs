@@ -1,5 +1,7 @@
-// Stand-in for BreadcrumbLib (not served by any registry): a plain breadcrumb bar, a horizontal strip
-// of items, with only the members this program calls. Clicking a crumb selects it.
+/*
+ * Stand-in for BreadcrumbLib (not served by any registry): a plain breadcrumb bar, a horizontal
+ * strip of items, with only the members this program calls. Clicking a crumb selects it.
+ */
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,8 @@
-// Stand-in for System.Windows.Interactivity (not served by any registry): behaviors attached to an
-// element from XAML through Interaction.Behaviors. The collection is a Freezable set on the element,
-// so the behaviors' bindings see the element's DataContext.
+/*
+ * Stand-in for System.Windows.Interactivity (not served by any registry): behaviors attached to an
+ * element from XAML through Interaction.Behaviors. The collection is a Freezable set on the
+ * element, so the behaviors' bindings see the element's DataContext.
+ */
 using System;
 using System.Collections.Specialized;
 using System.Windows;

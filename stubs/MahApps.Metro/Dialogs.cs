@@ -1,5 +1,7 @@
-// Stand-in for MahApps.Metro 1.x's dialogs (a UI toolkit, not served by any registry): the message
-// dialog is a System.Windows.MessageBox, the progress dialog a small plain WPF window.
+/*
+ * Stand-in for MahApps.Metro 1.x's dialogs (a UI toolkit, not served by any registry): the message
+ * dialog is a System.Windows.MessageBox, the progress dialog a small plain WPF window.
+ */
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -10,21 +12,18 @@ namespace MahApps.Metro.Controls.Dialogs
     {
         Affirmative,
         AffirmativeAndNegative,
-        AffirmativeAndNegativeAndSingleAuxiliary,
     }
 
     public enum MessageDialogResult
     {
         Negative,
         Affirmative,
-        FirstAuxiliary,
     }
 
     public enum MetroDialogColorScheme
     {
         Theme,
         Accented,
-        Inverted,
     }
 
     /// <summary>Kept for the callers; a MessageBox shows its own button texts.</summary>
@@ -40,17 +39,15 @@ namespace MahApps.Metro.Controls.Dialogs
     public static class DialogManager
     {
         /// <summary>
-        /// Shows the message in a MessageBox owned by the window (OK, Yes/No or Yes/No/Cancel as the style
-        /// asks) on the window's dispatcher; Yes/OK, No and Cancel give Affirmative, Negative and FirstAuxiliary.
+        /// Shows the message in a MessageBox owned by the window (OK or Yes/No as the style asks) on the
+        /// window's dispatcher; Yes/OK gives Affirmative, the rest Negative.
         /// </summary>
         public static Task<MessageDialogResult> ShowMessageAsync(this MetroWindow window, string title, string message,
             MessageDialogStyle style = MessageDialogStyle.Affirmative, MetroDialogSettings settings = null)
         {
             MessageDialogResult Show()
             {
-                var buttons = style == MessageDialogStyle.Affirmative ? MessageBoxButton.OK
-                    : style == MessageDialogStyle.AffirmativeAndNegative ? MessageBoxButton.YesNo
-                    : MessageBoxButton.YesNoCancel;
+                var buttons = style == MessageDialogStyle.Affirmative ? MessageBoxButton.OK : MessageBoxButton.YesNo;
                 var answer = window != null
                     ? MessageBox.Show(window, message, title, buttons)
                     : MessageBox.Show(message, title, buttons);
@@ -59,8 +56,6 @@ namespace MahApps.Metro.Controls.Dialogs
                     case MessageBoxResult.OK:
                     case MessageBoxResult.Yes:
                         return MessageDialogResult.Affirmative;
-                    case MessageBoxResult.Cancel:
-                        return style == MessageDialogStyle.AffirmativeAndNegativeAndSingleAuxiliary ? MessageDialogResult.FirstAuxiliary : MessageDialogResult.Negative;
                     default:
                         return MessageDialogResult.Negative;
                 }
@@ -133,11 +128,6 @@ namespace MahApps.Metro.Controls.Dialogs
         public void SetProgress(double value)
         {
             _window.Dispatcher.Invoke(() => _progress.Value = value);
-        }
-
-        public void SetMessage(string message)
-        {
-            _window.Dispatcher.Invoke(() => _message.Text = message);
         }
 
         public Task CloseAsync()

@@ -1,6 +1,8 @@
-// Stand-in for MahApps.Metro 1.x's MetroWindow (a UI toolkit, not served by any registry): a plain
-// WPF window usable as a XAML root, with only the members this program calls; like MahApps' window it
-// takes the theme's "WhiteColorBrush" background and "BlackColorBrush" foreground.
+/*
+ * Stand-in for MahApps.Metro 1.x's MetroWindow (a UI toolkit, not served by any registry): a plain
+ * WPF window usable as a XAML root, with only the members this program calls; like MahApps' window
+ * it takes the theme's "WhiteColorBrush" background and "BlackColorBrush" foreground.
+ */
 using System.Windows;
 using System.Windows.Markup;
 using MahApps.Metro.Controls.Dialogs;

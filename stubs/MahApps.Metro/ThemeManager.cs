@@ -1,7 +1,9 @@
-// Stand-in for MahApps.Metro 1.x's ThemeManager (a UI toolkit, not served by any registry): a fixed
-// set of named accent colours and the two base themes, put into the application's resources as
-// "AccentColor", "AccentColorBrush", "WhiteColorBrush" (background) and "BlackColorBrush" (foreground),
-// with the lists and text boxes styled to take those two brushes.
+/*
+ * Stand-in for MahApps.Metro 1.x's ThemeManager (a UI toolkit, not served by any registry): a
+ * fixed set of named accent colours and the two base themes, put into the application's resources
+ * as "AccentColor", "AccentColorBrush", "WhiteColorBrush" (background) and "BlackColorBrush"
+ * (foreground), with the lists and text boxes styled to take those two brushes.
+ */
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;

@@ -1,5 +1,7 @@
-// Stand-in for Prism 5's Microsoft.Practices.Prism.Commands (not served by any registry): delegate
-// commands, with only the members this program calls.
+/*
+ * Stand-in for Prism 5's Microsoft.Practices.Prism.Commands (not served by any registry): delegate
+ * commands, with only the members this program calls.
+ */
 using System;
 using System.Windows.Input;
 
@@ -35,8 +37,6 @@ namespace Microsoft.Practices.Prism.Commands
         public DelegateCommand(Action executeMethod, Func<bool> canExecuteMethod)
             : base(o => executeMethod(), canExecuteMethod == null ? (Func<object, bool>)null : o => canExecuteMethod()) { }
 
-        public bool CanExecute() => ((ICommand)this).CanExecute(null);
-
         public void Execute() => ((ICommand)this).Execute(null);
     }
 
@@ -46,8 +46,6 @@ namespace Microsoft.Practices.Prism.Commands
 
         public DelegateCommand(Action<T> executeMethod, Func<T, bool> canExecuteMethod)
             : base(o => executeMethod((T)o), canExecuteMethod == null ? (Func<object, bool>)null : o => canExecuteMethod((T)o)) { }
-
-        public bool CanExecute(T parameter) => ((ICommand)this).CanExecute(parameter);
 
         public void Execute(T parameter) => ((ICommand)this).Execute(parameter);
     }

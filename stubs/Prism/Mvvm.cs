@@ -1,5 +1,7 @@
-// Stand-in for Prism 5's Microsoft.Practices.Prism.Mvvm (not served by any registry): the
-// property-change base class, with only the members this program calls.
+/*
+ * Stand-in for Prism 5's Microsoft.Practices.Prism.Mvvm (not served by any registry): the
+ * property-change base class, with only the members this program calls.
+ */
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,9 @@
-// Stand-in for WPFMediaKit's DirectShow MediaUriElement (not served by any registry). A player device
-// is not rebuilt here: this control hands the work on to WPF's own MediaElement inside it, keeping
-// WPFMediaKit's units (MediaDuration and MediaPosition in 100 ns ticks). The inner element always
-// plays on the system's default audio output, whatever AudioRenderer is set to.
+/*
+ * Stand-in for WPFMediaKit's DirectShow MediaUriElement (not served by any registry). A player
+ * device is not rebuilt here: this control hands the work on to WPF's own MediaElement inside it,
+ * keeping WPFMediaKit's units (MediaDuration and MediaPosition in 100 ns ticks). The inner element
+ * always plays on the system's default audio output, whatever AudioRenderer is set to.
+ */
 using System;
 using System.Collections.Generic;
 using System.Windows;

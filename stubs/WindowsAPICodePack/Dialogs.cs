@@ -1,5 +1,7 @@
-// Stand-in for the Windows API Code Pack's common file dialog (not served by any registry): hands on
-// to the Windows Forms dialogs, with only the members this program calls.
+/*
+ * Stand-in for the Windows API Code Pack's common file dialog (not served by any registry): hands
+ * on to the Windows Forms dialogs, with only the members this program calls.
+ */
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Forms;
@@ -8,7 +10,6 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 {
     public enum CommonFileDialogResult
     {
-        None,
         Ok,
         Cancel,
     }

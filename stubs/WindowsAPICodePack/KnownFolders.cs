@@ -1,5 +1,8 @@
-// Stand-in for the Windows API Code Pack's known folders (not served by any registry): the few that
-// this program names, mapped to Environment.SpecialFolder paths; Computer enumerates the drives.
+/*
+ * Stand-in for the Windows API Code Pack's known folders (not served by any registry): the few
+ * that this program names, mapped to Environment.SpecialFolder paths; Computer enumerates the
+ * drives.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;

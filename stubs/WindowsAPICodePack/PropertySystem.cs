@@ -1,5 +1,7 @@
-// Stand-in for the Windows API Code Pack's shell property system (not served by any registry): the
-// few System properties this program reads, taken from FileInfo/DirectoryInfo.
+/*
+ * Stand-in for the Windows API Code Pack's shell property system (not served by any registry): the
+ * few System properties this program reads, taken from FileInfo/DirectoryInfo.
+ */
 using System;
 using System.IO;
 

@@ -1,5 +1,7 @@
-// Stand-in for the Windows API Code Pack's Microsoft.WindowsAPICodePack.Shell (not served by any
-// registry), working over the plain file system, with only the members this program calls.
+/*
+ * Stand-in for the Windows API Code Pack's Microsoft.WindowsAPICodePack.Shell (not served by any
+ * registry), working over the plain file system, with only the members this program calls.
+ */
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -20,14 +22,12 @@ namespace Microsoft.WindowsAPICodePack.Shell
     public enum ShellThumbnailFormatOption
     {
         Default,
-        ThumbnailOnly,
         IconOnly,
     }
 
     public enum ShellThumbnailRetrievalOption
     {
         Default,
-        CacheOnly,
     }
 
     /// <summary>A file, a folder, or one of the few virtual folders of <see cref="KnownFolders"/>.</summary>
@@ -222,7 +222,6 @@ namespace Microsoft.WindowsAPICodePack.Shell
     {
         Large,
         Small,
-        ShellSize,
     }
 
     public class StockIcons

@@ -1,7 +1,9 @@
-// Stand-in for the mshtml interop interfaces (not served by any registry): the few MSHTML document
-// interfaces this program reads, declared as IDispatch COM interfaces with the public interface IDs
-// and DISPIDs of the Windows SDK (mshtml.idl, mshtmdid.h), so that the browser's document (a COM
-// object) can be cast to them. Only the members called.
+/*
+ * Stand-in for the mshtml interop interfaces (not served by any registry): the few MSHTML document
+ * interfaces this program reads, declared as IDispatch COM interfaces with the public interface
+ * IDs and DISPIDs of the Windows SDK (mshtml.idl, mshtmdid.h), so that the browser's document (a
+ * COM object) can be cast to them. Only the members called.
+ */
 using System.Collections;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.CustomMarshalers;

@@ -41,11 +41,16 @@ namespace Magatherium.Tests
             var fullname = Path.Combine(TestFolder.Create(), "bookmarked");
 
             BookmarkTable.Update(fullname, "Show", 3);
-            var saved = BookmarkTable.Get().Single(x => x.FullName == fullname);
-            BookmarkTable.Remove(fullname);
-
-            Assert.Equal("Show", saved.DisplayName);
-            Assert.Equal(3, saved.Order);
+            try
+            {
+                var saved = BookmarkTable.Get().Single(x => x.FullName == fullname);
+                Assert.Equal("Show", saved.DisplayName);
+                Assert.Equal(3, saved.Order);
+            }
+            finally
+            {
+                BookmarkTable.Remove(fullname);
+            }
             Assert.DoesNotContain(BookmarkTable.Get(), x => x.FullName == fullname);
         }
     }

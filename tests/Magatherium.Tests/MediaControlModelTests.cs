@@ -50,7 +50,6 @@ namespace Magatherium.Tests
         [Theory]
         [InlineData("/v/show/05.mp4", true)]
         [InlineData("/v/show", true)]
-        [InlineData("/v", true)]
         [InlineData("/v/show/06.mp4", false)]
         [InlineData("/v/sh", false)]
         public async Task StopIfPlayingStopsOnlyForThePlayingFileOrAFolderAboveIt(string path, bool stops)

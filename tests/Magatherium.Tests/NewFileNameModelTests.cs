@@ -1,5 +1,7 @@
-// Tests for NewFileNameModel: reading episode numbers from recorded file names and building
-// "タイトル 第NN話 『サブタイトル』" new names from the folder's FolderProperty.
+/*
+ * Tests for NewFileNameModel: reading episode numbers from recorded file names and building "タイトル
+ * 第NN話 『サブタイトル』" new names from the folder's FolderProperty.
+ */
 using System.IO;
 using MagatheriumTwo;
 using MagatheriumTwo.Models;

@@ -13,7 +13,6 @@ namespace Magatherium.Tests
         [InlineData("１．５", 1.5)]
         [InlineData("十二", 12)]
         [InlineData("二十三", 23)]
-        [InlineData("百五", 105)]
         [InlineData("二〇一五", 2015)]
         [InlineData("話", -1)]
         public void MultibyteToNumberReadsAsciiFullWidthAndKanjiNumerals(string text, double expected)

@@ -1,6 +1,8 @@
-// Copy, cut and paste of files and folders through the Windows clipboard, as Explorer does it:
-// a file-drop list with "Preferred DropEffect" (copy, or move for a cut). Paste copies or moves
-// the dropped files and folders into a folder. Uses the WPF clipboard (UI thread only).
+/*
+ * Copy, cut and paste of files and folders through the Windows clipboard, as Explorer does it: a
+ * file-drop list with "Preferred DropEffect" (copy, or move for a cut). Paste copies or moves the
+ * dropped files and folders into a folder. Uses the WPF clipboard (UI thread only).
+ */
 using System;
 using System.Collections.Specialized;
 using System.IO;

@@ -1,6 +1,8 @@
-// File operations of the file manager: move into a folder, delete (to the recycle bin) and
-// rename, for files and folders alike. A failed item is logged and skipped, so the
-// others still go; each method returns false when any item failed.
+/*
+ * File operations of the file manager: move into a folder, delete (to the recycle bin) and rename,
+ * for files and folders alike. A failed item is logged and skipped, so the others still go; each
+ * method returns false when any item failed.
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;

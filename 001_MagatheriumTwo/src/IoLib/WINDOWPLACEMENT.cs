@@ -1,6 +1,8 @@
-// The Win32 WINDOWPLACEMENT structure (GetWindowPlacement / SetWindowPlacement) with its POINT
-// and RECT, laid out as Win32 declares them and serializable, so SettingData can keep the main
-// window's placement in the settings file.
+/*
+ * The Win32 WINDOWPLACEMENT structure (GetWindowPlacement / SetWindowPlacement) with its POINT and
+ * RECT, laid out as Win32 declares them and serializable, so SettingData can keep the main
+ * window's placement in the settings file.
+ */
 using System;
 using System.Runtime.InteropServices;
 

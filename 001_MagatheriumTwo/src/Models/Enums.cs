@@ -1,5 +1,7 @@
-// The enums of the file and folder models: grouping of a folder's list, the kind, mode and
-// database state of a file item, and the transfer match state.
+/*
+ * The enums of the file and folder models: grouping of a folder's list, the kind, mode and
+ * database state of a file item, and the transfer match state.
+ */
 namespace MagatheriumTwo.Models
 {
     /// <summary>

@@ -1,7 +1,10 @@
-// Client side of the video window: starts EvdetecVideoHost.exe when its pipe is not up, drives it
-// through IVideoWindowService (net.pipe://localhost/EvdetecVideo), handles its IVideoCallback calls,
-// polls its status while a file is open, keeps the playing folder's playlist and screenshots, and
-// writes the folder's resume point. MediaPlaylist holds the playing folder's video files.
+/*
+ * Client side of the video window: starts EvdetecVideoHost.exe when its pipe is not up, drives it
+ * through IVideoWindowService (net.pipe://localhost/EvdetecVideo), handles its IVideoCallback
+ * calls, polls its status while a file is open, keeps the playing folder's playlist and
+ * screenshots, and writes the folder's resume point. MediaPlaylist holds the playing folder's
+ * video files.
+ */
 using EvlaNix;
 using MagatheriumTwo.Constant;
 using Microsoft.Practices.Prism.Mvvm;

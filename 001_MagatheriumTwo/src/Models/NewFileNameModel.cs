@@ -1,6 +1,8 @@
-// NewFileNameModel: reads one video file's name in its folder (episode number, range, part of a
-// split episode, the subtitle the name carries) and builds the new name
-// "タイトル 第NN話[PartN] 『サブタイトル』" from the folder's FolderProperty.
+/*
+ * NewFileNameModel: reads one video file's name in its folder (episode number, range, part of a
+ * split episode, the subtitle the name carries) and builds the new name "タイトル 第NN話[PartN]
+ * 『サブタイトル』" from the folder's FolderProperty.
+ */
 using EvlaNix;
 using System;
 using System.Globalization;

@@ -1,5 +1,7 @@
-// One entry of a pane's find/replace history: the text to find, its replacement, and whether it
-// can be applied to the files of the current folder (IsMatch; CanReplace shows it to the view).
+/*
+ * One entry of a pane's find/replace history: the text to find, its replacement, and whether it
+ * can be applied to the files of the current folder (IsMatch; CanReplace shows it to the view).
+ */
 using System.Windows;
 
 using Microsoft.Practices.Prism.Mvvm;

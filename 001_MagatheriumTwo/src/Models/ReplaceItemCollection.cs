@@ -1,5 +1,7 @@
-// A pane's find/replace history, kept in memory only (newest first). CheckReplace marks the
-// entries whose find text occurs in a file name of the current folder.
+/*
+ * A pane's find/replace history, kept in memory only (newest first). CheckReplace marks the
+ * entries whose find text occurs in a file name of the current folder.
+ */
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

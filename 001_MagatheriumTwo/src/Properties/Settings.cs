@@ -1,5 +1,7 @@
-// The program's user-scoped application settings (window-independent choices kept by .NET's
-// settings store): closing the video window with the program, and the theme's accent and shade.
+/*
+ * The program's user-scoped application settings (window-independent choices kept by .NET's
+ * settings store): closing the video window with the program, and the theme's accent and shade.
+ */
 using System.Configuration;
 
 namespace MagatheriumTwo.Properties

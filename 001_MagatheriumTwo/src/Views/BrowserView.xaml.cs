@@ -1,4 +1,7 @@
-// ブラウザ画面のコードビハインド: ツリーの選択をSelectedFolderNodeに渡し、ScroolToTopRequestでファイル一覧を先頭に戻す
+/*
+ * Code-behind of the browser pane: hands the tree's selection to SelectedFolderNode, and scrolls
+ * the file list back to its top on ScroolToTopRequest.
+ */
 using System;
 using System.Windows;
 using System.Windows.Controls;

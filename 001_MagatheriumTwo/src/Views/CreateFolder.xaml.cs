@@ -1,4 +1,7 @@
-// 新規フォルダダイアログのコードビハインド: 入力された名前で親フォルダの中にフォルダを作る
+/*
+ * Code-behind of the new-folder dialog: creates a folder with the entered name inside the parent
+ * folder.
+ */
 using System;
 using System.IO;
 using System.Windows;

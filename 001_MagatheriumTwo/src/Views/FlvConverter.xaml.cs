@@ -1,5 +1,8 @@
-// FLV変換ウインドウのコードビハインド: フォルダ内の .flv/.mkv/.avi ごとに FlvItem を作る(FlvItem は
-// 作られると自分で ffmpeg による調査と変換を始める)。すべて終わるまでウインドウは閉じない
+/*
+ * Code-behind of the FLV conversion window: makes an FlvItem for each .flv/.mkv/.avi in the folder
+ * (an FlvItem starts its own ffmpeg probe and conversion once made). The window does not close
+ * until all have finished.
+ */
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;

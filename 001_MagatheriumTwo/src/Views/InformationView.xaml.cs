@@ -1,4 +1,6 @@
-// ファイル情報パネルのコードビハインド: 操作はすべてバインディングで行う
+/*
+ * Code-behind of the file information panel: everything is done through bindings.
+ */
 using System.Windows.Controls;
 
 namespace MagatheriumTwo.Views

@@ -1,4 +1,7 @@
-// メインウィンドウのコードビハインド: 閉じるときにWindowClosingCommand、設定の保存、フォルダプロパティの書き込み、DB最適化を済ませてから閉じる
+/*
+ * Code-behind of the main window: on closing it runs WindowClosingCommand, saves the settings,
+ * writes the pending folder properties and optimises the databases, then closes.
+ */
 using System;
 using System.ComponentModel;
 using System.Windows;

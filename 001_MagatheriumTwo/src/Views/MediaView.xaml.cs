@@ -1,4 +1,6 @@
-// メディアバーのコードビハインド: 操作はすべてバインディングで行う
+/*
+ * Code-behind of the media bar: everything is done through bindings.
+ */
 using System.Windows.Controls;
 
 namespace MagatheriumTwo.Views

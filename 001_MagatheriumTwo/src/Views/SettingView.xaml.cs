@@ -1,4 +1,6 @@
-// 設定パネルのコードビハインド: 操作はすべてバインディングで行う
+/*
+ * Code-behind of the settings panel: everything is done through bindings.
+ */
 using System.Windows.Controls;
 
 namespace MagatheriumTwo.Views

@@ -1,4 +1,6 @@
-// サムネイル表示のコードビハインド: ScroolToTopRequest を受けてファイル一覧を先頭までスクロールする
+/*
+ * Code-behind of the thumbnail view: scrolls the file list to its top on ScroolToTopRequest.
+ */
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,7 @@
-// ウィキペディア表示のコードビハインド: UriString が変わるとブラウザを移動し、読み込み完了で
-// 移動先を UriString に書き戻して LoadCompletedCommand に文書を渡す
+/*
+ * Code-behind of the Wikipedia view: moves the browser when UriString changes; when a page has
+ * loaded, writes its address back to UriString and hands the document to LoadCompletedCommand.
+ */
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
