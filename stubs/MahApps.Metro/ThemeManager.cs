@@ -2,12 +2,14 @@
  * Stand-in for MahApps.Metro 1.x's ThemeManager (a UI toolkit, not served by any registry): a
  * fixed set of named accent colours and the two base themes, put into the application's resources
  * as "AccentColor", "AccentColorBrush", "WhiteColorBrush" (background) and "BlackColorBrush"
- * (foreground), with the lists and text boxes styled to take those two brushes.
+ * (foreground), with the lists and text boxes styled to take those two brushes (their column
+ * headers keep black text).
  */
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
 namespace MahApps.Metro
@@ -52,6 +54,13 @@ namespace MahApps.Metro
                 style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("BlackColorBrush")));
                 if (type == typeof(DataGrid))
                     style.Setters.Add(new Setter(DataGrid.RowBackgroundProperty, new DynamicResourceExtension("WhiteColorBrush")));
+                Resources[type] = style;
+            }
+            // Column headers keep the system's light look, so their text stays black
+            foreach (var type in new[] { typeof(DataGridColumnHeader), typeof(GridViewColumnHeader) })
+            {
+                var style = new Style(type);
+                style.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.Black));
                 Resources[type] = style;
             }
         }
