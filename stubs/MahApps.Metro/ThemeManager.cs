@@ -2,8 +2,8 @@
  * Stand-in for MahApps.Metro 1.x's ThemeManager (a UI toolkit, not served by any registry): a
  * fixed set of named accent colours and the two base themes, put into the application's resources
  * as "AccentColor", "AccentColorBrush", "WhiteColorBrush" (background) and "BlackColorBrush"
- * (foreground), with the lists and text boxes styled to take those two brushes (their column
- * headers keep black text).
+ * (foreground), with the lists, text boxes and tab pages styled to take those two brushes, check
+ * boxes and expanders to take the foreground (the lists' column headers keep black text).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -47,13 +47,19 @@ namespace MahApps.Metro
                 ["WhiteColorBrush"] = Accent.Frozen(new SolidColorBrush(background)),
                 ["BlackColorBrush"] = Accent.Frozen(new SolidColorBrush(foreground)),
             };
-            foreach (var type in new[] { typeof(ListBox), typeof(ListView), typeof(TreeView), typeof(DataGrid), typeof(TextBox) })
+            foreach (var type in new[] { typeof(ListBox), typeof(ListView), typeof(TreeView), typeof(DataGrid), typeof(TextBox), typeof(TabControl) })
             {
                 var style = new Style(type);
                 style.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("WhiteColorBrush")));
                 style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("BlackColorBrush")));
                 if (type == typeof(DataGrid))
                     style.Setters.Add(new Setter(DataGrid.RowBackgroundProperty, new DynamicResourceExtension("WhiteColorBrush")));
+                Resources[type] = style;
+            }
+            foreach (var type in new[] { typeof(CheckBox), typeof(Expander) })
+            {
+                var style = new Style(type);
+                style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("BlackColorBrush")));
                 Resources[type] = style;
             }
             // Column headers keep the system's light look, so their text stays black
