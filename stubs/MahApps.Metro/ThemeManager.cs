@@ -47,28 +47,25 @@ namespace MahApps.Metro
                 ["WhiteColorBrush"] = Accent.Frozen(new SolidColorBrush(background)),
                 ["BlackColorBrush"] = Accent.Frozen(new SolidColorBrush(foreground)),
             };
+            Style Themed(System.Type type, object foreground)
+            {
+                var style = new Style(type);
+                style.Setters.Add(new Setter(Control.ForegroundProperty, foreground));
+                Resources[type] = style;
+                return style;
+            }
             foreach (var type in new[] { typeof(ListBox), typeof(ListView), typeof(TreeView), typeof(DataGrid), typeof(TextBox), typeof(TabControl) })
             {
-                var style = new Style(type);
+                var style = Themed(type, new DynamicResourceExtension("BlackColorBrush"));
                 style.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("WhiteColorBrush")));
-                style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("BlackColorBrush")));
                 if (type == typeof(DataGrid))
                     style.Setters.Add(new Setter(DataGrid.RowBackgroundProperty, new DynamicResourceExtension("WhiteColorBrush")));
-                Resources[type] = style;
             }
             foreach (var type in new[] { typeof(CheckBox), typeof(Expander) })
-            {
-                var style = new Style(type);
-                style.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("BlackColorBrush")));
-                Resources[type] = style;
-            }
+                Themed(type, new DynamicResourceExtension("BlackColorBrush"));
             // Column headers keep the system's light look, so their text stays black
             foreach (var type in new[] { typeof(DataGridColumnHeader), typeof(GridViewColumnHeader) })
-            {
-                var style = new Style(type);
-                style.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.Black));
-                Resources[type] = style;
-            }
+                Themed(type, Brushes.Black);
         }
 
         public string Name { get; }
