@@ -3,7 +3,8 @@
  * fixed set of named accent colours and the two base themes, put into the application's resources
  * as "AccentColor", "AccentColorBrush", "WhiteColorBrush" (background) and "BlackColorBrush"
  * (foreground), with the lists, text boxes and tab pages styled to take those two brushes, check
- * boxes and expanders to take the foreground (the lists' column headers keep black text).
+ * boxes, expanders and tab items (so the text on their pages) to take the foreground (the lists'
+ * column headers and the tab headers keep black text).
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -63,6 +64,12 @@ namespace MahApps.Metro
             }
             foreach (var type in new[] { typeof(CheckBox), typeof(Expander) })
                 Themed(type, new DynamicResourceExtension("BlackColorBrush"));
+            // A tab item's page inherits its foreground; its header keeps the system's light look, so its text stays black
+            var header = new FrameworkElementFactory(typeof(TextBlock));
+            header.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding());
+            header.SetValue(TextBlock.ForegroundProperty, Brushes.Black);
+            Themed(typeof(TabItem), new DynamicResourceExtension("BlackColorBrush"))
+                .Setters.Add(new Setter(HeaderedContentControl.HeaderTemplateProperty, new DataTemplate { VisualTree = header }));
             // Column headers keep the system's light look, so their text stays black
             foreach (var type in new[] { typeof(DataGridColumnHeader), typeof(GridViewColumnHeader) })
                 Themed(type, Brushes.Black);
