@@ -169,7 +169,7 @@ namespace MagatheriumTwo.Views {
             private bool Find() {
                 if(SelectText.Length > 0) {
                     for(int i = 0;i < Data.Rows.Count;i++) {
-                        int index = (i + GridIndex + Data.Rows.Count) % Data.Rows.Count;
+                        int index = (i + System.Math.Max(GridIndex, 0)) % Data.Rows.Count;
                         if(Data.Rows[index][ColumnIndex].ToString().Contains(SelectText)) {
                             FindCell = Data.Rows[index][ColumnIndex].ToString();
                             GridIndex = index;
