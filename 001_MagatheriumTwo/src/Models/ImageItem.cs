@@ -18,6 +18,7 @@ namespace MagatheriumTwo.Models
 			set
 			{
 				SetProperty(ref _Image, value);
+				OnPropertyChanged(() => Width);
 			}
 		}
 
