@@ -120,6 +120,7 @@ namespace MagatheriumTwo.BookmarkBar
         {
             lock (lcMenu)
             {
+                MenuShortcut.Items.OfType<Models.ShellMenuItem>().ForEach(x => x.Dispose());
                 MenuShortcut.Items.Clear();
 
                 // ホーム
@@ -173,6 +174,7 @@ namespace MagatheriumTwo.BookmarkBar
                     if (sf != null)
                     {
                         ExplorerButton.Content = new Image { Height = 16, Width = 16, Source = sf.Thumbnail.SmallBitmapSource };
+                        sf.Dispose();
                     }
                 }
                 ExplorerButton.IsEnabled = false;

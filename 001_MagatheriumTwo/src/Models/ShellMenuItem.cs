@@ -53,6 +53,10 @@ namespace MagatheriumTwo.Models
 
         public void Reset()
         {
+            foreach (ShellMenuItem item in Items.OfType<ShellMenuItem>())
+            {
+                item.Dispose();
+            }
             Items.Clear();
             IsExpand = false;
         }
