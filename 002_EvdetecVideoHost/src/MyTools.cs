@@ -11,11 +11,11 @@ namespace EvdetecVideoHost
 		{
 			if (ts >= TimeSpan.FromHours(1))
 			{
-				return ts.ToString(@"hh\:mm\;ss");
+				return ts.ToString(@"hh\:mm\:ss");
 			}
 			else
 			{
-				return ts.ToString(@"mm\;ss");
+				return ts.ToString(@"mm\:ss");
 
 			}
 

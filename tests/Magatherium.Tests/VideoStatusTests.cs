@@ -16,5 +16,13 @@ namespace Magatherium.Tests
             Assert.Equal(expected, status.TimeString);
             Assert.Equal(expected, status.DurationString);
         }
+
+        [Theory]
+        [InlineData(125, "02:05")]
+        [InlineData(3725, "01:02:05")]
+        public void FormattingStringSeparatesEveryFieldWithAColon(int seconds, string expected)
+        {
+            Assert.Equal(expected, EvdetecVideoHost.MyTools.FormattingString(TimeSpan.FromSeconds(seconds)));
+        }
     }
 }
