@@ -263,7 +263,10 @@ namespace EvdetecVideoHost
         public bool LoadPlaylist()
         {
             PlaylistItems.Clear();
-            Client.GetPlaylistCallBack();
+            if (Client != null)
+            {
+                Client.GetPlaylistCallBack();
+            }
             return true;
         }
 

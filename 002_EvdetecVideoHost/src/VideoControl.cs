@@ -290,12 +290,14 @@ namespace EvdetecVideoHost
         
         /// <summary>
         /// SetPlaylist only appends items, so the list is cleared first and the controller is then
-        /// asked to send the items back. This needs a callback channel from an earlier call.
+        /// asked to send the items back. Without a callback channel from an earlier call the list
+        /// is only cleared.
         /// </summary>
         public bool LoadPlaylist()
         {
             PlaylistItems.Clear();
-            Client.GetPlaylistCallBack();
+            if (Client != null)
+                Client.GetPlaylistCallBack();
             return true;
         }
         public void Pause()
