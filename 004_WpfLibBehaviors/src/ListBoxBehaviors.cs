@@ -1,6 +1,6 @@
 /*
- * Runs view-model commands when list box entries are clicked or double-clicked, by adding event
- * setters to the list box's item container style whenever either command property changes. Each
+ * Runs view-model commands when list box entries are clicked or double-clicked, by adding an event
+ * setter to the list box's item container style the first time each command property is set. Each
  * setter sends the entry's mouse event to a handler, which runs the current command with the
  * clicked ListBoxItem as its parameter. Nothing is wired unless the list box has an item container
  * style.
@@ -16,6 +16,8 @@ namespace WpfLib.Behaviors
     {
         public static readonly DependencyProperty ClickCommandProperty = DependencyProperty.Register("ClickCommand", typeof(ICommand), typeof(ListBoxBehaviors), new PropertyMetadata(null, new PropertyChangedCallback(ClickCommandChanged)));
         public static readonly DependencyProperty DoubleClickCommandProperty = DependencyProperty.Register("DoubleClickCommand", typeof(ICommand), typeof(ListBoxBehaviors), new PropertyMetadata(null, new PropertyChangedCallback(DoubleClickCommandChanged)));
+        private bool _clickSetterAdded;
+        private bool _doubleClickSetterAdded;
 
         public ICommand ClickCommand
         {
@@ -56,18 +58,21 @@ namespace WpfLib.Behaviors
         private void ClickCommandChanged(DependencyPropertyChangedEventArgs e)
         {
             ICommand command = (ICommand)e.NewValue;
-            if (AssociatedObject.ItemContainerStyle != null)
+            if (!_clickSetterAdded && AssociatedObject.ItemContainerStyle != null)
             {
                 // PreviewMouseDown tunnels, so this handler runs before the ListBoxItem handles
-                // the press itself.
+                // the press itself. It is added once, since the handler reads the command at click
+                // time and the style is sealed once its items use it.
+                _clickSetterAdded = true;
                 AssociatedObject.ItemContainerStyle.Setters.Add(new EventSetter(ListBoxItem.PreviewMouseDownEvent, new MouseButtonEventHandler(OnMouseClick)));
             }
         }
 
         private void DoubleClickCommandChanged(DependencyPropertyChangedEventArgs e)
         {
-            if (AssociatedObject.ItemContainerStyle != null)
+            if (!_doubleClickSetterAdded && AssociatedObject.ItemContainerStyle != null)
             {
+                _doubleClickSetterAdded = true;
                 AssociatedObject.ItemContainerStyle.Setters.Add(new EventSetter(ListBoxItem.MouseDoubleClickEvent, new MouseButtonEventHandler(OnMouseDoubleClick)));
             }
         }
