@@ -496,21 +496,11 @@ namespace EvdetecVideoHost
         {
             OpenTimer = new DispatcherTimer();
             OpenTimer.Interval = TimeSpan.FromMilliseconds(300);
-            // Runs once, 300 ms after MediaOpened. It nudges the stored volume: 0 becomes 1, and
-            // 50 becomes 49, giving MediaElement.Volume 0.49. It applies that volume, then seeks
-            // to the resume point and clears it. The nudged value is written to the field without
-            // a change notification, so a later SetVolume of 50 passes the inequality check.
+            // Runs once, 300 ms after MediaOpened. It applies the stored volume, so 50 gives
+            // MediaElement.Volume 0.5, then seeks to the resume point and clears it.
             OpenTimer.Tick += (s, e) =>
             {
                 OpenTimer.Stop();
-                if (_volume == 0.0)
-                {
-                    _volume = 1;
-                }
-                else
-                {
-                    _volume--;
-                }
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     Volume = _volume;

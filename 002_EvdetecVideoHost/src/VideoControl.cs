@@ -496,18 +496,6 @@ namespace EvdetecVideoHost
             OpenTimer.Tick += (s, e) =>
             {
                 OpenTimer.Stop();
-                // Moves _volume by one step before applying it through Volume: 0 becomes 1, and
-                // any other value is lowered by one, so 50 becomes 49.
-                if (_volume==0)
-                {
-                    _volume = 1;
-                }
-                else
-                {
-                    _volume--;
-                }
-
-
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     Volume = _volume;
