@@ -34,7 +34,8 @@ namespace EvdetecVideoHost
 
         /// <summary>
         /// Clears the previous frame, repaints the element's current look through the brush and
-        /// returns the path of the new file. That path is the temp file name with .png appended.
+        /// returns the path of the new file. That path is a random file name in the temp folder with
+        /// .png appended.
         /// </summary>
         public string Capture()
         {
@@ -46,7 +47,7 @@ namespace EvdetecVideoHost
 
             _renderTarget.Render(_renderTmpVisual);
             _index++;
-            string getname = Path.GetTempFileName() + ".png";
+            string getname = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
             using (FileStream getfile = new FileStream(getname, FileMode.Create, FileAccess.Write))
             {
                 var encoder = new PngBitmapEncoder { Frames = { BitmapFrame.Create(_renderTarget) } };
@@ -71,7 +72,7 @@ namespace EvdetecVideoHost
             if (_renderTarget == null || _renderTarget.PixelWidth != width || _renderTarget.PixelHeight != height)
             {
                 var hwndSource = (HwndSource)PresentationSource.FromVisual(_renderSource);
-                System.Drawing.Graphics grp = System.Drawing.Graphics.FromHwnd(hwndSource.Handle);
+                using System.Drawing.Graphics grp = System.Drawing.Graphics.FromHwnd(hwndSource.Handle);
                 _renderTarget = new RenderTargetBitmap(width, height, grp.DpiX, grp.DpiY, PixelFormats.Pbgra32);
                 var wpfSize = _trans.DeviceToWpf(new Point(width, height));
                 _rect.Width = wpfSize.X;

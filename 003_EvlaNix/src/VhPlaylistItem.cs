@@ -28,7 +28,7 @@ namespace EvlaNix
 
         public void SetImage()
         {
-            var file = ShellObject.FromParsingName(FullName);
+            using var file = ShellObject.FromParsingName(FullName);
 
             if (file == null)
             {
