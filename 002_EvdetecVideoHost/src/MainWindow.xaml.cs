@@ -167,6 +167,8 @@ namespace EvdetecVideoHost
             // Stops playback and clears the source after base.OnClosing has run.
             MyMediaUriElement.Stop();
             MyMediaUriElement.Source = null;
+            StatusTimer.Stop();
+            _notifyIcon.Dispose();
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)

@@ -125,6 +125,7 @@ namespace EvdetecVideoHost
 			base.OnClosing(e);
 			MyMediaElement.Stop();
 			MyMediaElement.Source = null;
+			StatusTimer.Stop();
 		}
 		private void _vm_ShutDownEvent()
 		{
