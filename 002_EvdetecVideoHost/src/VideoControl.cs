@@ -633,7 +633,7 @@ namespace EvdetecVideoHost
             Window w = Application.Current.MainWindow;
             w.Visibility = Visibility.Visible;
             
-            if (w.Left == System.Double.NaN)
+            if (double.IsNaN(w.Left))
             {
                 return;
             }
