@@ -696,7 +696,7 @@ namespace MagatheriumTwo.Models
                 NowPlaying = _requestedFile;
             // 開いたビデオウインドウを設定の画面に最大化する
             SetScreen();
-            // ビデオウインドウは開いて300ms後に音量を一段下げるので、その後に送る
+            // ビデオウインドウは開いて300ms後に保存した音量を当てるので、その後に送る
             await Task.Delay(VolumeDelay);
             var volume = Volume;
             Post(x => x.SetVolume(volume), false);

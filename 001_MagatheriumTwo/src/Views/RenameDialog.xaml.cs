@@ -145,12 +145,13 @@ namespace MagatheriumTwo.Views
 
                                     // 名前を変更する。
 
-                                    IoLib.FileOperation.Rename(
+                                    if (IoLib.FileOperation.Rename(
                                         this._fullname,
                                         s
-                                    );
-
-                                    this._parent.Close();
+                                    ))
+                                    {
+                                        this._parent.Close();
+                                    }
                                 }
                                 catch (Exception ex)
                                 {
