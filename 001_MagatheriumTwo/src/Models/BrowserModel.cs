@@ -772,7 +772,6 @@ namespace MagatheriumTwo.Models
 								{
 									break;
 								}
-								n = ns[i];
 								tmp = n.ToString() + "-" + ns[j].ToString();
 								i = j;
 							}
