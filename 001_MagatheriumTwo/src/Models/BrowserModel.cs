@@ -666,9 +666,9 @@ namespace MagatheriumTwo.Models
 						.ForEach((x) => x.Status = FILESTATUS.WRITE_READY);
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
-
+				_logger.Error(ex);
 			}
 			SetResume();
 			FilesCollectionView.IsLiveSorting = true;
@@ -684,7 +684,7 @@ namespace MagatheriumTwo.Models
 
 		private void CheckHundredEpisode()
 		{
-			if (_FolderProperty.百話 == null || _FolderProperty.百話 == false)
+			if (_FolderProperty != null && (_FolderProperty.百話 == null || _FolderProperty.百話 == false))
 			{
 				lock (LcFiles)
 				{
@@ -718,7 +718,7 @@ namespace MagatheriumTwo.Models
 				}
 
 				var videoitems = items.Where((x) => x.Number >= 0);
-				if (items.Count() > 0)
+				if (videoitems.Count() > 0)
 				{
 					double first = videoitems.Min((x) => x.Number);
 					double last = videoitems.Max((x) => x.Number);
