@@ -25,7 +25,7 @@ namespace MagatheriumTwo.Models
         public EpisodeModel()
         {
             items = new ObservableCollection<EpisodeItem>();
-            BindingOperations.EnableCollectionSynchronization(items, new object());
+            BindingOperations.EnableCollectionSynchronization(items, lc_items);
             ViewSource = new CollectionViewSource();
             ViewSource.Source = items;
             ViewSource.SortDescriptions.Add(new SortDescription("EpisodeNumber", ListSortDirection.Ascending));
