@@ -245,7 +245,7 @@ namespace MagatheriumTwo.Models
 				AnalizeTimer = new DispatcherTimer();
 				AnalizeTimer.Interval = TimeSpan.FromMilliseconds(50);
 				AnalizeTimer.Tick += AnalizeTimer_Tick;
-				BindingOperations.EnableCollectionSynchronization(Files, new object());
+				BindingOperations.EnableCollectionSynchronization(Files, LcFiles);
 
 				//ファイル情報リストのソート用
 				FilesCollectionView = CollectionViewSource.GetDefaultView(Files) as ListCollectionView;
