@@ -297,9 +297,9 @@ namespace MagatheriumTwo.Models
 		}
 
 		//たどれるかぎりディレクトリをたどり選択状態にする
-		public void GoTo(string folder)
+		public FolderNode GoTo(string folder)
 		{
-			_treeModel.Goto(folder);
+			return _treeModel.Goto(folder);
 		}
 
 		//フォルダを表示

@@ -63,8 +63,8 @@ namespace MagatheriumTwo.Models
 					try
 					{
 						await Task.Delay(1000);
-						if (Directory.Exists(folder))
-							SubBrowserModel.GoTo(folder);
+						if (Directory.Exists(folder) && SubBrowserModel.GoTo(folder) != null)
+							break;
 					}
 					catch
 					{
@@ -115,8 +115,8 @@ namespace MagatheriumTwo.Models
 					try
 					{
 						await Task.Delay(1000);
-						if (Directory.Exists(folder))
-							MainBrowserModel.GoTo(folder);
+						if (Directory.Exists(folder) && MainBrowserModel.GoTo(folder) != null)
+							break;
 					}
 					catch
 					{
