@@ -253,7 +253,7 @@ namespace MagatheriumTwo.Models
             else
             {
                 if (NewName.Length > 5)
-                    FileOperation.Rename(FullName, NewName.Substring(1));
+                    FileOperation.Rename(FullName, NewName);
             }
         }
 
