@@ -591,7 +591,7 @@ namespace MagatheriumTwo.Models
                 System.IO.File.Open(FullName, FileMode.Open, FileAccess.Read, FileShare.None).Close();
                 return false;
             }
-            catch (Exception)
+            catch (IOException) when (System.IO.File.Exists(FullName))
             {
                 Mode = MODE.サイズ変化;
                 if (message)
