@@ -274,7 +274,7 @@ PRIMARY KEY(FullName));";
 
         public static async Task<FileItemBase> GetItem( string fullname )
         {
-            var item = Files.FirstOrDefault(x => x.FullName == fullname);
+            var item = await GetItemFromFiles(fullname);
             if (item != null)
             {
                 return item;
@@ -624,7 +624,11 @@ PRIMARY KEY(FullName));";
                                 while (dr.Read( ))
                                 {
                                     var item = dr.GetStringEX(0);
-                                    FileItemBase searchedFiles = Files.FirstOrDefault(x => x.FullName == item);
+                                    FileItemBase searchedFiles;
+                                    lock (lcFiles)
+                                    {
+                                        searchedFiles = Files.FirstOrDefault(x => x.FullName == item);
+                                    }
 
                                     //すでに登録されているものは新規できない
                                     if (searchedFiles != null)
