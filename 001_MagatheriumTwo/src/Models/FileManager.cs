@@ -255,7 +255,12 @@ PRIMARY KEY(FullName));";
 
         public static async Task<List<FileItemBase>> GetFromDB( string folder )
         {
-            if (LoadedFolders.Contains(folder))
+            bool loaded;
+            lock (lcFiles)
+            {
+                loaded = LoadedFolders.Contains(folder);
+            }
+            if (loaded)
             {
                 var res = await Task.Run(( ) =>
                 {
@@ -596,7 +601,10 @@ PRIMARY KEY(FullName));";
 
         private static async Task<List<FileItemBase>> ReadDB( string folder )
         {
-            LoadedFolders.Add(folder);
+            lock (lcFiles)
+            {
+                LoadedFolders.Add(folder);
+            }
             var res = await Task.Run(( ) =>
             {
                 var retval = new List<FileItemBase>( );
@@ -700,6 +708,10 @@ PRIMARY KEY(FullName));";
                         catch (Exception e)
                         {
                             _logger.Error(e);
+                            lock (lcFiles)
+                            {
+                                LoadedFolders.Remove(folder);
+                            }
                         }
                     }
                 }
