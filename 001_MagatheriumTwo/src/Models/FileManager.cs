@@ -109,8 +109,9 @@ PRIMARY KEY(FullName));";
                                 return item;
                             }
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            _logger.Error(e);
                         }
                         return null;
                     }
@@ -1141,8 +1142,8 @@ PRIMARY KEY(FullName));";
                                 }
                                 #endregion
 
-                                items.ForEach(x => x.Status = FILESTATUS.COMPLETE);
                                 tran.Commit( );
+                                items.ForEach(x => x.Status = FILESTATUS.COMPLETE);
                             }
                             catch (Exception e)
                             {
