@@ -232,8 +232,9 @@ namespace MagatheriumTwo.Models
                         Analize();
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    _logger.Error(ex);
                 }
             }
         }
