@@ -57,35 +57,38 @@ namespace MagatheriumTwo.Models {
 			Time = 0.0;
 			Task.Factory.StartNew(() => {
 				_pool.WaitOne();
-				Application.Current.Dispatcher.Invoke(() => Description = "コーデック調査中");
+				try {
+					Application.Current.Dispatcher.Invoke(() => Description = "コーデック調査中");
 
-				// 実行するファイルのパスを取得
-				using (var p = new Process()) {
-					var psi = new ProcessStartInfo();
-					psi.FileName = CommonSetting.FFMpeg;
-					psi.Arguments = string.Format(" -i \"{0}\" ", fullname);
-					psi.CreateNoWindow = true;    // コンソール・ウィンドウを開かない
-					psi.RedirectStandardOutput = false; // 標準出力をリダイレクトしない
-					psi.RedirectStandardError = true;
-					psi.UseShellExecute = false; // シェル機能を使用しない
-					p.StartInfo = psi;
-					p.Start();
+					// 実行するファイルのパスを取得
+					using (var p = new Process()) {
+						var psi = new ProcessStartInfo();
+						psi.FileName = CommonSetting.FFMpeg;
+						psi.Arguments = string.Format(" -i \"{0}\" ", fullname);
+						psi.CreateNoWindow = true;    // コンソール・ウィンドウを開かない
+						psi.RedirectStandardOutput = false; // 標準出力をリダイレクトしない
+						psi.RedirectStandardError = true;
+						psi.UseShellExecute = false; // シェル機能を使用しない
+						p.StartInfo = psi;
+						p.Start();
 
-					string str;
-					while ((str = p.StandardError.ReadLine()) != null) {
-						str = str.ToLower().Trim();
-						if (str.IndexOf("stream") == 0 && str.Contains("video:")) {
-							if (str.Contains("h264") || str.Contains("mpeg4")) {
-								p.StandardError.ReadToEnd();
-								IsH264 = true;
+						string str;
+						while ((str = p.StandardError.ReadLine()) != null) {
+							str = str.ToLower().Trim();
+							if (str.IndexOf("stream") == 0 && str.Contains("video:")) {
+								if (str.Contains("h264") || str.Contains("mpeg4")) {
+									p.StandardError.ReadToEnd();
+									IsH264 = true;
+								}
+							}
+							if (str.Contains("duration:")) {
+								Duration = stringToSecond(str);
 							}
 						}
-						if (str.Contains("duration:")) {
-							Duration = stringToSecond(str);
-						}
 					}
+				} finally {
+					_pool.Release();
 				}
-				_pool.Release();
 			})
 			.ContinueWith(x => Convert());
 		}
@@ -215,7 +218,7 @@ namespace MagatheriumTwo.Models {
 				//終わった模様
 				Time = Duration;
 				var a = new FileInfo(_fullname).Length;
-				var b = new FileInfo(Mp4Name).Length;
+				var b = File.Exists(Mp4Name) ? new FileInfo(Mp4Name).Length : 0;
 				if (Math.Abs(a - b) * 20 > a) {
 					FlvMode = false;
 					Description = "変換失敗";
