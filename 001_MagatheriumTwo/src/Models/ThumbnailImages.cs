@@ -83,7 +83,7 @@ namespace MagatheriumTwo.Models
         {
             for (int i = 0; i < 3; i++)
             {
-                string temp = System.IO.Path.GetTempFileName() + ".evdetec.jpg";
+                string temp = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".evdetec.jpg");
                 try
                 {
                     System.IO.File.Open(item.FileItem.FullName, FileMode.Open, FileAccess.Read, FileShare.None).Close();
