@@ -12,6 +12,7 @@ using System.IO;
 using EvlaNix;
 using NLog;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace MagatheriumTwo.Models
 {
@@ -57,9 +58,8 @@ namespace MagatheriumTwo.Models
                 InitMediainfo();
                 try
                 {
-                    // If InitMediainfo has just created the wrapper, DoOpen has already opened
-                    // this file once; this call covers a wrapper kept from an earlier instance
-                    // that still holds that instance's file.
+                    // DoOpen in InitMediainfo has already opened this file once, before the
+                    // tables were built.
                     mediainfo.Open(fullname);
                     ReadMedia();
                 }
@@ -194,11 +194,14 @@ namespace MagatheriumTwo.Models
         {
             if (!this.disposedValue)
             {
-                if (MediaInfoData.mediainfo != null)
+                lock (MediaInfoData.lcmi)
                 {
-                    MediaInfoData.mediainfo.Close();
-                    MediaInfoData.mediainfo.Dispose();
-                    MediaInfoData.mediainfo = null;
+                    if (MediaInfoData.mediainfo != null)
+                    {
+                        MediaInfoData.mediainfo.Close();
+                        MediaInfoData.mediainfo.Dispose();
+                        MediaInfoData.mediainfo = null;
+                    }
                 }
                 this.disposedValue = true;
             }
@@ -271,8 +274,9 @@ namespace MagatheriumTwo.Models
 
         /// <summary>
         /// Creates the wrapper only when none exists, choosing the build that matches the process
-        /// pointer size, and opens the file right after creating it. The index tables are checked
-        /// and filled only when the file exists on disk.
+        /// pointer size, and then opens the file on it, so a wrapper kept from an earlier instance
+        /// also reports on this file. The index tables are checked and filled only when the file
+        /// exists on disk.
         /// </summary>
         private void InitMediainfo()
         {
@@ -286,10 +290,10 @@ namespace MagatheriumTwo.Models
                 {
                     MediaInfoData.mediainfo = new MediaInfo32Wrapper();
                 }
-                if (this.FullName.Length > 0)
-                {
-                    this.DoOpen();
-                }
+            }
+            if (this.FullName.Length > 0)
+            {
+                this.DoOpen();
             }
             if (this.FullName.Length > 0 && File.Exists(this.FullName))
             {
@@ -307,9 +311,9 @@ namespace MagatheriumTwo.Models
         {
             double num;
             string data = this.GetData(MediaInfoData.mediainfo, StreamKind.Video, "DisplayAspectRatio");
-            // Parsed with the current culture; text that does not parse gives 0, while
-            // AspectRateString keeps the library's own text form.
-            this.AspectRate = (double.TryParse(data, out num) ? num : 0);
+            // Parsed with the invariant culture, as the library writes a dot; text that does not
+            // parse gives 0, while AspectRateString keeps the library's own text form.
+            this.AspectRate = (double.TryParse(data, NumberStyles.Float, CultureInfo.InvariantCulture, out num) ? num : 0);
             this.AspectRateString = this.GetData(MediaInfoData.mediainfo, StreamKind.Video, "DisplayAspectRatio/String");
         }
 
@@ -341,7 +345,7 @@ namespace MagatheriumTwo.Models
             {
                 data = "0";
             }
-            if (double.TryParse(data, out num))
+            if (double.TryParse(data, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
             {
                 this.Duration = TimeSpan.FromMilliseconds(num);
                 return;
