@@ -36,6 +36,37 @@ namespace Magatherium.Tests
         }
 
         [Fact]
+        public async Task AFailedProfileSaveKeepsTheStoredRow()
+        {
+            var folder = TestFolder.Create();
+            var property = await FolderPropertyManager.Get(folder);
+            property.NgWord = "[HD]";
+            await FolderPropertyManager.Flush();
+
+            property.FolderName = null;
+            await FolderPropertyManager.Flush();
+            var read = new FolderProperty(folder, () => { });
+            property.FolderName = "Show";
+            await FolderPropertyManager.Flush();
+
+            Assert.Equal("[HD]", read.NgWord);
+        }
+
+        [Fact]
+        public async Task AnEditRolledBackWithAFailedSaveIsWrittenLater()
+        {
+            var saved = await FolderPropertyManager.Get(TestFolder.Create());
+            var failing = await FolderPropertyManager.Get(TestFolder.Create());
+            saved.NgWord = "[HD]";
+            failing.FolderName = null;
+            await FolderPropertyManager.Flush();
+            failing.FolderName = "Show";
+            await FolderPropertyManager.Flush();
+
+            Assert.Equal("[HD]", new FolderProperty(saved.Folder, () => { }).NgWord);
+        }
+
+        [Fact]
         public void BookmarkTableKeepsUpdatesUntilRemoved()
         {
             var fullname = Path.Combine(TestFolder.Create(), "bookmarked");

@@ -841,6 +841,7 @@ namespace MagatheriumTwo.Models
             {
                 _profile.SubtitleItems.Clear();
                 IsEdit = true;
+                IsSubtitleEdit = true;
             }
         }
 
@@ -899,7 +900,7 @@ namespace MagatheriumTwo.Models
                 var ii = i.Replace("&nbsp;", " ");
                 if (ii.Length > 0)
                 {
-                    s = s.Replace(ii, new string(' ', i.Length));
+                    s = s.Replace(ii, new string(' ', ii.Length));
                 }
             }
             return s;
@@ -1433,6 +1434,7 @@ namespace MagatheriumTwo.Models
                 catch (Exception e)
                 {
                     _logger.Error(e);
+                    throw;
                 }
             }
         }
@@ -1441,7 +1443,6 @@ namespace MagatheriumTwo.Models
         {
             if (IsSubtitleEdit == false) return;
             if (prof.SubtitleItems == null) return;
-            if (prof.SubtitleItems.Count == 0) return;
 
             string query = "insert into subtitles (full_name,folder_name,"
                             + " no,subtitle) values"

@@ -50,7 +50,7 @@ namespace MagatheriumTwo.Models
 		/// <summary>
 		/// 終了処理を実行します。
 		/// </summary>
-		public static async void Close()
+		public static async Task Close()
 		{
 			if (CommonSetting.Crawler)
 				cancelSrc.Cancel();
@@ -351,12 +351,14 @@ namespace MagatheriumTwo.Models
 							using (var cmd = cnn.CreateCommand())
 							{
 								cmd.CommandText = "select full_name from folder_property";
-								var rd = cmd.ExecuteReader();
-								while (rd.Read())
+								using (var rd = cmd.ExecuteReader())
 								{
-									var fullname = Convert.ToString(rd[0] ?? "");
-									if (!Directory.Exists(fullname))
-										list.Add(fullname);
+									while (rd.Read())
+									{
+										var fullname = Convert.ToString(rd[0] ?? "");
+										if (!Directory.Exists(fullname))
+											list.Add(fullname);
+									}
 								}
 							}
 							if (list.Count != 0)
@@ -379,12 +381,14 @@ namespace MagatheriumTwo.Models
 							using (var cmd = cnn.CreateCommand())
 							{
 								cmd.CommandText = "select distinct full_name from subtitles";
-								var rd = cmd.ExecuteReader();
-								while (rd.Read())
+								using (var rd = cmd.ExecuteReader())
 								{
-									var fullname = Convert.ToString(rd[0] ?? "");
-									if (!Directory.Exists(fullname))
-										list.Add(fullname);
+									while (rd.Read())
+									{
+										var fullname = Convert.ToString(rd[0] ?? "");
+										if (!Directory.Exists(fullname))
+											list.Add(fullname);
+									}
 								}
 							}
 							if (list.Count != 0)
@@ -463,8 +467,14 @@ namespace MagatheriumTwo.Models
 					var item = await Get(folder);
 					if (item != null)
 					{
-						if (item.IsEdit && Directory.Exists(folder))
-							item.HasVideoFile = Directory.GetFiles(folder).Any(x => (MyTools.IsVideoFile(x)));
+						try
+						{
+							if (item.IsEdit && Directory.Exists(folder))
+								item.HasVideoFile = Directory.GetFiles(folder).Any(x => (MyTools.IsVideoFile(x)));
+						}
+						catch (UnauthorizedAccessException)
+						{
+						}
 
 						token.ThrowIfCancellationRequested();
 
@@ -520,9 +530,9 @@ namespace MagatheriumTwo.Models
 								cnn.Open();
 								using (var tran = cnn.BeginTransaction())
 								{
+									var list = Items.Values.Where(x => x.IsEdit).ToArray();
 									try
 									{
-										var list = Items.Values.Where(x => x.IsEdit).ToArray();
 										foreach (var item in list)
 											item.Update(cnn);
 										tran.Commit();
@@ -531,6 +541,9 @@ namespace MagatheriumTwo.Models
 									{
 										_logger.Error(ex);
 										tran.Rollback();
+										// ロールバックで書き込みが戻るので次回に再度書き込む
+										foreach (var item in list)
+											item.IsEdit = true;
 									}
 								}
 							}
