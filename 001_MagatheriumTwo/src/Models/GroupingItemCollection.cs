@@ -119,8 +119,9 @@ namespace MagatheriumTwo.Models
             }
         }
         /// <summary>
-        /// Shared by AddRange and Update so that adding items and writing them to the database
-        /// never interleave.
+        /// Shared by AddRange, LoadItems, Remove and Update, and given to the binding as the list's
+        /// synchronization lock, so that changing the list and writing it to the database never
+        /// interleave.
         /// </summary>
         private object lcUpdate = new object();
         static object lcinit = new object();
@@ -133,12 +134,16 @@ namespace MagatheriumTwo.Models
         /// </summary>
         public bool Remove(GroupingItem item)
         {
-            _removeID.Push(item.ID);
-            _Items.Remove(item);
+            lock (lcUpdate)
+            {
+                _removeID.Push(item.ID);
+                _Items.Remove(item);
+            }
             return true;
         }
             /// <summary>
-            /// Pending row deletions. Update pops this until it is empty inside its transaction.
+            /// Pending row deletions. Update deletes them inside its transaction and clears this
+            /// after the commit.
             /// </summary>
             private System.Collections.Generic.Stack<int> _removeID;
         private DispatcherTimer _updateTimer;
@@ -226,10 +231,17 @@ namespace MagatheriumTwo.Models
             // Stopping the timer first means a slow Update never overlaps the next tick. The next
             // three-second wait starts only after Update returns.
             _updateTimer.Stop();
-            await Task.Run(() =>
+            try
             {
-                Update();
-            });
+                await Task.Run(() =>
+                {
+                    Update();
+                });
+            }
+            catch (SQLiteException ex)
+            {
+                _logger.Error(ex);
+            }
             _updateTimer.Start();
         }
 
@@ -269,7 +281,7 @@ namespace MagatheriumTwo.Models
         private async void Init()
         {
             // GCと一覧へのバインディング更新（UIスレッドで行わないとダメ）
-            BindingOperations.EnableCollectionSynchronization(_Items, new object());
+            BindingOperations.EnableCollectionSynchronization(_Items, lcUpdate);
 
             // テーブルを作成
             string create_sql = "create table if not exists [Transfer] ([id] INTEGER NOT NULL UNIQUE,[full_name] TEXT NOT NULL,[search_text] TEXT NOT NULL,[title] TEXT NOT NULL,PRIMARY KEY(id));";
@@ -311,6 +323,7 @@ namespace MagatheriumTwo.Models
         {
             string select = "select id,full_name,title,search_text from Transfer";
 
+            lock (lcUpdate)
             lock (MyTools.DatabaseLock)
             {
                 using (SQLiteConnection connection = new SQLiteConnection(connection_string))
@@ -359,7 +372,7 @@ namespace MagatheriumTwo.Models
         }
 
         /// <summary>
-        /// Used for IDs popped from the Remove queue. Non-positive IDs never touch the database.
+        /// Used for IDs queued by Remove. Non-positive IDs never touch the database.
         /// </summary>
         private void RemoveItem(SQLiteConnection conn, int id)
         {
@@ -392,12 +405,13 @@ namespace MagatheriumTwo.Models
                             conn.Open();
                             using (SQLiteTransaction trans = conn.BeginTransaction())
                             {
+                                var edited = Items.Where(x => x.IsEdit).ToArray();
                                 try
                                 {
                                     // Queued deletions run before edited items are rewritten.
-                                    while(_removeID.Count()>0)
+                                    foreach (var id in _removeID)
                                     {
-                                        RemoveItem(conn, _removeID.Pop());
+                                        RemoveItem(conn, id);
                                     }
                                     // Each edited item becomes delete-then-insert in the same
                                     // transaction. An item with ID 4 loses its old row and gets a
@@ -428,13 +442,19 @@ namespace MagatheriumTwo.Models
                                         }
                                     }
                                     trans.Commit();
+                                    _removeID.Clear();
                                 }
                                 catch(Exception ex)
                                 {
                                     // The exception is logged and Commit is never reached.
                                     // Disposing the transaction without a commit undoes its
-                                    // deletes and inserts.
+                                    // deletes and inserts, so the queued IDs stay and the edited
+                                    // items are marked again for the next tick.
                                     _logger.Error(ex);
+                                    foreach (var item in edited)
+                                    {
+                                        item.IsEdit = true;
+                                    }
                                 }
                             }
                         }
