@@ -1,8 +1,9 @@
 /*
- * Creates one recursive watcher per ready drive on a background task and turns its folder
- * notifications into two path events. Subscribers get the affected path as the event's sender and
- * empty args. A rename reaches them as a deletion of the old path, then an addition of the new
- * one. Dispose detaches and releases every watcher under a lock.
+ * Creates one recursive watcher per ready drive on a background task, skipping a drive whose
+ * watcher cannot be set up, and turns its folder notifications into two path events. Subscribers
+ * get the affected path as the event's sender and empty args. A rename reaches them as a deletion
+ * of the old path, then an addition of the new one. Dispose detaches and releases every watcher
+ * under a lock.
  */
 using System;
 using System.Collections.Generic;
@@ -33,18 +34,24 @@ namespace MagatheriumTwo.Models
             {
                 foreach (var d in DriveInfo.GetDrives().Where(d=>d.IsReady))
                 {
-                    var w = new FileSystemWatcher(d.RootDirectory.FullName);
+                    try
+                    {
+                        var w = new FileSystemWatcher(d.RootDirectory.FullName);
 
-                    w.IncludeSubdirectories = true;
-                    // Only directory-name changes raise events, so file content writes produce no
-                    // notifications.
-                    w.NotifyFilter = NotifyFilters.DirectoryName;
-                    w.Created += w_Created;
-                    w.Deleted += w_Deleted;
-                    w.Renamed += w_Renamed;
+                        w.IncludeSubdirectories = true;
+                        // Only directory-name changes raise events, so file content writes produce no
+                        // notifications.
+                        w.NotifyFilter = NotifyFilters.DirectoryName;
+                        w.Created += w_Created;
+                        w.Deleted += w_Deleted;
+                        w.Renamed += w_Renamed;
 
-                    w.EnableRaisingEvents = true;
-                    _watchers.Add(w);
+                        w.EnableRaisingEvents = true;
+                        _watchers.Add(w);
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
 
                 // Empty handlers let the methods below raise the events without a null check.

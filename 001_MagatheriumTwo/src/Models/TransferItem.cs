@@ -117,6 +117,8 @@ namespace MagatheriumTwo.Models
             //マッチの前にサイズ条件で引っかからないようにしておく
             if (this.FileSize < 1048576)
             {
+                OnPropertyChanged("SendTo");
+                SetMode();
                 return;
             }
 
