@@ -63,7 +63,7 @@ namespace MagatheriumTwo.Views
 
             // 未書き込みのフォルダプロパティをDBへ
             await FolderPropertyManager.Flush();
-            FolderPropertyManager.Close();
+            await FolderPropertyManager.Close();
 
             // DB最適化
             if (CommonSetting.DB最適化)
