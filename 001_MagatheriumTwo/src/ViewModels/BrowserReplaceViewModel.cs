@@ -222,13 +222,19 @@ namespace MagatheriumTwo.ViewModels
         }
         private async void SetReplace()
         {
+            var find = ReplaceViewFindText;
+            var replace = ReplaceText;
             await Task.Run(() =>
                    {
                        foreach (var fileitem in this._model.GetFiles().OfType<FileItem>().ToArray())
                        {
-                           if (!string.IsNullOrEmpty(ReplaceViewFindText) && fileitem.FilenameWithoutExtension.Contains(ReplaceViewFindText))
+                           if (find != ReplaceViewFindText || replace != ReplaceText)
                            {
-                               fileitem.ReplaceName = fileitem.FilenameWithoutExtension.Replace(ReplaceViewFindText, ReplaceText);
+                               return;
+                           }
+                           if (!string.IsNullOrEmpty(find) && fileitem.FilenameWithoutExtension.Contains(find))
+                           {
+                               fileitem.ReplaceName = fileitem.FilenameWithoutExtension.Replace(find, replace);
 
                            }
                            else
