@@ -461,7 +461,10 @@ namespace MagatheriumTwo.ViewModels
                     IoLib.FileOperation.Move(sourceList, destination);
                 });
                 var fp = await FolderPropertyManager.Get(destination);
-                fp.LastTransferTime = DateTime.Now;
+                if (fp != null)
+                {
+                    fp.LastTransferTime = DateTime.Now;
+                }
             }
         }
 

@@ -773,7 +773,10 @@ namespace MagatheriumTwo.ViewModels
                 FileOperation.Move(files, destination);
             });
             var folder = await FolderPropertyManager.Get(destination);
-            folder.LastTransferTime = DateTime.Now;
+            if (folder != null)
+            {
+                folder.LastTransferTime = DateTime.Now;
+            }
             await Application.Current.Dispatcher.BeginInvoke(new System.Action(() => { OnPropertyChanged(() => CanTransfer); }));
 
         }
