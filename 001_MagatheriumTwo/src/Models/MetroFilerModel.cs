@@ -233,7 +233,7 @@ namespace MagatheriumTwo.Models
         {
             if (this.CurrentShell != null)
             {
-                if (_browserMode == BROWSER_MODE.HOME && _rootChildren.Any(x => x == this.CurrentFolder))
+                if (_browserMode == BROWSER_MODE.FAVOLITE && _rootChildren.Any(x => x == this.CurrentFolder))
                 {
                     LoadFavolites();
                     return;
@@ -319,7 +319,8 @@ namespace MagatheriumTwo.Models
             catch (Exception e)
             {
                 _logger.Error(e);
-                Files.Clear();
+                lock (LcFiles)
+                    Files.Clear();
             }
             finally
             {
