@@ -69,7 +69,7 @@ namespace MagatheriumTwo.Models
             var center = new Point(0, 0);
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                center = System.Windows.Application.Current.MainWindow.PointToScreen(new Point(System.Windows.Application.Current.MainWindow.Left + System.Windows.Application.Current.MainWindow.Width / 2, System.Windows.Application.Current.MainWindow.Top + System.Windows.Application.Current.MainWindow.Height / 2));
+                center = System.Windows.Application.Current.MainWindow.PointToScreen(new Point(System.Windows.Application.Current.MainWindow.Width / 2, System.Windows.Application.Current.MainWindow.Height / 2));
             });
 
             Items.Where(x => x.Contains(center)).ForEach(x => x.IsPrimary = true);
