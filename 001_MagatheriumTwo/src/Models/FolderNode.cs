@@ -208,9 +208,9 @@ namespace MagatheriumTwo.Models
         {
             if (Shell.ParsingName.ToLower() == so.ParsingName.ToLower())
                 return this;
-            if (Shell.ParsingName[0] != ':' && so.ParsingName.IndexOf(Shell.ParsingName) != 0 && Shell.ParsingName.ToLower() != desktop)
+            if (Shell.ParsingName[0] != ':' && so.ParsingName.ToLower().IndexOf(Shell.ParsingName.ToLower()) != 0 && Shell.ParsingName.ToLower() != desktop)
                 return null;
-            LoadChildren();
+            LoadChildrenSync();
             foreach (var i in Children.Where(x=>!x.IsDummy))
             {
                 FolderNode f = i.Find(so);
