@@ -13,12 +13,12 @@ namespace MagatheriumTwo.Converters
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            ICollection<Object> itemsource = (ICollection<Object>)value;
+            System.Collections.IEnumerable itemsource = (System.Collections.IEnumerable)value;
             if (itemsource == null)
             {
                 return Visibility.Collapsed;
             }
-            if (itemsource.Count() > 0)
+            if (itemsource.Cast<Object>().Count() > 0)
             {
                 return Visibility.Visible;
             }
