@@ -150,6 +150,10 @@ namespace MagatheriumTwo.ViewModels
 			{
 				return _EditTable_command ?? (_EditTable_command = new DelegateCommand((() =>
 				{
+					if (this._tableManager == null || this.TableIndex < 0)
+					{
+						return;
+					}
 					var dialog = new WikiReplaceWindow()
 					{
 						Data = this._tableManager.Tables[this.TableIndex].Table
@@ -182,7 +186,7 @@ namespace MagatheriumTwo.ViewModels
 			{
 				return _GoogleSearch_command ?? (_GoogleSearch_command = new DelegateCommand((() =>
 				{
-					this.UriString = "http://www.google.co.jp/search?hl=ja&biw=1278&bih=797&q=wiki+" + this.GoogleKeyword + "&aq=1&aqi=g-e1g9&aql=&oq=wiki+&gs_rfai=";
+					this.UriString = "http://www.google.co.jp/search?hl=ja&biw=1278&bih=797&q=wiki+" + Uri.EscapeDataString(this.GoogleKeyword) + "&aq=1&aqi=g-e1g9&aql=&oq=wiki+&gs_rfai=";
 				}), (() => !string.IsNullOrWhiteSpace(this.GoogleKeyword))));
 			}
 		}
@@ -585,7 +589,7 @@ namespace MagatheriumTwo.ViewModels
 				{
 					/***********************************/
 					// データベースを参照して無駄な報告を防ぐ
-					this.Episodes.SetNewData(this._SubtitleCollection.ToArray());
+					this.Episodes.SetNewData(Application.Current.Dispatcher.Invoke(() => this._SubtitleCollection.ToArray()));
 					/***********************************/
 				};
 				this._episode_update_timer.Start();
