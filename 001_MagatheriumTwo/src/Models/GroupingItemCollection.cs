@@ -417,7 +417,7 @@ namespace MagatheriumTwo.Models
                                     // transaction. An item with ID 4 loses its old row and gets a
                                     // new one with id 4, while an item with ID 0 first gets
                                     // max(id)+1.
-                                    foreach (var item in Items.Where(x => x.IsEdit))
+                                    foreach (var item in edited)
                                     {
                                         // 変更されてい正常なアイテムのみ更新
                                         RemoveItem(conn, item);

@@ -58,14 +58,12 @@ namespace MagatheriumTwo.Models
                 InitMediainfo();
                 try
                 {
-                    // DoOpen in InitMediainfo has already opened this file once, before the
-                    // tables were built.
-                    mediainfo.Open(fullname);
+                    // InitMediainfo has already opened this file, before the tables were built.
                     ReadMedia();
                 }
                 catch (Exception ex)
                 {
-                    // Failures in Open or in the reads are only logged; values read before the
+                    // Failures in the reads are only logged; values read before the
                     // failure are kept and the rest stay at their defaults.
                     _logger.Error(ex);
                 }
