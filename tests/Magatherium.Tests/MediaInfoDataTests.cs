@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Magatherium.Tests
 {
-    public class GroupingAndMediaTests
+    public class MediaInfoDataTests
     {
         /// <summary>Answers for the file last opened, from "name=value" lists per stream kind.</summary>
         sealed class FakeMediaInfo : IMediaInfoWrapper
