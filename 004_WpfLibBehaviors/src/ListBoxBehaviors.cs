@@ -2,8 +2,9 @@
  * Runs view-model commands when list box entries are clicked or double-clicked, by adding an event
  * setter to the list box's item container style the first time each command property is set. Each
  * setter sends the entry's mouse event to a handler, which runs the current command with the
- * clicked ListBoxItem as its parameter. Nothing is wired unless the list box has an item container
- * style.
+ * clicked ListBoxItem as its parameter while the behavior is attached; a sealed style keeps its
+ * setters, so a detached behavior's handlers do nothing. Nothing is wired unless the list box has
+ * an item container style.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -82,7 +83,7 @@ namespace WpfLib.Behaviors
             // PreviewMouseDown fires for any button, so this check runs the command only while the
             // left button is pressed. ClickCommand is read at click time, so a later rebinding
             // takes effect.
-            if (e.LeftButton == MouseButtonState.Pressed && ClickCommand != null)
+            if (AssociatedObject != null && e.LeftButton == MouseButtonState.Pressed && ClickCommand != null)
             {
                 // The parameter is the ListBoxItem container, not the bound data item.
                 ClickCommand.Execute((ListBoxItem)sender);
@@ -91,7 +92,7 @@ namespace WpfLib.Behaviors
 
         private void OnMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (DoubleClickCommand != null)
+            if (AssociatedObject != null && DoubleClickCommand != null)
             {
                 DoubleClickCommand.Execute((ListBoxItem)sender);
             }

@@ -468,6 +468,7 @@ namespace MagatheriumTwo.Models
 		}
 		void CreateTransferFileMenu()
 		{
+			TransferItem.Items.OfType<ShellMenuItem>().ForEach(x => x.Dispose());
 			TransferItem.Items.Clear();
 			if (Directory.Exists(GetFolder()))
 			{
@@ -495,7 +496,7 @@ namespace MagatheriumTwo.Models
 						{
 							TransferItem.Items.Add(new ShellMenuItem()
 							{
-                                Shell = item,
+                                Shell = MSAPI.ShellObject.FromParsingName(item.ParsingName),
                                 ClickCommand = (so) =>
                                 {
                                     if (Directory.Exists(so.ParsingName))

@@ -602,10 +602,6 @@ PRIMARY KEY(FullName));";
 
         private static async Task<List<FileItemBase>> ReadDB( string folder )
         {
-            lock (lcFiles)
-            {
-                LoadedFolders.Add(folder);
-            }
             var res = await Task.Run(( ) =>
             {
                 var retval = new List<FileItemBase>( );
@@ -628,6 +624,8 @@ PRIMARY KEY(FullName));";
                                 DbType = System.Data.DbType.String,
                                 Value = folder
                             });
+                            //同じフォルダを並行して読むときは、先の読込が済んでから登録済みの項目を返す
+                            lock (lcFiles)
                             using (var dr = cmd.ExecuteReader( ))
                             {
                                 while (dr.Read( ))
@@ -704,15 +702,12 @@ PRIMARY KEY(FullName));";
                                         retval.Add(fileItem);
                                     }
                                 }
+                                LoadedFolders.Add(folder);
                             }
                         }
                         catch (Exception e)
                         {
                             _logger.Error(e);
-                            lock (lcFiles)
-                            {
-                                LoadedFolders.Remove(folder);
-                            }
                         }
                     }
                 }

@@ -44,7 +44,7 @@ namespace MagatheriumTwo.Models
 			UpdateTimer.Start();
 
 			if (CommonSetting.Crawler)
-				Task.Run(() => Crawler(cancelSrc.Token), cancelSrc.Token);
+				Task.Factory.StartNew(() => Crawler(cancelSrc.Token), cancelSrc.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
 		}
 
 		/// <summary>
@@ -454,17 +454,17 @@ namespace MagatheriumTwo.Models
 			return result;
 		}
 
-		private static async void Crawler(CancellationToken token)
+		private static void Crawler(CancellationToken token)
 		{
 			try
 			{
-				// 低優先で実行
+				// 専用スレッドを低優先で実行
 				Thread.CurrentThread.Priority = ThreadPriority.Lowest;
 
 				var videos = (ShellObject)KnownFolders.VideosLibrary;
 				foreach (var folder in GetFolders(videos))
 				{
-					var item = await Get(folder);
+					var item = Get(folder).Result;
 					if (item != null)
 					{
 						try
@@ -479,7 +479,7 @@ namespace MagatheriumTwo.Models
 						token.ThrowIfCancellationRequested();
 
 						// 速度がおちてしまう…
-						await Task.Delay(10);
+						Thread.Sleep(10);
 					}
 				}
 				CommonSetting.Crawler = false;

@@ -29,6 +29,8 @@ namespace MagatheriumTwo.ViewModels
 {
     internal class BrowserViewModel : BrowserFindViewModel
     {
+        private static Logger _logger = LogManager.GetCurrentClassLogger();
+
         private DelegateCommand _BBCopyUri_command;
 
         private string _BBCurrentFolder;
@@ -276,8 +278,9 @@ namespace MagatheriumTwo.ViewModels
                                 }
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            _logger.Error(ex);
                         }
                     }
                 }));
