@@ -631,11 +631,7 @@ PRIMARY KEY(FullName));";
                                 while (dr.Read( ))
                                 {
                                     var item = dr.GetStringEX(0);
-                                    FileItemBase searchedFiles;
-                                    lock (lcFiles)
-                                    {
-                                        searchedFiles = Files.FirstOrDefault(x => x.FullName == item);
-                                    }
+                                    FileItemBase searchedFiles = Files.FirstOrDefault(x => x.FullName == item);
 
                                     //すでに登録されているものは新規できない
                                     if (searchedFiles != null)
