@@ -58,7 +58,6 @@ namespace WpfLib.Behaviors
 
         private void ClickCommandChanged(DependencyPropertyChangedEventArgs e)
         {
-            ICommand command = (ICommand)e.NewValue;
             if (!_clickSetterAdded && AssociatedObject.ItemContainerStyle != null)
             {
                 // PreviewMouseDown tunnels, so this handler runs before the ListBoxItem handles
@@ -86,7 +85,7 @@ namespace WpfLib.Behaviors
             if (AssociatedObject != null && e.LeftButton == MouseButtonState.Pressed && ClickCommand != null)
             {
                 // The parameter is the ListBoxItem container, not the bound data item.
-                ClickCommand.Execute((ListBoxItem)sender);
+                ClickCommand.Execute(sender);
             }
         }
 
@@ -94,7 +93,7 @@ namespace WpfLib.Behaviors
         {
             if (AssociatedObject != null && DoubleClickCommand != null)
             {
-                DoubleClickCommand.Execute((ListBoxItem)sender);
+                DoubleClickCommand.Execute(sender);
             }
         }
     }
