@@ -120,22 +120,22 @@ namespace MagatheriumTwo
 
         public static bool IsExecutableFile(string filename)
         {
-            var separators = CommonSetting.実行可能ファイル.Split(' ');
+            var extensions = CommonSetting.実行可能ファイル.Split(' ');
 
-            if (separators.Length == 0)
+            if (extensions.Length == 0)
             {
                 return false;
             }
 
-            int x = filename.LastIndexOf(".");
-            if (x < 0)
+            int lastindex = filename.LastIndexOf(".");
+            if (lastindex < 0)
             {
                 return false;
             }
 
-            string ext = filename.Substring(x).ToLower();
+            string ext = filename.Substring(lastindex).ToLower();
 
-            return separators.Any(x2 => x2 == ext);
+            return extensions.Any(x => x == ext);
         }
 
         public static bool IsInDesignMode()
@@ -184,9 +184,9 @@ namespace MagatheriumTwo
             }
 
             string ext = filename.Substring(lastindex).ToLower();
-            foreach (string a in mediaExtensions)
+            foreach (string extension in mediaExtensions)
             {
-                if (a == ext)
+                if (extension == ext)
                 {
                     return true;
                 }
@@ -211,9 +211,9 @@ namespace MagatheriumTwo
             }
 
             string ext = filename.Substring(lastindex).ToLower().Trim();
-            foreach (string a in VideoExtensions)
+            foreach (string extension in VideoExtensions)
             {
-                if (a == ext)
+                if (extension == ext)
                 {
                     return true;
                 }
@@ -231,7 +231,6 @@ namespace MagatheriumTwo
         public static async void ShowProgressDialog(string Title, string Message, bool IsAccent = false)
         {
             var window = System.Windows.Application.Current.MainWindow as MahApps.Metro.Controls.MetroWindow;
-            var options = new MetroDialogSettings();
             window.MetroDialogOptions.ColorScheme = IsAccent ? MetroDialogColorScheme.Accented : MetroDialogColorScheme.Theme;
 
             var controller = await window.ShowProgressAsync(Title, Message, true);
