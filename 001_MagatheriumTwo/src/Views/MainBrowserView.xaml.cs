@@ -53,7 +53,7 @@ namespace MagatheriumTwo.Views
                     100, GridUnitType.Star
                 );
 
-                var a = new WpfLib.GridLengthAnimation()
+                var animation = new WpfLib.GridLengthAnimation()
                 {
                     To = new GridLength(MainGrid.ActualHeight / 2),
                     Duration = new Duration(TimeSpan.FromMilliseconds(500.0)),
@@ -62,7 +62,7 @@ namespace MagatheriumTwo.Views
 
                 this.DownRowDefinition.BeginAnimation(
                     RowDefinition.HeightProperty,
-                    a
+                    animation
                 );
             }
             else
@@ -71,7 +71,7 @@ namespace MagatheriumTwo.Views
                     100, GridUnitType.Star
                 );
 
-                var a = new WpfLib.GridLengthAnimation()
+                var animation = new WpfLib.GridLengthAnimation()
                 {
                     From = new GridLength(DownRowDefinition.Height.Value),
                     To = new GridLength(0),
@@ -79,7 +79,7 @@ namespace MagatheriumTwo.Views
                     AccelerationRatio = 0.5,
                 };
 
-                a.Completed += (object sender, EventArgs ex) =>
+                animation.Completed += (object sender, EventArgs ex) =>
                 {
                     MySubBrowserView.Visibility = Visibility.Collapsed;
                     MyGridSpritter.Visibility = Visibility.Collapsed;
@@ -87,7 +87,7 @@ namespace MagatheriumTwo.Views
 
                 this.DownRowDefinition.BeginAnimation(
                     RowDefinition.HeightProperty,
-                    a
+                    animation
                 );
             }
         }

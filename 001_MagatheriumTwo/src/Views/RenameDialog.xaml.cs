@@ -68,10 +68,10 @@ namespace MagatheriumTwo.Views
             {
                 // タイトル名を取得する。
 
-                var p = await FolderPropertyManager.Get(
+                var property = await FolderPropertyManager.Get(
                     this.FullPath
                 );
-                this.NewName = p.FolderName + " " + this.NewName;
+                this.NewName = property.FolderName + " " + this.NewName;
             }
 
             /// <summary>
@@ -141,13 +141,13 @@ namespace MagatheriumTwo.Views
                                 {
                                     // 禁止文字を置換する。
 
-                                    string s = MyTools.ToFileNameString(this.NewName);
+                                    string name = MyTools.ToFileNameString(this.NewName);
 
                                     // 名前を変更する。
 
                                     if (IoLib.FileOperation.Rename(
                                         this._fullname,
-                                        s
+                                        name
                                     ))
                                     {
                                         this._parent.Close();
