@@ -26,7 +26,7 @@ namespace MagatheriumTwo.BookmarkBar
             CreateContextMenu();
         }
 
-        #region Onere
+        #region Properties
 
         public string DisplayName
         {
@@ -76,7 +76,7 @@ namespace MagatheriumTwo.BookmarkBar
             }
         }
 
-        #endregion Onere
+        #endregion Properties
 
         protected override void OnDragEnter(DragEventArgs e)
         {

@@ -56,14 +56,14 @@ namespace MagatheriumTwo.BookmarkBar
 
         public void EditData(string fullName)
         {
-            var copy_target = Items.Where(x => (x.FullName == fullName)).ToList();
-            BookmarkBarButton copy_button = null;
+            var existing = Items.Where(x => (x.FullName == fullName)).ToList();
+            BookmarkBarButton button = null;
 
             string displayName;
-            if (copy_target.Count() > 0)
+            if (existing.Count() > 0)
             {
-                copy_button = copy_target.First();
-                displayName = copy_button.DisplayName;
+                button = existing.First();
+                displayName = button.DisplayName;
             }
             else
             {
@@ -76,19 +76,19 @@ namespace MagatheriumTwo.BookmarkBar
             bool? result = dlg.ShowDialog();
             if (result == true)
             {
-                if (copy_button != null)
+                if (button != null)
                 {
-                    copy_button.DisplayName = dlg.DisplayName;
+                    button.DisplayName = dlg.DisplayName;
                 }
                 else
                 {
-                    copy_button = new BookmarkBarButton(dlg.DisplayName, fullName, 0);
-                    copy_button.Click += new RoutedEventHandler(bookmarkButton_Click);
-                    copy_button.RefreshCallback = new Action(RefreshCallback);
-                    copy_button.IsEdit = true;
-                    copy_button.Order = NextOrder();
-                    copy_button.RemoveCallback = new Action<BookmarkBarButton>(RemoveCallback);
-                    this.Items.Add(copy_button);
+                    button = new BookmarkBarButton(dlg.DisplayName, fullName, 0);
+                    button.Click += new RoutedEventHandler(bookmarkButton_Click);
+                    button.RefreshCallback = new Action(RefreshCallback);
+                    button.IsEdit = true;
+                    button.Order = NextOrder();
+                    button.RemoveCallback = new Action<BookmarkBarButton>(RemoveCallback);
+                    this.Items.Add(button);
                 }
             }
         }

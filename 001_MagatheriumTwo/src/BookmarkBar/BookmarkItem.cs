@@ -2,12 +2,12 @@ namespace MagatheriumTwo.BookmarkBar
 {
     internal class BookmarkItem
     {
-        #region Onere
+        #region Properties
 
         public string DisplayName { get; set; }
         public string FullName { get; set; }
         public int Order { get; set; }
 
-        #endregion Onere
+        #endregion Properties
     }
 }

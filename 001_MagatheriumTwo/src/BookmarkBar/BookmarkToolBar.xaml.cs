@@ -53,7 +53,7 @@ namespace MagatheriumTwo.BookmarkBar
 
         #endregion Constructors
 
-        #region Propos
+        #region Properties
 
         public ICommand Command
         {
@@ -79,7 +79,7 @@ namespace MagatheriumTwo.BookmarkBar
             set { SetValue(UpToCommandProperty, value); }
         }
 
-        #endregion Propos
+        #endregion Properties
 
         #region Methods
 
@@ -109,10 +109,10 @@ namespace MagatheriumTwo.BookmarkBar
 
         private void ExplorerButton_Click(object sender, RoutedEventArgs e)
         {
-            string s = CurrentShellContainor.ParsingName;
-            if (Directory.Exists(s))
+            string folder = CurrentShellContainor.ParsingName;
+            if (Directory.Exists(folder))
             {
-                System.Diagnostics.Process.Start("EXPLORER.EXE", "/e,\"" + s + "\"");
+                System.Diagnostics.Process.Start("EXPLORER.EXE", "/e,\"" + folder + "\"");
             }
         }
 
@@ -131,12 +131,12 @@ namespace MagatheriumTwo.BookmarkBar
                         MenuShortcut.Items.Add(new Models.ShellMenuItem
                         {
                             Shell = ShellObject.FromParsingName(homeFolder),
-                            ClickCommand = xx =>
+                            ClickCommand = shell =>
                             {
-                                if (Directory.Exists(xx.ParsingName))
+                                if (Directory.Exists(shell.ParsingName))
                                 {
                                     MenuShortcut.IsSubmenuOpen = false;
-                                    Command.Execute(xx.ParsingName);
+                                    Command.Execute(shell.ParsingName);
                                 }
                                 MenuShortcut.Items.OfType<Models.ShellMenuItem>().ForEach(x => x.IsExpand = false);
                             },
@@ -149,12 +149,12 @@ namespace MagatheriumTwo.BookmarkBar
                     MenuShortcut.Items.Add(new Models.ShellMenuItem
                         {
                             Shell = KnownFolders.VideosLibrary as ShellObject,
-                            ClickCommand = xx =>
+                            ClickCommand = shell =>
                             {
-                                if (Directory.Exists(xx.ParsingName))
+                                if (Directory.Exists(shell.ParsingName))
                                 {
                                     MenuShortcut.IsSubmenuOpen = false;
-                                    Command.Execute(xx.ParsingName);
+                                    Command.Execute(shell.ParsingName);
                                 }
                                 MenuShortcut.Items.OfType<Models.ShellMenuItem>().ForEach(x => x.IsExpand = false);
                             }
