@@ -57,7 +57,7 @@ namespace MagatheriumTwo.Control
             }
         }
 
-        protected bool _has_children;
+        protected bool _children_created;
         private Image _Image;
 
         public Image Image
@@ -169,7 +169,7 @@ namespace MagatheriumTwo.Control
                     return ret;
                 }
             }
-            _has_children = false;
+            _children_created = false;
             CreateChildren();
 
             foreach (FolderBreadcrumbItem item in Items)
@@ -188,9 +188,9 @@ namespace MagatheriumTwo.Control
 
         protected virtual void CreateChildren()
         {
-            if (!_has_children)
+            if (!_children_created)
             {
-                _has_children = true;
+                _children_created = true;
                 this.Items.Clear();
 
                 try

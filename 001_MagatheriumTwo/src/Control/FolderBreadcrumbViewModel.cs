@@ -22,7 +22,7 @@ namespace MagatheriumTwo.Control
                 this.Items.Add(item = new FolderBreadcrumbItem(ShellObject.FromParsingName(CommonSetting.HomeFolder), FOLDER_STYLE.Home, this, null));
                 item.Name = "Home";
             }
-            this.Items.Add(item = new FolderBreadcrumbItem(KnownFolders.VideosLibrary as ShellObject, FOLDER_STYLE.Video, this, null));
+            this.Items.Add(new FolderBreadcrumbItem(KnownFolders.VideosLibrary as ShellObject, FOLDER_STYLE.Video, this, null));
 
         }
         private string _CurrentFolder;
