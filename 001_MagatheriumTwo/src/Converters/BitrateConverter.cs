@@ -14,16 +14,16 @@ namespace MagatheriumTwo.Converters
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            uint? ur = (uint?)value;
+            uint? bitrate = (uint?)value;
             uint val = 0;
 
-            if (ur == null)
+            if (bitrate == null)
                 return "";
-            if (ur == 0)
+            if (bitrate == 0)
                 return "";
             else
             {
-                val = (uint)ur;
+                val = (uint)bitrate;
                 uint[] byteTotal = { 1073741824, 1048576, 1024 };
                 string[] unit = { "Gbps", "Mbps", "Kbps" };
 

@@ -10,9 +10,9 @@ namespace MagatheriumTwo.Converters
         {
             try
             {
-                double v1 = (double)values[0];
-                double v2 = (double)values[1];
-                return Get(v1, v2);
+                double episode = (double)values[0];
+                double secondNumber = (double)values[1];
+                return Get(episode, secondNumber);
             }
             catch
             {

@@ -11,12 +11,12 @@ namespace MagatheriumTwo.Converters
         static BitmapImage OkIcon = new BitmapImage(new Uri("/Images/Small/button_ok.png", UriKind.RelativeOrAbsolute));
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            bool? is_reliable = (bool?)value;
-            if (is_reliable == null)
+            bool? succeeded = (bool?)value;
+            if (succeeded == null)
             {                 
                 return null;
             }
-            if (is_reliable.Value)
+            if (succeeded.Value)
             {
                 return OkIcon;
             }

@@ -8,8 +8,7 @@ namespace MagatheriumTwo.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            string txt = ((string)value).Replace('\r',' ').Replace('\n',' ').Replace("  ", " ");
-            return txt;
+            return ((string)value).Replace('\r',' ').Replace('\n',' ').Replace("  ", " ");
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
