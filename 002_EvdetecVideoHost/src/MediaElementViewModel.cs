@@ -621,20 +621,20 @@ namespace EvdetecVideoHost
         /// </summary>
         private void setwindow()
         {
-            var p = Application.Current.MainWindow;
-            p.Visibility = Visibility.Visible;
-            if (!double.IsNaN(p.Left))
+            var w = Application.Current.MainWindow;
+            w.Visibility = Visibility.Visible;
+            if (!double.IsNaN(w.Left))
             {
                 if (Location.X != p_location.X ||
                   Location.Y != p_location.Y ||
-                  p.WindowState != WindowState.Maximized)
+                  w.WindowState != WindowState.Maximized)
                 {
 
-                    p.WindowState = WindowState.Normal;
-                    p.Left = Location.X;
-                    p.Top = Location.Y;
-                    p.WindowStyle = WindowStyle.None;
-                    p.Topmost = true;
+                    w.WindowState = WindowState.Normal;
+                    w.Left = Location.X;
+                    w.Top = Location.Y;
+                    w.WindowStyle = WindowStyle.None;
+                    w.Topmost = true;
                     p_location = Location;
 
 

@@ -273,15 +273,14 @@ namespace EvdetecVideoHost
         public VideoStatus GetStatus()
         {
             _client = OperationContext.Current.GetCallbackChannel<IVideoCallback>();
-            bool isPlaying;
             VideoStatus status = new VideoStatus
             {
-                IsPlaying = isPlaying = _element.IsPlaying,
+                IsPlaying = _element.IsPlaying,
                 Duration = System.TimeSpan.FromTicks(_element.MediaDuration),
                 Time = System.TimeSpan.FromTicks(_element.MediaPosition),
                 Volume = VolumeSliderValue
             };
-            IsPlaying = isPlaying;
+            IsPlaying = status.IsPlaying;
             TimeString = status.TimeString + " / " + status.DurationString;
             status.File = Title;
             status.Fullname = _file;
@@ -374,13 +373,13 @@ namespace EvdetecVideoHost
         public void SetPlaylist(System.Collections.Generic.List<VhPlaylistItem> items)
         {
             if (items == null) return;
-            foreach (var i in items.OrderBy(x => x.Number))
+            foreach (var item in items.OrderBy(x => x.Number))
             {
-                i.SetImage();
-                if (i.FullName == _file)
-                    i.IsSelected = true;
-                PlaylistItems.Add(i);
-                ProgramTitle = i.Title;
+                item.SetImage();
+                if (item.FullName == _file)
+                    item.IsSelected = true;
+                PlaylistItems.Add(item);
+                ProgramTitle = item.Title;
             }
         }
 
