@@ -23,7 +23,7 @@ namespace EvdetecVideoHost
         protected ServiceHost Sh;
 
         //プロパティ
-        private VideoControl _mw;
+        private VideoControl _videoControl;
 
         private System.Windows.Forms.NotifyIcon _notifyIcon;
         private System.Windows.Threading.DispatcherTimer _timPlaylist;
@@ -47,24 +47,24 @@ namespace EvdetecVideoHost
             _notifyIcon.Icon = new System.Drawing.Icon("MBlue.ico");
             _notifyIcon.Visible = true;
 
-            var ContextMenu = new System.Windows.Forms.ContextMenuStrip();
-            var lbEnd = new System.Windows.Forms.ToolStripMenuItem();
-            lbEnd.Text = "終了";
-            ContextMenu.Items.Add(lbEnd);
+            var trayMenu = new System.Windows.Forms.ContextMenuStrip();
+            var exitItem = new System.Windows.Forms.ToolStripMenuItem();
+            exitItem.Text = "終了";
+            trayMenu.Items.Add(exitItem);
             // The tray's exit item ends the whole application, not just this window.
-            lbEnd.Click += (sender, e) =>
+            exitItem.Click += (sender, e) =>
             {
                 Application.Current.Shutdown();
             };
-            _notifyIcon.ContextMenuStrip = ContextMenu;
+            _notifyIcon.ContextMenuStrip = trayMenu;
 
             //VideoControlのインスタンスを生成
-            _mw = new VideoControl(MyMediaUriElement, ElementGrid);
-            _mw.ShutDownEvent += new VideoControl.ShutDownHandler(mw_ShutDownEvent);
+            _videoControl = new VideoControl(MyMediaUriElement, ElementGrid);
+            _videoControl.ShutDownEvent += new VideoControl.ShutDownHandler(videoControl_ShutDownEvent);
 
             // Passing an instance makes WCF route every pipe call to this one VideoControl, so it
             // must exist before the host opens.
-            Sh = new ServiceHost(_mw);
+            Sh = new ServiceHost(_videoControl);
             Sh.AddServiceEndpoint(typeof(EvlaNix.IVideoWindowService), new NetNamedPipeBinding(), @"net.pipe://localhost/EvdetecVideo");
             Sh.Open();
 
@@ -72,7 +72,7 @@ namespace EvdetecVideoHost
             // from its XAML height of 67 down to 0.
             InControlerArea = false;
 
-            this.DataContext = _mw;
+            this.DataContext = _videoControl;
             InitTimer();
             _timPlaylist = new System.Windows.Threading.DispatcherTimer();
             _timPlaylist.Interval = TimeSpan.FromSeconds(2);
@@ -149,7 +149,7 @@ namespace EvdetecVideoHost
             {
                 if (disposing)
                 {
-                    // Closing the host shuts the pipe endpoint so no more calls reach _mw.
+                    // Closing the host shuts the pipe endpoint so no more calls reach _videoControl.
                     if (Sh != null)
                     {
                         Sh.Close();
@@ -210,8 +210,8 @@ namespace EvdetecVideoHost
                 if ((MyMediaUriElement.MediaDuration > MyMediaUriElement.MediaPosition) && !PositionSlider.IsMouseCaptureWithin)
                 {
                     // Comparing before assigning avoids raising ValueChanged when nothing changed.
-                    if (PositionSlider.Maximum != MyMediaUriElement.MediaDuration) { PositionSlider.Maximum = (double)MyMediaUriElement.MediaDuration; }
-                    if (PositionSlider.Value != MyMediaUriElement.MediaPosition) { PositionSlider.Value = (double)MyMediaUriElement.MediaPosition; }
+                    if (PositionSlider.Maximum != MyMediaUriElement.MediaDuration) { PositionSlider.Maximum = MyMediaUriElement.MediaDuration; }
+                    if (PositionSlider.Value != MyMediaUriElement.MediaPosition) { PositionSlider.Value = MyMediaUriElement.MediaPosition; }
                 }
                 StatusTimer.Start();
             };
@@ -221,7 +221,7 @@ namespace EvdetecVideoHost
         private void MenuClose_Click(object sender, RoutedEventArgs e)
         {
             Application.Current.Shutdown();
-            _mw.StopCommand.Execute();
+            _videoControl.StopCommand.Execute();
         }
 
         private void MenuMinimam_Click(object sender, RoutedEventArgs e)
@@ -232,7 +232,7 @@ namespace EvdetecVideoHost
 
         private void MenuPlaylist_Click(object sender, RoutedEventArgs e)
         {
-            if (_mw.LoadPlaylist())
+            if (_videoControl.LoadPlaylist())
             {
                 MyPlaylistView.Visibility = Visibility.Visible;
             }
@@ -240,10 +240,10 @@ namespace EvdetecVideoHost
 
         private void MenuScreen_Click(object sender, RoutedEventArgs e)
         {
-            _mw.ScreenChange();
+            _videoControl.ScreenChange();
         }
 
-        private void mw_ShutDownEvent()
+        private void videoControl_ShutDownEvent()
         {
             Close();
         }
@@ -253,7 +253,7 @@ namespace EvdetecVideoHost
             var pl = sender as EvlaNix.VhPlaylistItem;
             if (pl != null)
             {
-                _mw.PlaylistSelected(pl);
+                _videoControl.PlaylistSelected(pl);
             }
         }
 
@@ -275,8 +275,8 @@ namespace EvdetecVideoHost
             {
                 // Slider values are in the same ticks as MediaPosition; 50,000,000 ticks becomes
                 // 5000 ms before going to SetPosition.
-                var st = TimeSpan.FromTicks((long)PositionSlider.Value).TotalMilliseconds;
-                _mw.SetPosition(st);
+                var milliseconds = TimeSpan.FromTicks((long)PositionSlider.Value).TotalMilliseconds;
+                _videoControl.SetPosition(milliseconds);
             }
         }
 
@@ -284,16 +284,15 @@ namespace EvdetecVideoHost
         {
             if (e.Key == Key.Escape)
             {
-                _mw.Stop();
+                _videoControl.Stop();
             }
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // The window starts at the location VideoControl reports, then minimizes.
-            Point p = _mw.Location;
-            this.Left = _mw.Location.X;
-            this.Top = _mw.Location.Y;
+            this.Left = _videoControl.Location.X;
+            this.Top = _videoControl.Location.Y;
             this.WindowState = WindowState.Minimized;
             // Queued on the dispatcher so the hide runs after Loaded returns, leaving the window
             // hidden until shown again.
@@ -322,7 +321,7 @@ namespace EvdetecVideoHost
             {
                 this.ShowInTaskbar = false;
                 this.WindowStyle = WindowStyle.None;
-                _mw.SetTheme();
+                _videoControl.SetTheme();
             }
         }
     }

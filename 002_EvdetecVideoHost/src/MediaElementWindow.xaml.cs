@@ -218,10 +218,10 @@ namespace EvdetecVideoHost
 
 		private void MyPlaylistView_PlaylistSelected(object sender, EventArgs e)
 		{
-			var o = sender as EvlaNix.VhPlaylistItem;
-			if (o != null)
+			var item = sender as EvlaNix.VhPlaylistItem;
+			if (item != null)
 			{
-				_vm.PlaylistSelected(o);
+				_vm.PlaylistSelected(item);
 			}
 		}
 
@@ -243,7 +243,6 @@ namespace EvdetecVideoHost
 		}
 		private void Window_Loaded(object sender, RoutedEventArgs e)
 		{
-			var l = _vm.Location;
 			this.Left = _vm.Location.X;
 			this.Top = _vm.Location.Y;
 		
