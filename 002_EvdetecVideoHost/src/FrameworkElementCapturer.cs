@@ -47,13 +47,13 @@ namespace EvdetecVideoHost
 
             _renderTarget.Render(_renderTmpVisual);
             _index++;
-            string getname = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
-            using (FileStream getfile = new FileStream(getname, FileMode.Create, FileAccess.Write))
+            string fileName = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
+            using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
             {
                 var encoder = new PngBitmapEncoder { Frames = { BitmapFrame.Create(_renderTarget) } };
-                encoder.Save(getfile);
+                encoder.Save(stream);
             }
-            return getname;
+            return fileName;
         }
 
         private void SizeChangedHandler(object sender, SizeChangedEventArgs e)

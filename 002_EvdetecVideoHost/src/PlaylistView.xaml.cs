@@ -22,22 +22,22 @@ namespace EvdetecVideoHost
 
 		public void ItemSelected(object sender,RoutedEventArgs e)
 		{
-			var o = sender as ListBoxItem;
-			if (o != null)
+			var listBoxItem = sender as ListBoxItem;
+			if (listBoxItem != null)
 			{
 				// This is a direct cast: content of another type throws, and only null content
 				// reaches the null check.
-				var po = (EvlaNix.VhPlaylistItem)o.Content;
-				if (po != null)
+				var playlistItem = (EvlaNix.VhPlaylistItem)listBoxItem.Content;
+				if (playlistItem != null)
 				{
 					if (PlaylistSelected != null)
 					{
-						PlaylistSelected(po,new EventArgs());
+						PlaylistSelected(playlistItem,new EventArgs());
 					}
 				}
 				Dispatcher.BeginInvoke(new Action(() => 
 								{
-									o.BringIntoView();
+									listBoxItem.BringIntoView();
 								}));
 			}
 
