@@ -217,7 +217,7 @@ namespace MagatheriumTwo.ViewModels
                     if (e.PropertyName == "CurrentFolderProperty")
                     {
                         // ウィキペディアを開くコマンドの検査実行を依頼
-                        ((DelegateCommandBase)this.WikipediaCommand).RaiseCanExecuteChanged();
+                        this.WikipediaCommand.RaiseCanExecuteChanged();
 
                         // 現在のフォルダのプロパティを転写
                         this.CurrentFolderProperty = this.MainBrowserViewModel.CurrentFolderProperty;
@@ -248,7 +248,7 @@ namespace MagatheriumTwo.ViewModels
                 {
                     if (e.PropertyName == "CurrentFolderProperty")
                     {
-                        ((DelegateCommandBase)this.SubWikipediaCommand).RaiseCanExecuteChanged();
+                        this.SubWikipediaCommand.RaiseCanExecuteChanged();
 
                         if (this.SubBrowserViewModel.CurrentFolderProperty != null)
                         {
@@ -331,7 +331,7 @@ namespace MagatheriumTwo.ViewModels
                         this.CurrentFolderProperty = this.MetroFilerViewModel.CurrentFolderProperty;
 
                         // ウィキペディアを開くコマンドの検査実行を依頼
-                        ((DelegateCommandBase)this.MetroWikipediaCommand).RaiseCanExecuteChanged();
+                        this.MetroWikipediaCommand.RaiseCanExecuteChanged();
 
                         // プロパティがNULLでないなら
                         if (this.MetroFilerViewModel.CurrentFolderProperty != null)
@@ -1329,7 +1329,7 @@ namespace MagatheriumTwo.ViewModels
                 this.ResumeInformation = MainModel.Instance.MainBrowserModel.ResumeInformation;
 
                 // UI更新の指示
-                ((DelegateCommandBase)this.ResumeCommand).RaiseCanExecuteChanged();
+                this.ResumeCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -1344,7 +1344,7 @@ namespace MagatheriumTwo.ViewModels
                 this.ResumeInformation = MainModel.Instance.MetroFilerModel.ResumeInformation;
 
                 // UI更新の指示
-                ((DelegateCommandBase)this.ResumeCommand).RaiseCanExecuteChanged();
+                this.ResumeCommand.RaiseCanExecuteChanged();
             }
         }
     }

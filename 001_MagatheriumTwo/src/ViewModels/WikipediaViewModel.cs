@@ -175,7 +175,7 @@ namespace MagatheriumTwo.ViewModels
 			{
 				if (this.SetProperty(ref _GoogleKeyword, value))
 				{
-					((DelegateCommandBase)(GoogleSearchCommand)).RaiseCanExecuteChanged();
+					GoogleSearchCommand.RaiseCanExecuteChanged();
 				}
 			}
 		}
