@@ -59,7 +59,7 @@ namespace MagatheriumTwo.ViewModels
 
         private DelegateCommand _GotoNowplaying_command;
 
-        private Microsoft.Practices.Prism.Interactivity.InteractionRequest.InteractionRequest<Microsoft.Practices.Prism.Interactivity.InteractionRequest.Notification> scroolToTopRequest = new Microsoft.Practices.Prism.Interactivity.InteractionRequest.InteractionRequest<Microsoft.Practices.Prism.Interactivity.InteractionRequest.Notification>();
+        private InteractionRequest<Notification> scroolToTopRequest = new InteractionRequest<Notification>();
 
         private DelegateCommand _Refresh_command;
 
@@ -68,8 +68,6 @@ namespace MagatheriumTwo.ViewModels
         private DelegateCommand _ResumeStart_command;
 
         private DelegateCommand _UpTo_command;
-
-        private System.Windows.Media.Color _informationColor = System.Windows.Media.Colors.Blue;
 
         private static List<BrowserViewModel> _models = new List<BrowserViewModel>();
 
@@ -333,7 +331,7 @@ namespace MagatheriumTwo.ViewModels
                         Application.Current.Dispatcher.BeginInvoke(new Action(delegate
                         {
                             _model.Analize();
-                        }), new object[0]);
+                        }));
                     }
                     else
                     {
@@ -342,7 +340,7 @@ namespace MagatheriumTwo.ViewModels
                     }
                 }, delegate
                 {
-                    return _model.GetFiles().Where((FileItemBase x) => x.Kind != default(KIND)).Select((FileItemBase x) => x.Extension.ToLower()).Any((string x) => x == ".flv" || x == ".mkv" || x == ".avi")
+                    return _model.GetFiles().Where((FileItemBase x) => x.Kind != KIND.FOLDER).Select((FileItemBase x) => x.Extension.ToLower()).Any((string x) => x == ".flv" || x == ".mkv" || x == ".avi")
                         && CommonSetting.FFMpeg.Length > 0;
                 }));
             }
@@ -409,20 +407,20 @@ namespace MagatheriumTwo.ViewModels
         {
             get
             {
-                Brush information;
+                Brush brush;
                 switch (_model.FolderStatus)
                 {
                     case FOLDER_STATUS.不足:
-                        information = MyTools.Brush(System.Windows.Media.Colors.Orange);
+                        brush = MyTools.Brush(System.Windows.Media.Colors.Orange);
                         break;
                     case FOLDER_STATUS.欠番:
-                        information = MyTools.Brush(System.Windows.Media.Colors.Red);
+                        brush = MyTools.Brush(System.Windows.Media.Colors.Red);
                         break;
                     default:
-                        information = MyTools.Brush(System.Windows.Media.Colors.Blue);
+                        brush = MyTools.Brush(System.Windows.Media.Colors.Blue);
                         break;
                 }
-                return information;
+                return brush;
             }
         }
 
@@ -596,8 +594,7 @@ namespace MagatheriumTwo.ViewModels
         public void LoadCategolyList()
         {
             _categoryList = new List<string>();
-            string[] array = CommonSetting.ThrowWords.Split(' ');
-            foreach (string item in array)
+            foreach (string item in CommonSetting.ThrowWords.Split(' '))
             {
                 _categoryList.Add(item);
             }
@@ -642,13 +639,12 @@ namespace MagatheriumTwo.ViewModels
 
         private void _model_FolderLoaded(object sender, EventArgs e)
         {
-            ScroolToTopRequest.Raise(new Microsoft.Practices.Prism.Interactivity.InteractionRequest.Notification());
+            ScroolToTopRequest.Raise(new Notification());
         }
 
         private async void DeleteFromTreeCommandExecute()
         {
-            FolderNode selectedFolderNode = SelectedFolderNode;
-            string folder = selectedFolderNode.FullName;
+            string folder = SelectedFolderNode.FullName;
             if (System.IO.Directory.Exists(folder))
             {
                 await _model.LooadCancel();
@@ -673,7 +669,6 @@ namespace MagatheriumTwo.ViewModels
                 AffirmativeButtonText = "Yes",
                 NegativeButtonText = "No"
             };
-            MetroWindow metroWindow = MyTools.MetroWindow;
             MessageDialogResult result = await DialogManager.ShowMessageAsync(MyTools.MetroWindow, "FFMpeg", "インストールしますか？ ", MessageDialogStyle.AffirmativeAndNegative, metroDialogSettings);
             if (result == MessageDialogResult.Affirmative)
             {
@@ -688,12 +683,11 @@ namespace MagatheriumTwo.ViewModels
                     {
                         using (IArchive archive = ArchiveFactory.Open(stream, new SharpCompress.Readers.ReaderOptions { LeaveStreamOpen = true }))
                         {
-                            IEnumerable<IArchiveEntry> self = from entry in archive.Entries
-                                                              where !entry.IsDirectory
-                                                              where entry.Key.ToLower().Contains("/bin/")
-                                                              select entry;
-                            IEnumerable<IArchiveEntry> enumerable = self;
-                            foreach (IArchiveEntry item in enumerable)
+                            IEnumerable<IArchiveEntry> entries = from entry in archive.Entries
+                                                                 where !entry.IsDirectory
+                                                                 where entry.Key.ToLower().Contains("/bin/")
+                                                                 select entry;
+                            foreach (IArchiveEntry item in entries)
                             {
                                 item.WriteToDirectory(folder, new ExtractionOptions { Overwrite = true });
                             }

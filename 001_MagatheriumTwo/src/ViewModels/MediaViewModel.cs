@@ -461,8 +461,7 @@ namespace MagatheriumTwo.ViewModels {
       if (listBoxItem != null) {
         var imageItem = listBoxItem.Content as ImageItem;
         if (imageItem != null) {
-          var getItem = await FileManager.GetItem(imageItem.FullName);
-          var fileItemOriginal = getItem as FileItem;
+          var fileItemOriginal = await FileManager.GetItem(imageItem.FullName) as FileItem;
           if (fileItemOriginal != null) {
             fileItemOriginal.LoadThumbnail(imageItem.ImageFullName);
             fileItemOriginal.Status = FILESTATUS.WRITE_READY;

@@ -505,8 +505,7 @@ namespace MagatheriumTwo.ViewModels
         public void LoadCategolyList()
         {
             _categoryList = new List<string>();
-            var arr = CommonSetting.ThrowWords.Split(' ');
-            foreach (var item in arr)
+            foreach (var item in CommonSetting.ThrowWords.Split(' '))
             {
                 _categoryList.Add(item);
             }
