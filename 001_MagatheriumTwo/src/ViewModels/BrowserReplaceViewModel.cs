@@ -20,7 +20,7 @@ namespace MagatheriumTwo.ViewModels
         private string _ReplaceViewFindText;
 
         private bool _ReplaceViewSelect;
-        ReplaceItemCollection replaceItem = new ReplaceItemCollection();
+        ReplaceItemCollection replaceItemCollection = new ReplaceItemCollection();
 
                 
         public BrowserReplaceViewModel(BrowserModel model) : base(model)
@@ -51,7 +51,7 @@ namespace MagatheriumTwo.ViewModels
             {
                 if (this.SetProperty(ref this._IsReplaceItemMatch, value))
                 {
-                    this.replaceItem.CheckReplace(this._model.GetFiles());
+                    this.replaceItemCollection.CheckReplace(this._model.GetFiles());
                     ReplaceItemViewSource.View.Refresh() ;
                 }
             }
@@ -109,7 +109,7 @@ namespace MagatheriumTwo.ViewModels
         {
             get
             {
-                return replaceItem.Items;
+                return replaceItemCollection.Items;
             }
         }
         public CollectionViewSource ReplaceItemViewSource { get; set; }
@@ -153,7 +153,7 @@ namespace MagatheriumTwo.ViewModels
                 if (this.SetProperty(ref this._ReplaceViewSelect, value))
                 {
                     base.OnPropertyChanged(() => this.ReplaceViewSelect);
-                    replaceItem.CheckReplace(this._model.GetFiles());
+                    replaceItemCollection.CheckReplace(this._model.GetFiles());
                     ReplaceItemViewSource.View.Refresh();
                 }
             }
@@ -171,7 +171,7 @@ namespace MagatheriumTwo.ViewModels
         {
             if (!string.IsNullOrWhiteSpace(this.ReplaceViewFindText))
             {
-                replaceItem.UpdateItem(ReplaceViewFindText, ReplaceText, false);
+                replaceItemCollection.UpdateItem(ReplaceViewFindText, ReplaceText, false);
             }
             await Task.Delay(3000);
             SetReplace();
@@ -184,7 +184,7 @@ namespace MagatheriumTwo.ViewModels
         {
             if (ReplaceViewSelect)
             {
-                replaceItem.CheckReplace(this._model.GetFiles());
+                replaceItemCollection.CheckReplace(this._model.GetFiles());
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         ReplaceItemViewSource.View.Refresh();

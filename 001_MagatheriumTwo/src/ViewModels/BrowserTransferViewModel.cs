@@ -256,8 +256,8 @@ namespace MagatheriumTwo.ViewModels
                     dlg.AllowNonFileSystemItems = true;
                     dlg.InitialDirectory = this.RegistAddress;
                     dlg.DefaultDirectory = this.RegistAddress;
-                    var t = this.RegistAddress;
-                    if (dlg.ShowDialog() == CommonFileDialogResult.Ok && t != dlg.FileName)
+                    var previous = this.RegistAddress;
+                    if (dlg.ShowDialog() == CommonFileDialogResult.Ok && previous != dlg.FileName)
                     {
                         this.RegistAddress = dlg.FileName;
                     }
@@ -354,8 +354,8 @@ namespace MagatheriumTwo.ViewModels
                 }
                 if (!this.IsMatch && this.GroupingItemFilter.Length > 0)
                 {
-                    var n = this.GroupingItemFilter.ToLower();
-                    if (item.Title.ToLower().Contains(n) || item.SearchText.ToLower().Contains(n))
+                    var filter = this.GroupingItemFilter.ToLower();
+                    if (item.Title.ToLower().Contains(filter) || item.SearchText.ToLower().Contains(filter))
                     {
                         return true;
                     }
@@ -384,19 +384,19 @@ namespace MagatheriumTwo.ViewModels
 
         async void SetRegistAddress(string folder)
         {
-            var n = "";
+            var title = "";
             if (System.IO.Directory.Exists(folder))
             {
                 var fp = await FolderPropertyManager.Get(folder);
                 if (fp != null)
                 {
-                    n = fp.Title;
+                    title = fp.Title;
                 }
             }
-            this.RegistName = n;
+            this.RegistName = title;
             if (this.RegistKeyword.Length == 0)
             {
-                this.RegistKeyword = n;
+                this.RegistKeyword = title;
             }
         }
 

@@ -637,18 +637,18 @@ namespace MagatheriumTwo.ViewModels
 			//----------------------------------
 
 			// チェックされている先頭の項目の次の項目からCheck
-			var f = 0;
+			var state = 0;
 			for (int i = 0; i < count; ++i)
 			{
 				var collection_index = (first_checked_index + i) % count;
 				var next_index = (collection_index + 1) % count;
 
-				switch (f)
+				switch (state)
 				{
 					case 0:
 						if (next_index == 0 || this.SubtitleCollection[next_index].Number < this.SubtitleCollection[collection_index].Number)
 						{
-							f = 1;
+							state = 1;
 							this.SubtitleCollection[next_index].Checked = true;
 						}
 						else
@@ -659,12 +659,12 @@ namespace MagatheriumTwo.ViewModels
 					case 1:
 						if (collection_index > next_index)
 						{
-							f = 2;
+							state = 2;
 							this.SubtitleCollection[next_index].Checked = false;
 						}
 						else if (this.SubtitleCollection[next_index].Number < _SubtitleCollection[collection_index].Number)
 						{
-							f = 2;
+							state = 2;
 							this.SubtitleCollection[next_index].Checked = false;
 						}
 						else
@@ -687,33 +687,33 @@ namespace MagatheriumTwo.ViewModels
 				// -1だったら
 				if (_SubtitleCollection[i].Number == -1)
 				{
-					var before_index = _SubtitleCollection[i - 1].Number;
-					var next_index = _SubtitleCollection[i + 1].Number;
+					var before_number = _SubtitleCollection[i - 1].Number;
+					var next_number = _SubtitleCollection[i + 1].Number;
 
-					if (before_index == -1)
+					if (before_number == -1)
 					{
 						break;
 					}
 
-					if (next_index < before_index)
+					if (next_number < before_number)
 					{
 						//順番的に巻き戻る場合は+1
-						_SubtitleCollection[i].Number = before_index + 1;
+						_SubtitleCollection[i].Number = before_number + 1;
 					}
-					else if (next_index == before_index)
+					else if (next_number == before_number)
 					{
 						//順番的に巻き戻るか分からないので同じ番号
-						_SubtitleCollection[i].Number = before_index;
+						_SubtitleCollection[i].Number = before_number;
 					}
-					else if (next_index - before_index == 1)
+					else if (next_number - before_number == 1)
 					{
 						//番号の他に+1が見つかればメインストーリー以外の可能性があるので0.5増やす。なんとかss2とかそういう感じ
-						_SubtitleCollection[i].Number = before_index + 0.5;
+						_SubtitleCollection[i].Number = before_number + 0.5;
 					}
-					else if (next_index - before_index > 1)
+					else if (next_number - before_number > 1)
 					{
 						// とりあえず+1
-						_SubtitleCollection[i].Number = before_index + 1;
+						_SubtitleCollection[i].Number = before_number + 1;
 					}
 				}
 			}
