@@ -79,7 +79,7 @@ PRIMARY KEY(FullName));";
         public static async Task<FileItemBase> Add
             (ShellObject so)
         {
-            FileItemBase retval = await Task.Run(( ) =>
+            return await Task.Run(( ) =>
             {
                 lock (lcAdd)
                 {
@@ -117,7 +117,6 @@ PRIMARY KEY(FullName));";
                     }
                 }
             });
-            return retval;
         }
 
         public static void Closing( )
@@ -147,8 +146,8 @@ PRIMARY KEY(FullName));";
                 }
 
                 //ReadがNullの時はFolderItemから抜いたことが判らないのでファイル実在チェックは無しでインスタンスを作る
-                var t = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
-                fileItem = new FolderItem(t);
+                var so = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
+                fileItem = new FolderItem(so);
                 retval.Add(fileItem);
             }
             return retval;
@@ -176,8 +175,8 @@ PRIMARY KEY(FullName));";
                 }
 
                 //ReadがNullの時はFolderItemから抜いたことが判らないのでファイル実在チェックは無しでインスタンスを作る
-                var t = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
-                fileItem = new FolderItem(t);
+                var so = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
+                fileItem = new FolderItem(so);
                 retval.Add(fileItem);
             }
             return retval;
@@ -205,8 +204,8 @@ PRIMARY KEY(FullName));";
                 }
 
                 //ReadがNullの時はFolderItemから抜いたことが判らないのでファイル実在チェックは無しでインスタンスを作る
-                var t = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
-                fileItem = new FolderItem(t);
+                var so = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
+                fileItem = new FolderItem(so);
                 retval.Add(fileItem);
             }
             return retval;
@@ -234,8 +233,8 @@ PRIMARY KEY(FullName));";
                 }
 
                 //ReadがNullの時はFolderItemから抜いたことが判らないのでファイル実在チェックは無しでインスタンスを作る
-                var t = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
-                fileItem = new FolderItem(t);
+                var so = Microsoft.WindowsAPICodePack.Shell.ShellObject.FromParsingName(item);
+                fileItem = new FolderItem(so);
                 res.Add(fileItem);
             }
 
@@ -244,14 +243,13 @@ PRIMARY KEY(FullName));";
 
         public static async Task<FileItem[]> GetFileItemFromFolder( string folder )
         {
-            var fileItems = await Task.Run(( ) =>
+            return await Task.Run(( ) =>
             {
                 lock (lcFiles)
                 {
                     return Files.OfType<FileItem>( ).Where(x => x.Folder == folder).ToArray( );
                 }
             });
-            return fileItems;
         }
 
         public static async Task<List<FileItemBase>> GetFromDB( string folder )
@@ -263,16 +261,15 @@ PRIMARY KEY(FullName));";
             }
             if (loaded)
             {
-                var res = await Task.Run(( ) =>
+                return await Task.Run(( ) =>
                 {
                     lock (lcFiles)
                     {
-                        var res0 = Files.Where(x => x.Folder == folder).ToList( );
-                        res0.ForEach(x => x.Status = FILESTATUS.LOADED);
-                        return res0;
+                        var items = Files.Where(x => x.Folder == folder).ToList( );
+                        items.ForEach(x => x.Status = FILESTATUS.LOADED);
+                        return items;
                     }
                 });
-                return res;
             }
 
             return await ReadDB(folder);
@@ -416,13 +413,13 @@ PRIMARY KEY(FullName));";
                                 try
                                 {
                                     cmd.CommandText = "DELETE FROM FILES WHERE FOLDER=@folder";
-                                    var p_fullname = new SQLiteParameter
+                                    var p_folder = new SQLiteParameter
                                     {
                                         ParameterName = "folder",
                                         DbType = System.Data.DbType.String,
                                         Value = folder
                                     };
-                                    cmd.Parameters.Add(p_fullname);
+                                    cmd.Parameters.Add(p_folder);
                                     cmd.ExecuteNonQuery( );
                                     tran.Commit( );
                                 }
@@ -482,32 +479,32 @@ PRIMARY KEY(FullName));";
                         break;
                     }
 
-                    var remoteItems = new List<string>();
-                    var     delItems = new List<string>();
+                    var missingItems = new List<string>();
+                    var existingItems = new List<string>();
 
                     foreach (var item in items)
                     {
                         if (File.Exists(item) || Directory.Exists(item))
                         {
-                            delItems.Add(item);
+                            existingItems.Add(item);
                         }
                         else
                         {
-                            remoteItems.Add(item);
+                            missingItems.Add(item);
                         }
                         cancelSrc.Token.ThrowIfCancellationRequested( );
                         Thread.Sleep(10);
                     }
 
                     
-                    if (remoteItems.Count > 0)
+                    if (missingItems.Count > 0)
                     {
-                        RemoveFiles(remoteItems);
+                        RemoveFiles(missingItems);
                     }
 
-                    if(delItems.Count > 0)
+                    if(existingItems.Count > 0)
                     {
-                        UpdateCheckDate(delItems);
+                        UpdateCheckDate(existingItems);
                     }
 
                     cancelSrc.Token.ThrowIfCancellationRequested( );
@@ -576,11 +573,11 @@ PRIMARY KEY(FullName));";
                     };
                     cmd.Parameters.Add(p_date);
 
-                    using (var dr0 = cmd.ExecuteReader( ))
+                    using (var dr = cmd.ExecuteReader( ))
                     {
-                        while (dr0.Read( ))
+                        while (dr.Read( ))
                         {
-                            retval.Add(dr0.GetStringEX(0));
+                            retval.Add(dr.GetStringEX(0));
                         }
                     }
                 }
@@ -590,19 +587,18 @@ PRIMARY KEY(FullName));";
 
         private static async Task<FileItemBase> GetItemFromFiles( string fullname )
         {
-            var res = await Task.Run(( ) =>
+            return await Task.Run(( ) =>
             {
                 lock (lcFiles)
                 {
                     return Files.FirstOrDefault(x => x.FullName == fullname);
                 }
             });
-            return res;
         }
 
         private static async Task<List<FileItemBase>> ReadDB( string folder )
         {
-            var res = await Task.Run(( ) =>
+            return await Task.Run(( ) =>
             {
                 var retval = new List<FileItemBase>( );
 
@@ -630,13 +626,13 @@ PRIMARY KEY(FullName));";
                             {
                                 while (dr.Read( ))
                                 {
-                                    var item = dr.GetStringEX(0);
-                                    FileItemBase searchedFiles = Files.FirstOrDefault(x => x.FullName == item);
+                                    var fullname = dr.GetStringEX(0);
+                                    FileItemBase searchedItem = Files.FirstOrDefault(x => x.FullName == fullname);
 
                                     //すでに登録されているものは新規できない
-                                    if (searchedFiles != null)
+                                    if (searchedItem != null)
                                     {
-                                        retval.Add(searchedFiles);
+                                        retval.Add(searchedItem);
                                         continue;
                                     }
 
@@ -709,12 +705,11 @@ PRIMARY KEY(FullName));";
                 }
                 return retval;
             });
-            return res;
         }
 
         private static async Task<FileItemBase> ReadFromFullname( string fullname )
         {
-            var res = await Task.Run<FileItemBase>(( ) =>
+            return await Task.Run<FileItemBase>(( ) =>
             {
                 var sql =
 @"select [FullName],[Kind],
@@ -726,13 +721,13 @@ PRIMARY KEY(FullName));";
                     {
                         conn.Open( );
                         cmd.CommandText = sql;
-                        var p_fit = new SQLiteParameter
+                        var p_fullname = new SQLiteParameter
                         {
                             ParameterName = "fullname",
                             DbType = System.Data.DbType.String,
                             Value = fullname
                         };
-                        cmd.Parameters.Add(p_fit);
+                        cmd.Parameters.Add(p_fullname);
                         using (var dr = cmd.ExecuteReader( ))
                         {
                             if (dr.Read( ))
@@ -813,7 +808,6 @@ PRIMARY KEY(FullName));";
 
                 return null;
             });
-            return res;
         }
 
         private static void RemoveFiles
@@ -914,7 +908,7 @@ PRIMARY KEY(FullName));";
                     items = Files.Where(x => x.Status == FILESTATUS.WRITE_READY).ToArray( );
                 }
                 //書込直後のEventを捉えたら自時刻短く
-                if (Files.Any(x => (int)x.Status < 4))
+                if (Files.Any(x => x.Status < FILESTATUS.LOADED))
                 {
                     hasItem = true;
                 }
