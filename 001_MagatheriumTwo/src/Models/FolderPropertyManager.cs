@@ -72,7 +72,7 @@ namespace MagatheriumTwo.Models
 		public static async Task<List<string>> FInd(string findtext)
 		{
 			await Flush();
-			var result = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				lock (lcdb)
 				{
@@ -101,7 +101,6 @@ namespace MagatheriumTwo.Models
 					return list;
 				}
 			});
-			return result;
 		}
 
 		/// <summary>
@@ -124,23 +123,21 @@ namespace MagatheriumTwo.Models
 			if (string.IsNullOrEmpty(folder) || (folder.IndexOf("::") == 0))
 				return null;
 
-			var item = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				lock (lcdb)
 				{
 					if (Items.ContainsKey(folder))
 						return Items[folder];
 
-					var i = new FolderProperty(folder, () => { UpdateTimer.Stop(); UpdateTimer.Start(); });
+					var property = new FolderProperty(folder, () => { UpdateTimer.Stop(); UpdateTimer.Start(); });
 
 					lock (lcItems)
-						Items.Add(folder, i);
+						Items.Add(folder, property);
 
-					return i;
+					return property;
 				}
 			});
-
-			return item;
 		}
 
 		/// <summary>
@@ -149,7 +146,7 @@ namespace MagatheriumTwo.Models
 		public static async Task<List<string>> GetAsCreationDate()
 		{
 			await Flush();
-			var result = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				lock (lcdb)
 				{
@@ -180,8 +177,6 @@ namespace MagatheriumTwo.Models
 					return list;
 				}
 			});
-
-			return result;
 		}
 
 		/// <summary>
@@ -190,7 +185,7 @@ namespace MagatheriumTwo.Models
 		public static async Task<List<string>> GetAsLastPlayDate()
 		{
 			await Flush();
-			var result = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				lock (lcdb)
 				{
@@ -221,8 +216,6 @@ namespace MagatheriumTwo.Models
 					return list;
 				}
 			});
-
-			return result;
 		}
 
 		/// <summary>
@@ -231,7 +224,7 @@ namespace MagatheriumTwo.Models
 		public static async Task<List<string>> GetAsLastTransferDate()
 		{
 			await Flush();
-			var result = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				lock (lcdb)
 				{
@@ -249,20 +242,19 @@ namespace MagatheriumTwo.Models
 							while (rd.Read())
 							{
 								var fullname = rd.GetStringEX(0);
-								var lastplaydt = rd.GetDateTimeEX(1);
-								if ((lastplaydt > DateTime.MinValue) && !string.IsNullOrWhiteSpace(fullname) && Directory.Exists(fullname))
+								var lasttransferdt = rd.GetDateTimeEX(1);
+								if ((lasttransferdt > DateTime.MinValue) && !string.IsNullOrWhiteSpace(fullname) && Directory.Exists(fullname))
 									list.Add(fullname);
 								if (_transferDic.ContainsKey(fullname))
-									_transferDic[fullname] = lastplaydt;
+									_transferDic[fullname] = lasttransferdt;
 								else
-									_transferDic.Add(fullname, lastplaydt);
+									_transferDic.Add(fullname, lasttransferdt);
 							}
 						}
 					}
 					return list;
 				}
 			});
-			return result;
 		}
 
 		/// <summary>
@@ -281,7 +273,7 @@ namespace MagatheriumTwo.Models
 		public static async Task<List<string>> GetFavolites()
 		{
 			await Flush();
-			var result = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				lock (lcdb)
 				{
@@ -307,8 +299,6 @@ namespace MagatheriumTwo.Models
 					return list;
 				}
 			});
-
-			return result;
 		}
 
 		/// <summary>
@@ -368,9 +358,9 @@ namespace MagatheriumTwo.Models
 									cmd.CommandText = "delete from folder_property where full_name= @full_name";
 									var p_fullname = new SQLiteParameter() { ParameterName = "full_name", DbType = System.Data.DbType.String };
 									cmd.Parameters.Add(p_fullname);
-									foreach (var l in list)
+									foreach (var fullname in list)
 									{
-										p_fullname.Value = l;
+										p_fullname.Value = fullname;
 										cmd.ExecuteNonQuery();
 									}
 								}
@@ -398,9 +388,9 @@ namespace MagatheriumTwo.Models
 									cmd.CommandText = "delete from subtitles where full_name= @full_name";
 									var p_fullname = new SQLiteParameter() { ParameterName = "full_name", DbType = System.Data.DbType.String };
 									cmd.Parameters.Add(p_fullname);
-									foreach (var l in list)
+									foreach (var fullname in list)
 									{
-										p_fullname.Value = l;
+										p_fullname.Value = fullname;
 										cmd.ExecuteNonQuery();
 									}
 								}
@@ -426,7 +416,7 @@ namespace MagatheriumTwo.Models
 
 		internal static async Task<List<FolderSearchItem>> GetSearchItems()
 		{
-			var result = await Task.Run(() =>
+			return await Task.Run(() =>
 			{
 				lock (lcdb)
 				{
@@ -451,7 +441,6 @@ namespace MagatheriumTwo.Models
 					return list;
 				}
 			});
-			return result;
 		}
 
 		private static void Crawler(CancellationToken token)
