@@ -210,30 +210,30 @@ namespace MagatheriumTwo.Models
 
                         // index作成
 
-                        var l = MyTools.GetDBIndexs(conn);
+                        var indexes = MyTools.GetDBIndexs(conn);
                         using (var cmd = conn.CreateCommand())
                         {
-                            if (!l.Any(x => x == "Index_folde_name"))
+                            if (!indexes.Any(x => x == "Index_folde_name"))
                             {
                                 cmd.CommandText = "CREATE INDEX [Index_folde_name] ON [folder_property]([folder_name])";
                                 cmd.ExecuteNonQuery();
                             }
-                            if (!l.Any(x => x == "Index_create_date"))
+                            if (!indexes.Any(x => x == "Index_create_date"))
                             {
                                 cmd.CommandText = "CREATE INDEX [Index_create_date] ON [folder_property]([create_date])";
                                 cmd.ExecuteNonQuery();
                             }
-                            if (!l.Any(x => x == "Index_update_date"))
+                            if (!indexes.Any(x => x == "Index_update_date"))
                             {
                                 cmd.CommandText = "CREATE INDEX [Index_update_date] ON [folder_property]([update_date])";
                                 cmd.ExecuteNonQuery();
                             }
-                            if (!l.Any(x => x == "Index_lastplay_date"))
+                            if (!indexes.Any(x => x == "Index_lastplay_date"))
                             {
                                 cmd.CommandText = "CREATE INDEX [Index_lastplay_date] ON [folder_property]([lastplay_date])";
                                 cmd.ExecuteNonQuery();
                             }
-                            if (!l.Any(x => x == "Index_is_favolite"))
+                            if (!indexes.Any(x => x == "Index_is_favolite"))
                             {
                                 cmd.CommandText = "CREATE INDEX [Index_is_favolite] ON [folder_property]([is_favolite])";
                                 cmd.ExecuteNonQuery();
@@ -1197,8 +1197,8 @@ namespace MagatheriumTwo.Models
                             _profile.group_mode = (FOLDER_GROUP_MODE)Enum.ToObject(typeof(FOLDER_GROUP_MODE), reader.GetInt32(15));
                             _profile.IsWide = reader.GetInt32(16) == 1;
 
-                            var o = reader.GetInt32EX(17);
-                            _profile.HasVideoFile = o != null && o == 1;
+                            var has_videofile = reader.GetInt32EX(17);
+                            _profile.HasVideoFile = has_videofile != null && has_videofile == 1;
                             _profile.CreateDate = reader.GetDateTimeEX(18);
                             _profile.UpdateDate = reader.GetDateTimeEX(19);
                             _profile.LastPlayDate = reader.GetDateTimeEX(20);
@@ -1387,13 +1387,13 @@ namespace MagatheriumTwo.Models
                 };
                 cmd.Parameters.Add(create_date);
 
-                var update_humey = new SQLiteParameter
+                var update_date = new SQLiteParameter
                 {
                     ParameterName = "update_date",
                     DbType = System.Data.DbType.DateTime,
                     Value = prof.UpdateDate
                 };
-                cmd.Parameters.Add(update_humey);
+                cmd.Parameters.Add(update_date);
 
                 var lastplay_date = new SQLiteParameter
                 {
