@@ -193,18 +193,18 @@ namespace MagatheriumTwo.Models
         public void CreateTrimingName()
         {
             SubtitleCommand = NewFileNameModel.SUBTITLE_COMMAND.TRIMING;
-            NewFileNameModel NumberString = new NewFileNameModel(Filename, Extension ?? "", Folder, Is分割, NewFileNameModel.SUBTITLE_COMMAND.TRIMING, _fp, ref this._HasHundred);
-            Number = NumberString.EpisodeNumber;
-            SecondNumber = NumberString.SecondNumber;
+            NewFileNameModel nameModel = new NewFileNameModel(Filename, Extension ?? "", Folder, Is分割, NewFileNameModel.SUBTITLE_COMMAND.TRIMING, _fp, ref this._HasHundred);
+            Number = nameModel.EpisodeNumber;
+            SecondNumber = nameModel.SecondNumber;
             if (Is分割)
-                Part = NumberString.Part;
+                Part = nameModel.Part;
             else
                 Part = null;
-            Subtitle = NumberString.SubTitle;
-            if (!string.IsNullOrWhiteSpace(NumberString.NewName))
+            Subtitle = nameModel.SubTitle;
+            if (!string.IsNullOrWhiteSpace(nameModel.NewName))
             {
                 string ext = string.IsNullOrEmpty(NewExtension) ? Extension : NewExtension;
-                NewName = NumberString.NewName.Trim() + ext.Trim();
+                NewName = nameModel.NewName.Trim() + ext.Trim();
             }
             else
                 NewName = "";
@@ -276,18 +276,18 @@ namespace MagatheriumTwo.Models
             }
             else
             {
-                NewFileNameModel NumberString = new NewFileNameModel(Filename, Extension ?? "", Folder, Is分割, SubtitleCommand, _fp, ref this._HasHundred);
-                Number = NumberString.EpisodeNumber;
-                SecondNumber = NumberString.SecondNumber;
+                NewFileNameModel nameModel = new NewFileNameModel(Filename, Extension ?? "", Folder, Is分割, SubtitleCommand, _fp, ref this._HasHundred);
+                Number = nameModel.EpisodeNumber;
+                SecondNumber = nameModel.SecondNumber;
                 if (Is分割)
-                    Part = NumberString.Part;
+                    Part = nameModel.Part;
                 else
                     Part = null;
-                Subtitle = NumberString.SubTitle;
-                if (!string.IsNullOrWhiteSpace(NumberString.NewName))
+                Subtitle = nameModel.SubTitle;
+                if (!string.IsNullOrWhiteSpace(nameModel.NewName))
                 {
                     string ext = string.IsNullOrEmpty(NewExtension) ? Extension : NewExtension;
-                    NewName = NumberString.NewName.Trim() + ext.Trim();
+                    NewName = nameModel.NewName.Trim() + ext.Trim();
                 }
                 else
                     NewName = "";
@@ -311,8 +311,7 @@ namespace MagatheriumTwo.Models
             }
             SetExtension();
 
-            FolderProperty fp = await FolderPropertyManager.Get(so.Parent.ParsingName);
-            _fp = fp;
+            _fp = await FolderPropertyManager.Get(so.Parent.ParsingName);
             if (so.ParsingName.IndexOf("::") != 0 && _fp != null && FileSize > 5000000)
             {
                 GetMediaInfo();

@@ -247,10 +247,10 @@ namespace MagatheriumTwo.Models
                     {
                         using (var streamIcon = new MemoryStream(IconArray))
                         {
-                            var temp = BitmapDecoder.Create(streamIcon, BitmapCreateOptions.None, BitmapCacheOption.Default);
-                            var b = new WriteableBitmap(temp.Frames[0]);
-                            b.Freeze();
-                            _Icon = b;
+                            var decoder = BitmapDecoder.Create(streamIcon, BitmapCreateOptions.None, BitmapCacheOption.Default);
+                            var bitmap = new WriteableBitmap(decoder.Frames[0]);
+                            bitmap.Freeze();
+                            _Icon = bitmap;
                         }
                     });
                 }
@@ -413,11 +413,11 @@ namespace MagatheriumTwo.Models
                             {
                                 using (var streamThumb = new MemoryStream(ThumbnailArray))
                                 {
-                                    var temp = BitmapDecoder.Create(streamThumb, BitmapCreateOptions.None, BitmapCacheOption.Default);
-                                    var b = new WriteableBitmap(temp.Frames[0]);
-                                    b.Freeze();
-                                    if (b.Width > 100)
-                                        _Thumnbnail = b;
+                                    var decoder = BitmapDecoder.Create(streamThumb, BitmapCreateOptions.None, BitmapCacheOption.Default);
+                                    var bitmap = new WriteableBitmap(decoder.Frames[0]);
+                                    bitmap.Freeze();
+                                    if (bitmap.Width > 100)
+                                        _Thumnbnail = bitmap;
                                     else
                                         _ThumbnailArray = null;
                                 }
@@ -524,8 +524,7 @@ namespace MagatheriumTwo.Models
                 try
                 {
 
-                    var src = new BitmapImage(new Uri(filename));
-                    _Thumnbnail = src;
+                    _Thumnbnail = new BitmapImage(new Uri(filename));
                     OnPropertyChanged(() => Thumnbnail);
                 }
                 catch (Exception)

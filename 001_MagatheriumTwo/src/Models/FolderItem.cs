@@ -86,9 +86,7 @@ namespace MagatheriumTwo.Models {
 		#region メソッド
 
 		async void SetFolderProperty(ShellObject so) {
-			var fp = _folderProperty;
-			var prop = await FolderPropertyManager.Get(so.ParsingName);
-			this._folderProperty = prop;
+			this._folderProperty = await FolderPropertyManager.Get(so.ParsingName);
 
 			OnPropertyChanged(() => FolderTitle);
 		}
