@@ -60,10 +60,10 @@ namespace MagatheriumTwo.Models
         {
             public int Compare(object x, object y)
             {
-                FolderNode item1 = x as FolderNode;
-                FolderNode item2 =  y as FolderNode;
+                FolderNode nodeX = x as FolderNode;
+                FolderNode nodeY = y as FolderNode;
 
-                return item1.Text.CompareTo(item2.Text);
+                return nodeX.Text.CompareTo(nodeY.Text);
             }
         }
 
@@ -185,23 +185,23 @@ namespace MagatheriumTwo.Models
             if (force)
                 LoadChildrenSync();
 
-            FolderNode f = null;
+            FolderNode found = null;
             if (IsChildrenReady)
             {
                 if (force)
                     IsExpanded = true;
-                foreach (var i in Children.Where(x=>!x.IsDummy))
+                foreach (var child in Children.Where(x=>!x.IsDummy))
                 {
-                    f = i.Find(FullName, force);
-                    if (f != null)
+                    found = child.Find(FullName, force);
+                    if (found != null)
                     {
                         if (force)
-                            f.IsExpanded = true;
-                        return f;
+                            found.IsExpanded = true;
+                        return found;
                     }
                 }
             }
-            return f;
+            return found;
         }
 
         public FolderNode Find(ShellObject so)
@@ -211,12 +211,12 @@ namespace MagatheriumTwo.Models
             if (Shell.ParsingName[0] != ':' && so.ParsingName.ToLower().IndexOf(Shell.ParsingName.ToLower()) != 0 && Shell.ParsingName.ToLower() != desktop)
                 return null;
             LoadChildrenSync();
-            foreach (var i in Children.Where(x=>!x.IsDummy))
+            foreach (var child in Children.Where(x=>!x.IsDummy))
             {
-                FolderNode f = i.Find(so);
-                if (f != null)
+                FolderNode found = child.Find(so);
+                if (found != null)
                 {
-                    return f;
+                    return found;
                 }
             }
             return null;
@@ -232,11 +232,11 @@ namespace MagatheriumTwo.Models
                 return null;
             if (Shell.ParsingName.Substring(0, 1) != ":" && Shell.ParsingName.ToLower() != desktop && FullName.ToLower().IndexOf(Shell.ParsingName.ToLower()) < 0)
                 return null;
-            foreach (var i in Children.Where(x=>!x.IsDummy))
+            foreach (var child in Children.Where(x=>!x.IsDummy))
             {
-                FolderNode f = i.Find(FullName);
-                if (f != null)
-                    return f;
+                FolderNode found = child.Find(FullName);
+                if (found != null)
+                    return found;
             }
             return null;
         }
@@ -251,10 +251,10 @@ namespace MagatheriumTwo.Models
                 {
                     if (IsChildrenReady && Children != null)
                     {
-                        foreach (var i in Children.Where(x=>!x.IsDummy).ToArray())
+                        foreach (var child in Children.Where(x=>!x.IsDummy).ToArray())
                         {
-                            foreach (var k in i.FindAll(FullName))
-                                yield return k;
+                            foreach (var found in child.FindAll(FullName))
+                                yield return found;
                         }
                     }
                 }
@@ -265,8 +265,8 @@ namespace MagatheriumTwo.Models
         {
             if (IsChildrenReady)
             {
-                foreach (var i in Children)
-                    yield return i;
+                foreach (var child in Children)
+                    yield return child;
             }
             else
             {
@@ -318,14 +318,14 @@ namespace MagatheriumTwo.Models
                             try
                             {
 
-                                foreach (var i in folders)
+                                foreach (var folder in folders)
                                 {
-                                    if (!i.ParsingName.IsArchive()
-                                        && i.ParsingName != recycle
-                                        && i.ParsingName != control_panel
+                                    if (!folder.ParsingName.IsArchive()
+                                        && folder.ParsingName != recycle
+                                        && folder.ParsingName != control_panel
                                         )
                                     {
-                                        var child = new FolderNode(i, this, FolderStyle);
+                                        var child = new FolderNode(folder, this, FolderStyle);
                                         if (child != null)
                                         {
                                             Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -370,14 +370,14 @@ namespace MagatheriumTwo.Models
                     if (so is ShellContainer)
                     {
                         var folders = Shell.OfType<ShellFolder>();
-                        foreach (var i in folders)
+                        foreach (var folder in folders)
                         {
-                            if (!i.ParsingName.IsArchive()
-                                && i.ParsingName != recycle
-                                && i.ParsingName != control_panel 
+                            if (!folder.ParsingName.IsArchive()
+                                && folder.ParsingName != recycle
+                                && folder.ParsingName != control_panel 
                                 )
                             {
-                                var child = new FolderNode(i, this, FolderStyle);
+                                var child = new FolderNode(folder, this, FolderStyle);
                                 if (child != null)
                                 {
                                     Application.Current.Dispatcher.Invoke(new Action(() =>

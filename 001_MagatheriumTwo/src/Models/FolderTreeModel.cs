@@ -53,12 +53,12 @@ namespace MagatheriumTwo.Models
         {
             foreach (var node in Nodes)
             {
-                var f = node.Find(folder, true);
-                if (f != null)
+                var found = node.Find(folder, true);
+                if (found != null)
                 {
-                    f.IsExpanded = true;
-                    f.IsSelected = true;
-                    return f;
+                    found.IsExpanded = true;
+                    found.IsSelected = true;
+                    return found;
                 }
             }
             return null;
@@ -69,11 +69,11 @@ namespace MagatheriumTwo.Models
             var root = Nodes.FirstOrDefault(x => x.FolderStyle == folderStyle);
             if (root != null)
             {
-                var c = root.Find(folder, true);
-                if (c != null)
+                var found = root.Find(folder, true);
+                if (found != null)
                 {
-                    c.IsExpanded = true;
-                    c.IsSelected = true;
+                    found.IsExpanded = true;
+                    found.IsSelected = true;
                 }
             }
         }
@@ -83,16 +83,16 @@ namespace MagatheriumTwo.Models
             string folder = sender as string;
             if (!string.IsNullOrWhiteSpace(folder))
             {
-                string p = Path.GetDirectoryName(folder);
+                string parentFolder = Path.GetDirectoryName(folder);
                 foreach (var node in Nodes)
                 {
-                    var d = node.Find(p, false);
-                    if (d != null && d.IsChildrenReady)
+                    var parentNode = node.Find(parentFolder, false);
+                    if (parentNode != null && parentNode.IsChildrenReady)
                     {
                         try
                         {
-                            FolderNode child = new FolderNode(ShellObject.FromParsingName(folder) as ShellFolder, d, d.FolderStyle);
-                            d.Children.Add(child);
+                            FolderNode child = new FolderNode(ShellObject.FromParsingName(folder) as ShellFolder, parentNode, parentNode.FolderStyle);
+                            parentNode.Children.Add(child);
                         }
                         catch
                         {
@@ -111,12 +111,12 @@ namespace MagatheriumTwo.Models
                 {
                     foreach (var node in Nodes)
                     {
-                        var d = node.Find(folder, false);
-                        if (d != null && d.Parent != null)
+                        var deletedNode = node.Find(folder, false);
+                        if (deletedNode != null && deletedNode.Parent != null)
                         {
                             try
                             {
-                                d.Parent.Children.Remove(d);
+                                deletedNode.Parent.Children.Remove(deletedNode);
                             }
                             catch
                             {
