@@ -176,8 +176,8 @@ namespace MagatheriumTwo.Models
 
 		public void CreateTrimingMenu()
 		{
-			MenuItem fixVideoContainerMenu = new MenuItem() { Header = "サブタイトルをトリミング" };
-			fixVideoContainerMenu.Click += (sender, e) =>
+			MenuItem trimingMenu = new MenuItem() { Header = "サブタイトルをトリミング" };
+			trimingMenu.Click += (sender, e) =>
 			{
 				foreach (var item in GetFiles().OfType<FileItem>().Where(x=>x.Kind == KIND.VIDEO && x.IsSelected))
 				{
@@ -186,7 +186,7 @@ namespace MagatheriumTwo.Models
 				if(AnalizeRequest != null)
 				{ AnalizeRequest(); }
 			};
-			ContextMenu.Items.Add(fixVideoContainerMenu);
+			ContextMenu.Items.Add(trimingMenu);
 		}
 
         private async void AnotherWindowMenu_Click(object sender, RoutedEventArgs e)
@@ -194,18 +194,18 @@ namespace MagatheriumTwo.Models
             ContextMenu.IsOpen = false;
             if(GetAnotherWindowFolder != null && GetAnotherWindowFolder()!="")
             {
-                var tm = GetFiles().Where(x => x.IsSelected).Select(x => x.FullName).ToArray();
-                if (tm != null && tm.Length != 0)
+                var files = GetFiles().Where(x => x.IsSelected).Select(x => x.FullName).ToArray();
+                if (files != null && files.Length != 0)
                 {
                     Task.Factory.StartNew(() =>
                     {
-                        FileOperation.Move(tm, GetAnotherWindowFolder());
+                        FileOperation.Move(files, GetAnotherWindowFolder());
                     });
 
-                    var _fp = await FolderPropertyManager.Get(GetAnotherWindowFolder());
-                    if (_fp != null)
+                    var destProperty = await FolderPropertyManager.Get(GetAnotherWindowFolder());
+                    if (destProperty != null)
                     {
-                        _fp.LastTransferTime = DateTime.Now;
+                        destProperty.LastTransferTime = DateTime.Now;
                     }
                 }
             }
@@ -263,10 +263,10 @@ namespace MagatheriumTwo.Models
 			};
 			CopyFilenameToClipBoardMenu.Click += (sender, e) =>
 			{
-				var fp = GetFiles().FirstOrDefault(x => x.IsSelected);
-				if (fp != null)
+				var selected = GetFiles().FirstOrDefault(x => x.IsSelected);
+				if (selected != null)
 				{
-					Clipboard.SetText(fp.FilenameWithoutExtension);
+					Clipboard.SetText(selected.FilenameWithoutExtension);
 				}
 			};
 			ContextMenu.Items.Add(CopyFilenameToClipBoardMenu);
@@ -297,10 +297,10 @@ namespace MagatheriumTwo.Models
 			};
 			CopyMenu.Click += (sender, e) =>
 			{
-				var tm = GetFiles().Where(x=>x.IsSelected).Where(x => Directory.Exists(x.FullName) || File.Exists(x.FullName)).Select(x => x.FullName).ToArray();
-				if (tm.Length > 0)
+				var files = GetFiles().Where(x=>x.IsSelected).Where(x => Directory.Exists(x.FullName) || File.Exists(x.FullName)).Select(x => x.FullName).ToArray();
+				if (files.Length > 0)
 				{
-					ClipboardOperation.Copy(tm);
+					ClipboardOperation.Copy(files);
 				}
 			};
 			ContextMenu.Items.Add(CopyMenu);
@@ -319,13 +319,13 @@ namespace MagatheriumTwo.Models
 			};
 			CreateFolderMenu.Click += (sender, e) =>
 			{
-				var fp = GetFiles().FirstOrDefault(x => x.IsSelected);
+				var selected = GetFiles().FirstOrDefault(x => x.IsSelected);
 				var thisfolder = GetFolder();
 				if (Directory.Exists(thisfolder))
 				{
-					if (fp != null)
+					if (selected != null)
 					{
-						var cf = new CreateFolder(thisfolder,fp.Filename);
+						var cf = new CreateFolder(thisfolder,selected.Filename);
 						cf.ShowDialog();
 					}
 					else
@@ -351,10 +351,10 @@ namespace MagatheriumTwo.Models
 			};
 			CutMenu.Click += (sender, e) =>
 			{
-				var tm = GetFiles().Where(x => x.IsSelected).Where(x => Directory.Exists(x.FullName) || File.Exists(x.FullName)).Select(x => x.FullName).ToArray();
-				if (tm.Length > 0)
+				var files = GetFiles().Where(x => x.IsSelected).Where(x => Directory.Exists(x.FullName) || File.Exists(x.FullName)).Select(x => x.FullName).ToArray();
+				if (files.Length > 0)
 				{
-					ClipboardOperation.Move(tm);
+					ClipboardOperation.Move(files);
 				}
 			};
 			ContextMenu.Items.Add(CutMenu);
@@ -373,10 +373,10 @@ namespace MagatheriumTwo.Models
 			};
 			DeleteMenu.Click += (sender, e) =>
 			{
-				var tm = GetFiles().Where(x => x.IsSelected).Where(x => Directory.Exists(x.FullName) || File.Exists(x.FullName)).Select(x => x.FullName).ToArray();
-				if (tm.Length > 0)
+				var files = GetFiles().Where(x => x.IsSelected).Where(x => Directory.Exists(x.FullName) || File.Exists(x.FullName)).Select(x => x.FullName).ToArray();
+				if (files.Length > 0)
 				{
-					FileOperation.Delete(tm);
+					FileOperation.Delete(files);
 				}
 			};
 			ContextMenu.Items.Add(DeleteMenu);
@@ -403,10 +403,10 @@ namespace MagatheriumTwo.Models
 			}
 			ExplorerMenu.Click += (sender, e) =>
 			{
-				var f = GetFolder();
-				if (Directory.Exists(f))
+				var thisfolder = GetFolder();
+				if (Directory.Exists(thisfolder))
 				{
-					Process.Start("EXPLORER.EXE", "/e,\"" + f + "\"");
+					Process.Start("EXPLORER.EXE", "/e,\"" + thisfolder + "\"");
 				}
 			};
 			ContextMenu.Items.Add(ExplorerMenu);
@@ -570,20 +570,20 @@ namespace MagatheriumTwo.Models
 						});
 						if (GetFolder().IndexOf(dest) != 0 && dest.IndexOf(GetFolder()) != 0)
 						{
-							string tr = dest;
+							string transferred = dest;
 							if (files.Length == 1 && Directory.Exists(files[0]))
 							{
 								var dirname = Path.GetFileName(files[0]);
-								tr = Path.Combine(dest,dirname);
+								transferred = Path.Combine(dest,dirname);
 							}
 							if (ItemTransfared != null)
 							{
-								ItemTransfared(tr, EventArgs.Empty);
+								ItemTransfared(transferred, EventArgs.Empty);
 							}
-							var _fp = await FolderPropertyManager.Get(dest);
-							if(_fp != null)
+							var destProperty = await FolderPropertyManager.Get(dest);
+							if(destProperty != null)
 							{
-								_fp.LastTransferTime = DateTime.Now;
+								destProperty.LastTransferTime = DateTime.Now;
 							}
 						}
 					}

@@ -207,8 +207,8 @@ namespace MagatheriumTwo.Models {
 					while ((str = p.StandardError.ReadLine()) != null) {
 						str = str.ToLower().Trim();
 						if (str.Contains("frame")) {
-							double d = stringToSecond(str);
-							Application.Current.Dispatcher.Invoke(() => Time = d);
+							double seconds = stringToSecond(str);
+							Application.Current.Dispatcher.Invoke(() => Time = seconds);
 						}
 					}
 				}
@@ -217,9 +217,9 @@ namespace MagatheriumTwo.Models {
 			.ContinueWith(x => {
 				//終わった模様
 				Time = Duration;
-				var a = new FileInfo(_fullname).Length;
-				var b = File.Exists(Mp4Name) ? new FileInfo(Mp4Name).Length : 0;
-				if (Math.Abs(a - b) * 20 > a) {
+				var sourceLength = new FileInfo(_fullname).Length;
+				var outputLength = File.Exists(Mp4Name) ? new FileInfo(Mp4Name).Length : 0;
+				if (Math.Abs(sourceLength - outputLength) * 20 > sourceLength) {
 					FlvMode = false;
 					Description = "変換失敗";
 					try {

@@ -15,7 +15,7 @@ namespace MagatheriumTwo.Models
         private object _lock = new object();
         private ShellObject _shell;
         private bool disposedValue;
-        private Action<ShellObject> myAction;
+        private Action<ShellObject> clickAction;
 
         public ShellMenuItem()
         {
@@ -23,7 +23,7 @@ namespace MagatheriumTwo.Models
             this.MinWidth = 200;
         }
 
-        public Action<ShellObject> ClickCommand { set { myAction = value; } }
+        public Action<ShellObject> ClickCommand { set { clickAction = value; } }
         public string header { set { Header = value; } }
 
         public bool IsParent
@@ -97,15 +97,15 @@ namespace MagatheriumTwo.Models
                     var folders = (_shell as ShellContainer).OfType<Microsoft.WindowsAPICodePack.Shell.ShellFolder>().Where(x => System.IO.Directory.Exists(x.ParsingName)).OrderBy(x => x.Name).ToArray();
                     if (IsParent)
                     {
-                        Items.Add(new ShellMenuItem() { Shell = _shell.Parent, header = "Parent:" + _shell.Parent.Name, ClickCommand = myAction });
+                        Items.Add(new ShellMenuItem() { Shell = _shell.Parent, header = "Parent:" + _shell.Parent.Name, ClickCommand = clickAction });
                         if (folders.Count() > 0)
                         {
                             Items.Add(new Separator());
                         }
                     }
-                    foreach (var i in folders)
+                    foreach (var folder in folders)
                     {
-                        Items.Add(new ShellMenuItem() { Shell = i, ClickCommand = myAction });
+                        Items.Add(new ShellMenuItem() { Shell = folder, ClickCommand = clickAction });
                     }
                     IsExpand = true;
                 }
@@ -116,7 +116,7 @@ namespace MagatheriumTwo.Models
         {
             base.OnMouseLeftButtonDown(e);
             IsEnabled = false;
-            Dispatcher.BeginInvoke(myAction, _shell);
+            Dispatcher.BeginInvoke(clickAction, _shell);
         }
     }
 }
