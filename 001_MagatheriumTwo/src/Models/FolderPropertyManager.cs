@@ -69,7 +69,7 @@ namespace MagatheriumTwo.Models
 		/// <summary>
 		/// 指定した文字列をフォルダ名に含むフォルダの一覧を取得します。
 		/// </summary>
-		public static async Task<List<string>> FInd(string findtext)
+		public static async Task<List<string>> Find(string findtext)
 		{
 			await Flush();
 			return await Task.Run(() =>

@@ -285,7 +285,7 @@ namespace MagatheriumTwo.ViewModels
         private async void LoadFind()
         {
             this.FIndCurrentName = "Find";
-            var collection = await FolderPropertyManager.FInd(this.FindText.Trim());
+            var collection = await FolderPropertyManager.Find(this.FindText.Trim());
             this.Folders.Clear();
             collection.ForEach(x => this.Folders.Add(new FindItem { Title = Path.GetFileName(x), Fullname = x }));
         }
