@@ -79,14 +79,11 @@ namespace MagatheriumTwo.Models
 					{
 						return false;
 					}
-					using (IEnumerator<FileItem> enumerator = Files.OfType<FileItem>().GetEnumerator())
+					foreach (FileItem item in Files.OfType<FileItem>())
 					{
-						while (enumerator.MoveNext())
+						if (item.CanRename)
 						{
-							if (enumerator.Current.CanRename)
-							{
-								return true;
-							}
+							return true;
 						}
 					}
 				}
@@ -123,7 +120,7 @@ namespace MagatheriumTwo.Models
 					if (value != null)
 					{
 						Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-						{ LoadFolder(); }), new object[] { });
+						{ LoadFolder(); }));
 					}
 				}
 			}
@@ -272,9 +269,7 @@ namespace MagatheriumTwo.Models
 
 		public static BrowserModel AnotherInstance(BrowserModel model)
 		{
-			var m = _models.FirstOrDefault(x => x != model);
-			if (m != null) { return m; }
-			return null;
+			return _models.FirstOrDefault(x => x != model);
 		}
 
 		/// <summary>
@@ -507,7 +502,7 @@ namespace MagatheriumTwo.Models
 
 			//フォルダ読み込み
 			await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
-			{ LoadFolder(); }), new object[] { });
+			{ LoadFolder(); }));
 		}
 
 		//長いファイル名用
@@ -722,8 +717,8 @@ namespace MagatheriumTwo.Models
 				{
 					double first = videoitems.Min((x) => x.Number);
 					double last = videoitems.Max((x) => x.Number);
-					double _sn = videoitems.Max((x) => x.SecondNumber);
-					last = (_sn > last) ? _sn : last;
+					double lastSecond = videoitems.Max((x) => x.SecondNumber);
+					last = (lastSecond > last) ? lastSecond : last;
 					if (FolderProperty.MaxTitleNumber() > 0)
 					{
 						if (FolderProperty.MinTitleNumber() < first)
@@ -736,54 +731,54 @@ namespace MagatheriumTwo.Models
 						}
 					}
 
-					var ns = Enumerable.Range((int)first, (int)(last - first + 1)).ToList();
+					var missing = Enumerable.Range((int)first, (int)(last - first + 1)).ToList();
 					foreach (FileItemBase item in items)
 					{
 						if (item.SecondNumber > item.Number)
 						{
 							foreach (int n in Enumerable.Range((int)item.Number, (int)(item.SecondNumber - item.Number + 1)))
 							{
-								if (ns.Contains(n))
+								if (missing.Contains(n))
 								{
-									ns.Remove(n);
+									missing.Remove(n);
 								}
 							}
 							continue;
 						}
 
-						if (ns.Contains((int)item.Number))
+						if (missing.Contains((int)item.Number))
 						{
-							ns.Remove((int)item.Number);
+							missing.Remove((int)item.Number);
 						}
 
 					}
-					string str = "最終話" + last + " ";
-					if (ns.Count > 0)
+					string info = "最終話" + last + " ";
+					if (missing.Count > 0)
 					{
 						int n;
-						string s = "";
-						for (int i = 0; i < ns.Count; i++)
+						string missingList = "";
+						for (int i = 0; i < missing.Count; i++)
 						{
-							n = ns[i];
-							string tmp = n.ToString();
-							for (int j = i + 1; j < ns.Count; j++)
+							n = missing[i];
+							string range = n.ToString();
+							for (int j = i + 1; j < missing.Count; j++)
 							{
-								if (ns[j - 1] + 1 < ns[j])
+								if (missing[j - 1] + 1 < missing[j])
 								{
 									break;
 								}
-								tmp = n.ToString() + "-" + ns[j].ToString();
+								range = n.ToString() + "-" + missing[j].ToString();
 								i = j;
 							}
 
-							s += tmp + ",";
+							missingList += range + ",";
 						}
 
-						s = s.Substring(0, s.Length - 1);
+						missingList = missingList.Substring(0, missingList.Length - 1);
 
 						if (FolderProperty.Exclusion == false)
 						{
-							if (ns.Max() == last && s.Contains(",") == false)
+							if (missing.Max() == last && missingList.Contains(",") == false)
 							{
 								FolderStatus = FOLDER_STATUS.不足;
 							}
@@ -793,10 +788,10 @@ namespace MagatheriumTwo.Models
 							}
 						}
 
-						str += ("欠損:" + s);
+						info += ("欠損:" + missingList);
 					}
 
-					FolderInformation = str;
+					FolderInformation = info;
 				}
 			}
 			catch (Exception ex)
@@ -838,28 +833,28 @@ namespace MagatheriumTwo.Models
 		private void 話数重複Check(FileItemBase[] fileitems)
 		{
 			IEnumerable<FileItem> items = fileitems.OfType<FileItem>();
-			foreach (var item in items.Where((x) => x.Number >= 0)
+			foreach (var group in items.Where((x) => x.Number >= 0)
 					.GroupBy((x) => x.Number)
 					.ToArray()
 					.Where((x) => x.Count() > 1))
 			{
-				if (item.Count() > 1)
+				if (group.Count() > 1)
 				{
-					item.ForEach((x) =>
+					group.ForEach((x) =>
 					{
 						x.Is分割 = true;
 						x.UpdateNumber();
 					});
 
-					if (item.Where((x) => x.Part <= 0).Count() <= 0
-						&& item.GroupBy((x) => x.Part)
+					if (group.Where((x) => x.Part <= 0).Count() <= 0
+						&& group.GroupBy((x) => x.Part)
 							.ToArray()
 							.Where(x => x.Count() > 1)
 							.Count() <= 0)
 					{
 						continue;
 					}
-					item.ForEach((x) =>
+					group.ForEach((x) =>
 					{
 						x.Is分割 = false;
 						x.Mode = MODE.重複;

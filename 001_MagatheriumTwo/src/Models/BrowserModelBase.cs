@@ -184,12 +184,12 @@ namespace MagatheriumTwo.Models
                         await Task.Delay(100);
                     }
 
-                    bool b = false;
+                    bool sizeChanging = false;
                     lock (LcFiles)
                     {
-                        b = Files.Any(x => x.Mode == MODE.サイズ変化);
+                        sizeChanging = Files.Any(x => x.Mode == MODE.サイズ変化);
                     }
-                    if (b)
+                    if (sizeChanging)
                     {
                         _timer.Start();
                     }
@@ -226,7 +226,7 @@ namespace MagatheriumTwo.Models
 
                         if (item.Kind == KIND.VIDEO)
                         {
-                            var fp = await FolderPropertyManager.Get(Folder);
+                            await FolderPropertyManager.Get(Folder);
                         }
 
                         Analize();

@@ -141,9 +141,9 @@ namespace MagatheriumTwo.Models
 
             if (Directory.Exists(fullname))
             {
-                if (ShellObject.FromParsingName(fullname) is ShellContainer tmp)
+                if (ShellObject.FromParsingName(fullname) is ShellContainer container)
                 {
-                    this.CurrentShell = tmp;
+                    this.CurrentShell = container;
                     return;
                 }
 
@@ -205,10 +205,10 @@ namespace MagatheriumTwo.Models
             string target = CommonSetting.HomeFolder;
             if (Directory.Exists(target))
             {
-                if (ShellObject.FromParsingName(target) is ShellContainer tmp)
+                if (ShellObject.FromParsingName(target) is ShellContainer container)
                 {
-                    rootFolder = tmp.ParsingName;
-                    this.CurrentShell = tmp;
+                    rootFolder = container.ParsingName;
+                    this.CurrentShell = container;
                 }
             }
             _browserMode = BROWSER_MODE.HOME;
