@@ -83,10 +83,10 @@ namespace MagatheriumTwo.Models
             {
                 return Marshal.PtrToStringUni(MediaInfo32Wrapper.NativeMethods.MediaInfo_Get(this.Handle, (System.IntPtr)((int)StreamKind), (System.IntPtr)StreamNumber, Parameter, (System.IntPtr)((int)KindOfInfo), (System.IntPtr)((int)KindOfSearch)));
             }
-            nint intPtr = Marshal.StringToHGlobalAnsi(Parameter);
-            string stringAnsi = Marshal.PtrToStringAnsi(MediaInfo32Wrapper.NativeMethods.MediaInfoA_Get(this.Handle, (System.IntPtr)((int)StreamKind), (System.IntPtr)StreamNumber, intPtr, (System.IntPtr)((int)KindOfInfo), (System.IntPtr)((int)KindOfSearch)));
-            Marshal.FreeHGlobal(intPtr);
-            return stringAnsi;
+            nint parameterPtr = Marshal.StringToHGlobalAnsi(Parameter);
+            string value = Marshal.PtrToStringAnsi(MediaInfo32Wrapper.NativeMethods.MediaInfoA_Get(this.Handle, (System.IntPtr)((int)StreamKind), (System.IntPtr)StreamNumber, parameterPtr, (System.IntPtr)((int)KindOfInfo), (System.IntPtr)((int)KindOfSearch)));
+            Marshal.FreeHGlobal(parameterPtr);
+            return value;
         }
 
         /// <summary>
@@ -141,10 +141,10 @@ namespace MagatheriumTwo.Models
             {
                 return (int)MediaInfo32Wrapper.NativeMethods.MediaInfo_Open(this.Handle, FileName);
             }
-            nint intPtr = Marshal.StringToHGlobalAnsi(FileName);
-            int num = (int)MediaInfo32Wrapper.NativeMethods.MediaInfoA_Open(this.Handle, intPtr);
-            Marshal.FreeHGlobal(intPtr);
-            return num;
+            nint fileNamePtr = Marshal.StringToHGlobalAnsi(FileName);
+            int result = (int)MediaInfo32Wrapper.NativeMethods.MediaInfoA_Open(this.Handle, fileNamePtr);
+            Marshal.FreeHGlobal(fileNamePtr);
+            return result;
         }
 
         /// <summary>
@@ -184,12 +184,12 @@ namespace MagatheriumTwo.Models
             {
                 return Marshal.PtrToStringUni(MediaInfo32Wrapper.NativeMethods.MediaInfo_Option(this.Handle, Option, Value));
             }
-            nint intPtr = Marshal.StringToHGlobalAnsi(Option);
-            nint intPtr1 = Marshal.StringToHGlobalAnsi(Value);
-            string stringAnsi = Marshal.PtrToStringAnsi(MediaInfo32Wrapper.NativeMethods.MediaInfoA_Option(this.Handle, intPtr, intPtr1));
-            Marshal.FreeHGlobal(intPtr);
-            Marshal.FreeHGlobal(intPtr1);
-            return stringAnsi;
+            nint optionPtr = Marshal.StringToHGlobalAnsi(Option);
+            nint valuePtr = Marshal.StringToHGlobalAnsi(Value);
+            string result = Marshal.PtrToStringAnsi(MediaInfo32Wrapper.NativeMethods.MediaInfoA_Option(this.Handle, optionPtr, valuePtr));
+            Marshal.FreeHGlobal(optionPtr);
+            Marshal.FreeHGlobal(valuePtr);
+            return result;
         }
 
         public string Option(string Option_)

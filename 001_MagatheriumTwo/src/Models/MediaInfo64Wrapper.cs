@@ -54,10 +54,10 @@ namespace MagatheriumTwo.Models
             {
                 return (int)NativeMethods.MediaInfo_Open(this.Handle, FileName);
             }
-            nint intPtr = Marshal.StringToHGlobalAnsi(FileName);
-            int num = (int)NativeMethods.MediaInfoA_Open(this.Handle, intPtr);
-            Marshal.FreeHGlobal(intPtr);
-            return num;
+            nint fileNamePtr = Marshal.StringToHGlobalAnsi(FileName);
+            int result = (int)NativeMethods.MediaInfoA_Open(this.Handle, fileNamePtr);
+            Marshal.FreeHGlobal(fileNamePtr);
+            return result;
         }
 
         protected virtual void Dispose(bool disposing)

@@ -105,23 +105,23 @@ namespace MagatheriumTwo.Models
         {
             get
             {
-                string str = "";
+                string newExtension = "";
                 // A non-empty NewExtentionCache overrides every other rule.
                 if (!string.IsNullOrEmpty(this.NewExtentionCache) && this.NewExtentionCache.Length > 0)
                 {
-                    str = this.NewExtentionCache;
+                    newExtension = this.NewExtentionCache;
                 }
                 else if (this.InternetMediaType == "video/mp4")
                 {
-                    str = ".mp4";
+                    newExtension = ".mp4";
                 }
                 else if (this.InternetMediaType == "application/x-shockwave-flash")
                 {
-                    str = ".flv";
+                    newExtension = ".flv";
                 }
                 else if (this.Extension == null || this.FormatExtensions == null)
                 {
-                    str = "";
+                    newExtension = "";
                 }
                 else
                 {
@@ -130,8 +130,8 @@ namespace MagatheriumTwo.Models
                     // becomes "mpg".
                     if (this.Extension.Contains("/"))
                     {
-                        string[] strArrays = this.Extension.Split(new char[] { '/' });
-                        this.Extension = strArrays[0].Trim();
+                        string[] parts = this.Extension.Split(new char[] { '/' });
+                        this.Extension = parts[0].Trim();
                     }
                     // IndexOf is a case-sensitive substring search, so "mp" counts as found in
                     // "mp4 m4v". The length check is needed because IndexOf of an empty string
@@ -143,16 +143,16 @@ namespace MagatheriumTwo.Models
                         // extension is mp4.
                         if (this.Extension == "mp4" && this.FormatExtensions.IndexOf("mov") >= 0 || this.FormatExtensions.IndexOf("m2ts") >= 0)
                         {
-                            str = ".mp4";
+                            newExtension = ".mp4";
                         }
                         else if (this.FormatExtensions.IndexOf(' ') >= 0)
                         {
-                            string[] strArrays1 = this.FormatExtensions.Split(new char[] { ' ' });
-                            str = string.Concat(".", strArrays1[0].ToLower());
+                            string[] formats = this.FormatExtensions.Split(new char[] { ' ' });
+                            newExtension = string.Concat(".", formats[0].ToLower());
                         }
                         else
                         {
-                            str = string.Concat(".", this.FormatExtensions.ToLower());
+                            newExtension = string.Concat(".", this.FormatExtensions.ToLower());
                         }
                     }
                     else
@@ -161,11 +161,11 @@ namespace MagatheriumTwo.Models
                     }
                 }
                 // An empty FormatExtensions yields just "."; that case is turned into "" here.
-                if (str.Trim() == ".")
+                if (newExtension.Trim() == ".")
                 {
                     return "";
                 }
-                return str;
+                return newExtension;
             }
         }
 
@@ -174,7 +174,6 @@ namespace MagatheriumTwo.Models
         /// When non-empty, NewExtension returns this value unchanged.
         /// </summary>
         public string NewExtentionCache = "";
-        private List<string> _info = new List<string>();
         private object openlc = new object();
         public void Dispose()
         {
@@ -228,7 +227,7 @@ namespace MagatheriumTwo.Models
         /// </summary>
         private string GetData(IMediaInfoWrapper mediainfo, StreamKind kind, string id)
         {
-            string str;
+            string value;
             try
             {
                 switch (kind)
@@ -239,7 +238,7 @@ namespace MagatheriumTwo.Models
                             {
                                 return "";
                             }
-                            str = mediainfo.Get(kind, 0, MediaInfoData._video[id], InfoKind.Text);
+                            value = mediainfo.Get(kind, 0, MediaInfoData._video[id], InfoKind.Text);
                             break;
                         }
                     case StreamKind.Audio:
@@ -248,7 +247,7 @@ namespace MagatheriumTwo.Models
                             {
                                 return "";
                             }
-                            str = mediainfo.Get(kind, 0, MediaInfoData._audio[id], InfoKind.Text);
+                            value = mediainfo.Get(kind, 0, MediaInfoData._audio[id], InfoKind.Text);
                             break;
                         }
                     default:
@@ -257,7 +256,7 @@ namespace MagatheriumTwo.Models
                             {
                                 return "";
                             }
-                            str = mediainfo.Get(kind, 0, MediaInfoData._general[id], InfoKind.Text);
+                            value = mediainfo.Get(kind, 0, MediaInfoData._general[id], InfoKind.Text);
                             break;
                         }
                 }
@@ -267,7 +266,7 @@ namespace MagatheriumTwo.Models
                 _logger.Error(ex);
                 return "";
             }
-            return str;
+            return value;
         }
 
         /// <summary>
@@ -307,11 +306,11 @@ namespace MagatheriumTwo.Models
 
         private void mi_GetAspectRate()
         {
-            double num;
+            double aspectRate;
             string data = this.GetData(MediaInfoData.mediainfo, StreamKind.Video, "DisplayAspectRatio");
             // Parsed with the invariant culture, as the library writes a dot; text that does not
             // parse gives 0, while AspectRateString keeps the library's own text form.
-            this.AspectRate = (double.TryParse(data, NumberStyles.Float, CultureInfo.InvariantCulture, out num) ? num : 0);
+            this.AspectRate = (double.TryParse(data, NumberStyles.Float, CultureInfo.InvariantCulture, out aspectRate) ? aspectRate : 0);
             this.AspectRateString = this.GetData(MediaInfoData.mediainfo, StreamKind.Video, "DisplayAspectRatio/String");
         }
 
@@ -335,7 +334,7 @@ namespace MagatheriumTwo.Models
 
         private void mi_GetDuration()
         {
-            double num;
+            double milliseconds;
             // The value is taken as milliseconds: "5400000" gives 1 h 30 min, and empty or
             // unparsable text gives TimeSpan.Zero.
             string data = this.GetData(mediainfo, StreamKind.General, "Duration");
@@ -343,9 +342,9 @@ namespace MagatheriumTwo.Models
             {
                 data = "0";
             }
-            if (double.TryParse(data, NumberStyles.Float, CultureInfo.InvariantCulture, out num))
+            if (double.TryParse(data, NumberStyles.Float, CultureInfo.InvariantCulture, out milliseconds))
             {
-                this.Duration = TimeSpan.FromMilliseconds(num);
+                this.Duration = TimeSpan.FromMilliseconds(milliseconds);
                 return;
             }
             this.Duration = TimeSpan.Zero;
@@ -412,39 +411,39 @@ namespace MagatheriumTwo.Models
                 // Parameter index 0 is read as text and parsed as the number of parameters for the
                 // kind; each index below that number is then read back as a name. Dictionary.Add
                 // throws on a repeated name, and int.Parse throws on non-numeric text.
-                string str = MediaInfoData.mediainfo.Get(StreamKind.General, 0, 0, InfoKind.Text);
-                if (!string.IsNullOrWhiteSpace(str))
+                string count = MediaInfoData.mediainfo.Get(StreamKind.General, 0, 0, InfoKind.Text);
+                if (!string.IsNullOrWhiteSpace(count))
                 {
-                    for (int i = 0; i < int.Parse(str); i++)
+                    for (int i = 0; i < int.Parse(count); i++)
                     {
-                        string str1 = MediaInfoData.mediainfo.Get(StreamKind.General, 0, i, InfoKind.Name);
-                        MediaInfoData._general.Add(str1, i);
+                        string name = MediaInfoData.mediainfo.Get(StreamKind.General, 0, i, InfoKind.Name);
+                        MediaInfoData._general.Add(name, i);
                     }
                 }
             }
             if (MediaInfoData._video == null)
             {
                 MediaInfoData._video = new Dictionary<string, int>();
-                string str2 = MediaInfoData.mediainfo.Get(StreamKind.Video, 0, 0, InfoKind.Text);
-                if (!string.IsNullOrWhiteSpace(str2) && str2.Length > 0)
+                string count = MediaInfoData.mediainfo.Get(StreamKind.Video, 0, 0, InfoKind.Text);
+                if (!string.IsNullOrWhiteSpace(count) && count.Length > 0)
                 {
-                    for (int j = 0; j < int.Parse(str2); j++)
+                    for (int j = 0; j < int.Parse(count); j++)
                     {
-                        string str3 = MediaInfoData.mediainfo.Get(StreamKind.Video, 0, j, InfoKind.Name);
-                        MediaInfoData._video.Add(str3, j);
+                        string name = MediaInfoData.mediainfo.Get(StreamKind.Video, 0, j, InfoKind.Name);
+                        MediaInfoData._video.Add(name, j);
                     }
                 }
             }
             if (MediaInfoData._audio == null)
             {
                 MediaInfoData._audio = new Dictionary<string, int>();
-                string str4 = MediaInfoData.mediainfo.Get(StreamKind.Audio, 0, 0, InfoKind.Text);
-                if (!string.IsNullOrWhiteSpace(str4) && str4.Length > 0)
+                string count = MediaInfoData.mediainfo.Get(StreamKind.Audio, 0, 0, InfoKind.Text);
+                if (!string.IsNullOrWhiteSpace(count) && count.Length > 0)
                 {
-                    for (int k = 0; k < int.Parse(str4); k++)
+                    for (int k = 0; k < int.Parse(count); k++)
                     {
-                        string str5 = MediaInfoData.mediainfo.Get(StreamKind.Audio, 0, k, InfoKind.Name);
-                        MediaInfoData._audio.Add(str5, k);
+                        string name = MediaInfoData.mediainfo.Get(StreamKind.Audio, 0, k, InfoKind.Name);
+                        MediaInfoData._audio.Add(name, k);
                     }
                 }
             }
