@@ -76,10 +76,10 @@ namespace MagatheriumTwo.Models
             var others = Items.Where(x => !x.IsPrimary);
             if (others.Count() > 1)
             {
-                var eaches = Items.Where(x => x.DeviceName == CommonSetting.ビデオを表示するディスプレイ);
-                if (eaches.Count() == 1)
+                var chosen = Items.Where(x => x.DeviceName == CommonSetting.ビデオを表示するディスプレイ);
+                if (chosen.Count() == 1)
                 {
-                    eaches.First().IsSecondry = true;
+                    chosen.First().IsSecondry = true;
                     return;
                 }
             }

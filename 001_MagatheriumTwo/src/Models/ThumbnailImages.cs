@@ -16,7 +16,7 @@ namespace MagatheriumTwo.Models
     internal static class ThumbnailImages
     {
         private static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
-        private static CancellationTokenSource _taken_source = new CancellationTokenSource();
+        private static CancellationTokenSource _token_source = new CancellationTokenSource();
 
         static ThumbnailImages()
         {
@@ -28,7 +28,7 @@ namespace MagatheriumTwo.Models
                     Update();
                     Thread.Sleep(500);
                 }
-            }, _taken_source.Token);
+            }, _token_source.Token);
         }
 
         private static volatile Task _task = null;
@@ -53,13 +53,13 @@ namespace MagatheriumTwo.Models
                 var stream = new MemoryStream();
                 stream.Write(blob, 0, blob.Length);
                 stream.Position = 0;
-                var bimg = System.Drawing.Image.FromStream(stream);
+                var image = System.Drawing.Image.FromStream(stream);
                 var bitmapImage = new BitmapImage();
                 bitmapImage.BeginInit();
-                var sm = new MemoryStream();
-                bimg.Save(sm, System.Drawing.Imaging.ImageFormat.Bmp);
-                sm.Seek(0, SeekOrigin.Begin);
-                bitmapImage.StreamSource = sm;
+                var bmpStream = new MemoryStream();
+                image.Save(bmpStream, System.Drawing.Imaging.ImageFormat.Bmp);
+                bmpStream.Seek(0, SeekOrigin.Begin);
+                bitmapImage.StreamSource = bmpStream;
                 bitmapImage.EndInit();
 
                 return bitmapImage;
@@ -73,10 +73,9 @@ namespace MagatheriumTwo.Models
 
         private static int CreatePosition(ThumbnailUpdateItem item)
         {
-            var sc = item.Duration.TotalSeconds / 3;
-            var r = new Random(DateTime.Now.Millisecond);
-            var pos = (int)(sc * (r.NextDouble() + 1));
-            return pos;
+            var third = item.Duration.TotalSeconds / 3;
+            var random = new Random(DateTime.Now.Millisecond);
+            return (int)(third * (random.NextDouble() + 1));
         }
 
         private static string CreateThumbnail(ThumbnailUpdateItem item)
@@ -87,15 +86,15 @@ namespace MagatheriumTwo.Models
                 try
                 {
                     System.IO.File.Open(item.FileItem.FullName, FileMode.Open, FileAccess.Read, FileShare.None).Close();
-                    var width = 180;
-                    var height = (int)(width * item.Aspect);
-                    string size = $"{height}x{width}";
-                    int bellk = CreatePosition(item);
+                    var height = 180;
+                    var width = (int)(height * item.Aspect);
+                    string size = $"{width}x{height}";
+                    int position = CreatePosition(item);
                     using (var p = new Process())
                     {
                         ProcessStartInfo info = new ProcessStartInfo();
                         info.FileName = CommonSetting.FFMpeg;
-                        info.Arguments = $@" -ss {bellk}  -i ""{item.FileItem.FullName}""  -f  image2  -vframes 1 -s {size}  -y  ""{temp}""";
+                        info.Arguments = $@" -ss {position}  -i ""{item.FileItem.FullName}""  -f  image2  -vframes 1 -s {size}  -y  ""{temp}""";
                         info.CreateNoWindow = true;
                         info.RedirectStandardError = false;
                         info.UseShellExecute = false;

@@ -89,15 +89,15 @@ namespace MagatheriumTwo.Models
         {
             string text = Table.Rows[y][x].ToString();
             text = text.Replace('#', ' ').Trim();
-            var all = MultibyteToNumber.GetNumbers(text);
-            if (all.Count > 0)
+            var numbers = MultibyteToNumber.GetNumbers(text);
+            if (numbers.Count > 0)
             {
-                return MultibyteToNumber.ToDouble(all[0].Value);
+                return MultibyteToNumber.ToDouble(numbers[0].Value);
             }
-            double r = GetRomanNumber(text);
-            if (r >= 0)
+            double roman = GetRomanNumber(text);
+            if (roman >= 0)
             {
-                return r;
+                return roman;
             }
             if (text.Contains('終') || text.ToLower().Contains("last"))
             {
@@ -134,56 +134,56 @@ namespace MagatheriumTwo.Models
         private void CreateTable()
         {
             Table = new DataTable();
-            foreach (var itr in Rows)
+            foreach (var cells in Rows)
             {
                 if (Header == null)
                 {
                     Header = new List<string>();
                     HeaderName = new List<string>();
-                    var c = 1;
-                    foreach (var text in itr)
+                    var column = 1;
+                    foreach (var cell in cells)
                     {
-                        Header.Add(text.Text);
-                        var h = c++.ToString() + ":" + text.Text;
-                        Table.Columns.Add(new DataColumn(h, typeof(string)));
-                        HeaderName.Add(h);
+                        Header.Add(cell.Text);
+                        var name = column++.ToString() + ":" + cell.Text;
+                        Table.Columns.Add(new DataColumn(name, typeof(string)));
+                        HeaderName.Add(name);
                     }
                 }
                 else
                 {
                     DataRow row = Table.NewRow();
-                    int i1 = 0;
-                    List<string> listc = new List<string>();
-                    foreach (var text in itr)
+                    int column = 0;
+                    List<string> texts = new List<string>();
+                    foreach (var cell in cells)
                     {
-                        if (i1 < HeaderName.Count)
+                        if (column < HeaderName.Count)
                         {
-                            row[HeaderName[i1++]] = text.Text;
+                            row[HeaderName[column++]] = cell.Text;
                         }
-                        listc.Add(text.Text);
+                        texts.Add(cell.Text);
                     }
-                    if (listc.Distinct().Count() != 1 && i1 > 1)
+                    if (texts.Distinct().Count() != 1 && column > 1)
                         Table.Rows.Add(row);
                 }
             }
         }
 
-        private double GetRomanNumber(string a)
+        private double GetRomanNumber(string text)
         {
-            a = a.Replace("Ⅰ", "I");
-            a = a.Replace("Ⅱ", "II");
-            a = a.Replace("Ⅲ", "III");
-            a = a.Replace("Ⅳ", "IV");
-            a = a.Replace("Ⅴ", "V");
-            a = a.Replace("Ⅵ", "VI");
-            a = a.Replace("Ⅶ", "VII");
-            a = a.Replace("Ⅷ", "VIII");
-            a = a.Replace("Ⅸ", "IX");
-            a = a.Replace("Ⅹ", "X");
-            a = a.Replace("Ⅺ", "XI");
-            a = a.Replace("Ⅻ", "XII");
+            text = text.Replace("Ⅰ", "I");
+            text = text.Replace("Ⅱ", "II");
+            text = text.Replace("Ⅲ", "III");
+            text = text.Replace("Ⅳ", "IV");
+            text = text.Replace("Ⅴ", "V");
+            text = text.Replace("Ⅵ", "VI");
+            text = text.Replace("Ⅶ", "VII");
+            text = text.Replace("Ⅷ", "VIII");
+            text = text.Replace("Ⅸ", "IX");
+            text = text.Replace("Ⅹ", "X");
+            text = text.Replace("Ⅺ", "XI");
+            text = text.Replace("Ⅻ", "XII");
 
-            var m = RomanReg.Match(" " + a.ToUpper() + " ");
+            var m = RomanReg.Match(" " + text.ToUpper() + " ");
             if (!m.Success)
             {
                 return -1;
@@ -223,36 +223,36 @@ namespace MagatheriumTwo.Models
 
         private void TableNormalization()
         {
-            foreach (List<Element> itr in Rows)
+            foreach (List<Element> cells in Rows)
             {
-                for (int i = 0; i < itr.Count; i++)
+                for (int i = 0; i < cells.Count; i++)
                 {
-                    Element element = itr[i];
+                    Element element = cells[i];
                     if (element.ColSpan > 1)
                     {
-                        Element element2 = element.Clone();
-                        element2.ColSpan--;
-                        itr.Insert(i + 1, element2);
+                        Element rest = element.Clone();
+                        rest.ColSpan--;
+                        cells.Insert(i + 1, rest);
                         element.ColSpan = 1;
                     }
                 }
             }
             for (int i = 0; i < Rows.Count; i++)
             {
-                for (int y = 0; y < Rows[i].Count; y++)
+                for (int x = 0; x < Rows[i].Count; x++)
                 {
-                    Element element = Rows[i][y];
+                    Element element = Rows[i][x];
                     if (element.RowSpan > 1)
                     {
-                        Element element2 = element.Clone();
-                        element2.RowSpan--;
+                        Element rest = element.Clone();
+                        rest.RowSpan--;
                         if (Rows.Count == i + 1)
                         {
                             Rows.Add(new List<Element>());
                         }
                         try
                         {
-                            Rows[i + 1].Insert(y, element2);
+                            Rows[i + 1].Insert(x, rest);
                         }
                         catch
                         {
