@@ -145,7 +145,7 @@ namespace MagatheriumTwo.Models
             /// Pending row deletions. Update deletes them inside its transaction and clears this
             /// after the commit.
             /// </summary>
-            private System.Collections.Generic.Stack<int> _removeID;
+            private Stack<int> _removeID;
         private DispatcherTimer _updateTimer;
         private bool IsInit;
 

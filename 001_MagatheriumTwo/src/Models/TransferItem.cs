@@ -16,7 +16,7 @@ namespace MagatheriumTwo.Models
         {
         }
 
-        public TransferItem(Microsoft.WindowsAPICodePack.Shell.ShellObject shell) : base(shell)
+        public TransferItem(ShellObject shell) : base(shell)
         {
         }
 
