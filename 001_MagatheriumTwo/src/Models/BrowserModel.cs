@@ -460,7 +460,7 @@ namespace MagatheriumTwo.Models
 			}
 		}
 
-		public async Task LooadCancel()
+		public async Task LoadCancel()
 		{
 			try
 			{

@@ -12,7 +12,7 @@ namespace MagatheriumTwo.Models
 {
     internal class EpisodeModel : BindableBase
     {
-        public Action<double, string> AddSubtileItemCallback;
+        public Action<double, string> AddSubtitleItemCallback;
         public Action<double> UncheckCallback;
 
         private DelegateCommand _add_subtitle_command;
@@ -174,11 +174,11 @@ namespace MagatheriumTwo.Models
         }
         private void AddSubtitleCommandExecute()
         {
-            if (AddSubtileItemCallback != null)
+            if (AddSubtitleItemCallback != null)
             {
                 foreach (var m in items.Where(x => x.IsSelected && x.Status == EpisodeItem.STATUS.Exsisting))
                 {
-                    AddSubtileItemCallback(m.EpisodeNumber, m.Title);
+                    AddSubtitleItemCallback(m.EpisodeNumber, m.Title);
                 }
             }
         }

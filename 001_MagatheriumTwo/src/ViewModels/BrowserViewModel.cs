@@ -647,7 +647,7 @@ namespace MagatheriumTwo.ViewModels
             string folder = SelectedFolderNode.FullName;
             if (System.IO.Directory.Exists(folder))
             {
-                await _model.LooadCancel();
+                await _model.LoadCancel();
                 FileOperation.Delete(folder);
             }
         }

@@ -568,7 +568,7 @@ namespace MagatheriumTwo.ViewModels
 					}
 				});
 
-				this.Episodes.AddSubtileItemCallback = new Action<double, string>((number, subtitle) =>
+				this.Episodes.AddSubtitleItemCallback = new Action<double, string>((number, subtitle) =>
 				{
 					if (this._SubtitleCollection.ToArray().Any(x => x.Number == number))
 					{
