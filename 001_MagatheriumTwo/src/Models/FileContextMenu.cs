@@ -176,8 +176,8 @@ namespace MagatheriumTwo.Models
 
 		public void CreateTrimingMenu()
 		{
-			MenuItem trimingMenu = new MenuItem() { Header = "サブタイトルをトリミング" };
-			trimingMenu.Click += (sender, e) =>
+			MenuItem trimmingMenu = new MenuItem() { Header = "サブタイトルをトリミング" };
+			trimmingMenu.Click += (sender, e) =>
 			{
 				foreach (var item in GetFiles().OfType<FileItem>().Where(x=>x.Kind == KIND.VIDEO && x.IsSelected))
 				{
@@ -186,7 +186,7 @@ namespace MagatheriumTwo.Models
 				if(AnalizeRequest != null)
 				{ AnalizeRequest(); }
 			};
-			ContextMenu.Items.Add(trimingMenu);
+			ContextMenu.Items.Add(trimmingMenu);
 		}
 
         private async void AnotherWindowMenu_Click(object sender, RoutedEventArgs e)
